@@ -112,6 +112,17 @@ namespace GhostSetup
             using (GraphicsPath p = Round(r, rad)) using (Pen pen = new Pen(c, width)) g.DrawPath(pen, p);
         }
 
+        // an X in the middle third of r, so it sits inside a round button
+        public static void DrawCross(Graphics g, RectangleF r, Color c, float width)
+        {
+            r = RectangleF.Inflate(r, -r.Width * 0.32f, -r.Height * 0.32f);
+            using (Pen pen = new Pen(c, width) { StartCap = LineCap.Round, EndCap = LineCap.Round })
+            {
+                g.DrawLine(pen, r.X, r.Y, r.Right, r.Bottom);
+                g.DrawLine(pen, r.Right, r.Y, r.X, r.Bottom);
+            }
+        }
+
         // cached rasters keyed by the inputs that fully determine them
         static readonly Dictionary<string, Bitmap> cache = new Dictionary<string, Bitmap>();
         // LCD subpixel text composites against a known backdrop rather than

@@ -322,21 +322,21 @@ namespace GhostSetup
 
             // The tweaks: the "Switches" group first, then each other match
             List<Opt> realOpts = opts;
-            List<Opt> switches = realOpts.Where(o => o.Group == "Switches").ToList();
+            List<Opt> switches = realOpts.Where(o => o.IsSwitch).ToList();
             if (switches.Count > 0)
             {
                 y = LayoutGroup(g, "Switches", switches, x, y, w);
                 first = false;
             }
 
-            foreach (Opt o in realOpts.Where(o => o.Group != "Switches"))
+            foreach (Opt o in realOpts.Where(o => !o.IsSwitch))
             {
                 y = LayoutAnyLevel(g, o, x, first ? y : y + Canvas.D(20f), w);
                 first = false;
             }
 
             // Tweaks that live on another page: same tile as everywhere else
-            List<Opt> others = opts.Where(o => o.Level != "" && o.Group != "Switches").ToList();
+            List<Opt> others = opts.Where(o => o.Page != "" && o.Group != "Switches").ToList();
             if (others.Count > 0)
             {
                 y = SubHeading(g, "ON OTHER PAGES", x, first ? y : y + Canvas.D(26f), w);
@@ -345,7 +345,7 @@ namespace GhostSetup
                 {
                     Opt o = o2;
                     ToolItem t = new ToolItem { Icon = o.Icon, Title = o.Title, Desc = o.Desc };
-                    return new KeyValuePair<ToolItem, Action>(t, delegate { OpenOption(o.Level, o.Cat, o.Group); });
+                    return new KeyValuePair<ToolItem, Action>(t, delegate { OpenOption(o.Page, o.Cat, o.Group); });
                 }).ToList());
             }
 
@@ -360,6 +360,13 @@ namespace GhostSetup
             }
 
             return y;
+        }
+
+        // Goes to the option's section, so the nav follows, and opens its own page there.
+        private void OpenOption(string page, string cat, string group)
+        {
+            if (Navigate != null) Navigate(cat);
+            Page = page;
         }
 
         // ---- The same card as everywhere else -------------------------------------
@@ -382,7 +389,8 @@ namespace GhostSetup
                 Add(r, delegate(Graphics gr, bool hot)
                 {
                     Color under = Theme.Under;
-                    Theme.Under = Theme.OnFor(false, hot);
+                    Color card = hot ? Theme.CardHover : Theme.Card;
+                    Theme.Under = card;
 
                     const float pad = 16f, iconBox = 36f, arrowW = 34f;
                     float tx = r.X + pad + iconBox + Canvas.D(14f);
@@ -390,32 +398,23 @@ namespace GhostSetup
                     // when the tool can run.
                     float textW = Math.Max(Canvas.D(60f), r.Right - pad - tx - (t.Run != null ? arrowW : 0f));
                     float tileCardH = h;
-                    float titleSize = Theme.BodyBold;
-                    float descSize = Theme.Small;
+                    Font titleSize = Theme.Heading;
+                    Font descSize = Theme.Small;
                     float titleLH = Theme.Measure(gr, "Ag", titleSize, 1000f);
                     float descLH = Theme.Measure(gr, "Ag", descSize, 1000f);
                     float tileColGap = Canvas.D(3f);
                     float colH = titleLH + tileColGap + descLH;
                     RectangleF cardR = new RectangleF(r.X, r.Y + (tileCardH - colH) / 2f, r.Width, colH);
 
-                    Color card;
-                    Color rim;
-                    Color cardGlow;
-                    PlatformStateVisuals.BackgroundFor(t.Glow, (int)Theme.BgState, (int)Theme.LastBg, out card, out rim, out cardGlow);
-                    if (cardGlow != Color.Transparent)
-                        Theme.GlowFast(gr, r.X + r.Width / 2f, r.Y + r.Height / 2f, Math.Max(r.Width, r.Height) * 0.65f, cardGlow, Canvas.Save == null ? 0.45f : 0.85f);
                     Theme.FillRound(gr, card, r, Canvas.D(16f));
-                    Theme.DrawRound(gr, rim, Canvas.D(1.2f), r, Canvas.D(18f));
+                    Theme.DrawRound(gr, Theme.A(Theme.Fg, hot ? 0.14f : 0.06f), Canvas.D(1.2f), r, Canvas.D(16f));
 
-                    bool opaque = Canvas.Save == null;
                     string icon = t.Icon ?? "";
                     if (icon != "")
                     {
                         RectangleF box = new RectangleF(r.X + pad, r.Y + (tileCardH - iconBox) / 2f, iconBox, iconBox);
-                        if (cardGlow != Color.Transparent)
-                            Theme.GlowFast(gr, box.X + box.Width / 2f, box.Y + box.Height / 2f, Math.Max(box.Width, box.Height) * 0.9f, cardGlow, opaque ? 0.62f : 0.72f);
-                        Theme.FillRound(gr, PlatformStateVisuals.ChipFor(Theme.BgState != 0, card, opaque), box, Canvas.D(12f));
-                        Theme.DrawIcon(gr, icon, RectangleF.Inflate(box, -Canvas.D(10f), -Canvas.D(10f)), PlatformStateVisuals.Accent(false, Theme.BgState, t.Glow));
+                        Theme.FillRound(gr, Theme.A(Theme.Cyan, 0.16f), box, Canvas.D(12f));
+                        Theme.DrawIcon(gr, icon, RectangleF.Inflate(box, -Canvas.D(10f), -Canvas.D(10f)), Theme.Cyan);
                     }
 
                     float titleY = cardR.Y;

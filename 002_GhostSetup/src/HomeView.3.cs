@@ -17,6 +17,7 @@ namespace GhostSetup
         /// </summary>
         public event Action Changed { add { fr += value; } remove { fr -= value; } }
         public event Action PageChanged { add { fs += value; } remove { fs -= value; } }
+        Action fr, fs;
 
         string section = "home";
         float fade = 1;
@@ -401,7 +402,7 @@ namespace GhostSetup
             float lh0 = Theme.Measure(g, "QUICK PICKS", Theme.Section, 1000f), lyp = y;
             Add(new RectangleF(x, lyp, a, h), delegate(Graphics gr, bool hot)
             {
-                Theme.DrawText(gr, "QUICK PICKS", Theme.Section, Theme.Dim, x + Canvas.D(2), lyp + (h - lh0) / 2);
+                PaintQuickPicksLabel(gr, x, lyp, h, lh0);
             });
             foreach (Preset p in plan.Presets)
             {
@@ -413,10 +414,8 @@ namespace GhostSetup
                 RectangleF r = new RectangleF(px, py, pw, h);
                 Add(r, delegate(Graphics gr, bool hot)
                 {
-                    Theme.FillRound(gr, Theme.Mix(Theme.Fg, Theme.Under, 0.07f), r, Canvas.D(10), true, true, true, true);
-                    Theme.DrawRound(gr, Theme.A(Theme.Cyan, 0.25f), 1, r, Canvas.D(10));
-                    Theme.DrawText(gr, p.Label, Theme.Body, Theme.Fg, new RectangleF(r.X + Canvas.D(14), r.Y + (r.Height - lineH) / 2, r.Width - Canvas.D(28), lineH));
-                }, delegate { plan.ApplyPreset(p); OnChanged(); });
+                    PaintPresetPill(gr, p, r, h, hot);
+                }, delegate { PickPreset(p); });
                 px += pw + Canvas.D(8);
             }
             // No spacing is added after the last row.
@@ -491,30 +490,7 @@ namespace GhostSetup
 
         void AddTile(Graphics g, Opt t, RectangleF r)
         {
-            Add(r, delegate(Graphics gr, bool hot)
-            {
-                Theme.FillRound(gr, hot ? Theme.Mix(Theme.Card, Theme.Fg, 0.04f) : Theme.Card, r, Canvas.D(14), true, true, true, true);
-                Theme.DrawRound(gr, t.Key == expanded ? Theme.A(Theme.Cyan, 0.35f) : hot ? Theme.A(Theme.Fg, 0.12f) : Theme.Border, 1, r, Canvas.D(14));
-                float ic = Canvas.D(42), txx = r.X + Canvas.D(16) + ic + Canvas.D(14);
-                Theme.DrawIcon(gr, t.Icon, new RectangleF(r.X + Canvas.D(16), r.Y + r.Height / 2 - ic / 2, ic, ic), Theme.Cyan);
-                float tw = TileTextW(r);
-                float ty = r.Y + Canvas.D(16);
-                Theme.DrawText(gr, t.Title, Theme.Heading, Theme.Fg, txx, ty);
-                Theme.DrawText(gr, t.Desc, Theme.Small, Theme.Sub, txx, ty + Theme.Measure(gr, t.Title, Theme.Heading, tw) + Canvas.D(3));
-                if (t.Note != "")
-                {
-                    float ly = ty + Theme.Measure(gr, t.Title, Theme.Heading, tw) + Canvas.D(3) + Theme.Measure(gr, t.Desc, Theme.Small, tw) + Canvas.D(5);
-                    Theme.DrawLine(gr, t.Note, Theme.Small, Theme.Sub, new RectangleF(txx, ly, tw, Theme.Measure(gr, t.Note, Theme.Small, tw)));
-                }
-            }, delegate
-            {
-                // A click on the tile body opens the task for install, startup and swap. Any other
-                // tile, remove included, toggles its drawer.
-                if (t.Page == "install") OpenInstallTask();
-                else if (t.Page == "startup") OpenStartupTask();
-                else if (t.Page == "swap") OpenSwapTask();
-                else Expanded = t.Key == expanded ? "" : t.Key;
-            });
+            Add(r, delegate(Graphics gr, bool hot) { PaintTile(gr, t, r, hot); }, delegate { ToggleTile(t); });
             // The link row along the bottom of the tile: the page link first,
             // then the drawer's.
             float bx2 = TileTextX(r) - Canvas.D(8);
@@ -526,22 +502,13 @@ namespace GhostSetup
                 // as things are ticked.
                 string widest = t.Page == "install" ? "Pick apps (99 picked)  ›" : t.Page == "swap" ? "Choose apps (99 to swap)  ›" : "Choose apps (99 ticked)  ›";
                 RectangleF pr = new RectangleF(bx2, by, Theme.Width(g, widest, Theme.Small) + Canvas.D(16), Canvas.D(24));
-                Add(pr, delegate(Graphics gr, bool hot)
-                {
-                    if (hot) { Theme.FillRound(gr, Theme.A(Theme.Cyan, 0.14f), pr, Canvas.D(7), true, true, true, true); }
-                    Theme.DrawCentered(gr, PageLinkText(t), Theme.Small, Theme.Cyan, pr, false);
-                }, delegate { Page = t.Page; ScrollTo(0); });
+                Add(pr, delegate(Graphics gr, bool hot) { PaintTilePageLink(gr, t, pr, hot); }, delegate { OpenTilePage(t); ScrollTo(0, true); });
                 bx2 = pr.Right + Canvas.D(4);
             }
             if (t.Details.Length > 0)
             {
                 RectangleF dr = new RectangleF(bx2, by, Theme.Width(g, "What changes?  ▾", Theme.Small) + Canvas.D(16), Canvas.D(24));
-                Add(dr, delegate(Graphics gr, bool hot)
-                {
-                    bool open = t.Key == expanded;
-                    if (open || hot) { Theme.FillRound(gr, Theme.A(Theme.Dim, 0.2f), dr, Canvas.D(7), true, true, true, true); }
-                    Theme.DrawCentered(gr, open ? "What changes?  ▴" : "What changes?  ▾", Theme.Small, open || hot ? Theme.Dim : Theme.Sub, dr, false);
-                }, delegate { Expanded = t.Key == expanded ? "" : t.Key; });
+                Add(dr, delegate(Graphics gr, bool hot) { PaintTileDetailsLink(gr, t, dr, hot); }, delegate { ToggleDetails(t); });
             }
         }
 

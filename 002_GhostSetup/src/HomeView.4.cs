@@ -167,7 +167,7 @@ namespace GhostSetup
                 // rather than the last loop value.
                 string v = o.Values[i]; int level = i; string label = o.Label(i);
                 var r = new RectangleF(x + pad + (i % perRow) * (cw + gap), y + (i / perRow) * (ch + gap), cw, ch);
-                Add(r, (gr, hot) => PaintLevelChoice(gr, o, v, label, level, r, hot, perRow == 1), () => Apply(o.Key, v));
+                Add(r, (gr, hot) => PaintLevelChoice(gr, o, v, label, level, r, hot, perRow == 1), () => ChooseValue(o.Key, v));
             }
             // This adds whole rows of choices less the trailing gap, e.g. 3 compact choices give 3
             // × (ch + gap) − gap.
@@ -202,7 +202,7 @@ namespace GhostSetup
                 // clickable area does not shrink when it reads "Hide details".
                 var lr = new RectangleF(x + pad - Canvas.D(8), y, Theme.Width(g, "Exactly what changes  ▾", Theme.Small) + Canvas.D(16), Canvas.D(24));
                 Add(lr, (gr, hot) => Theme.DrawLine(gr, link, Theme.Small, hot ? Theme.Fg : Theme.Sub, lr),
-                    () => { expanded = expanded == o.Key ? null : o.Key; CollapseHere(o.Key); Scroll(lr.Y - top - Canvas.D(40)); });
+                    () => { ToggleDetails(o); ScrollTo(lr.Y - top - Canvas.D(40), false); });
                 y += Canvas.D(24);
 
                 // The details are laid out only while open, so a closed block takes just the
@@ -386,9 +386,8 @@ namespace GhostSetup
                 Add(new RectangleF(r.X, r.Y, r.Width, r.Height + Canvas.D(5) + smallH),
                     (gr, hot) =>
                     {
-                        PaintPreview(gr, wall, v, r);
-                        Theme.DrawLine(gr, label, Theme.Small, Theme.Dim, new RectangleF(r.X, r.Bottom + Canvas.D(5), r.Width, smallH + Canvas.D(2)));
-                    }, () => Apply("wallpaper", v));
+                        PaintWallpaperPick(gr, v, label, r, hot);
+                    }, () => ChooseValue("wallpaper", v));
             }
             // This adds whole thumbnail rows, e.g. 6 wallpapers in rows of 4 take 2 rows.
             cy += (float)Math.Ceiling((float)wall.Values.Length / n) * rowH + Canvas.D(6);
@@ -410,7 +409,7 @@ namespace GhostSetup
                     {
                         using (var b = new SolidBrush(c)) gr.FillEllipse(b, r);
                         Theme.DrawRound(gr, plan.Pick("accentColor") == v ? Theme.Cyan : Theme.A(Theme.Fg, .2f), 1.2f, r, r.Width / 2);
-                    }, () => Apply("accentColor", v));
+                    }, () => ChooseValue("accentColor", v));
                     x2 += cols + gap;
                 }
                 cy += cols;

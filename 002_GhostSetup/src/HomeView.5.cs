@@ -297,7 +297,7 @@ namespace GhostSetup
             if (chosen)
             {
                 Theme.DrawRound(g, Theme.Cyan, Canvas.D(2.2f), RectangleF.Inflate(tr, Canvas.D(2.5f), Canvas.D(2.5f)), Canvas.D(10));
-                Theme.RoundCheck(g, new RectangleF(tr.Right - Canvas.D(19), tr.Y + Canvas.D(4), Canvas.D(15), Canvas.D(15)));
+                Theme.RoundCheck(g, new RectangleF(tr.Right - Canvas.D(19), tr.Y + Canvas.D(4), Canvas.D(15), Canvas.D(15)), 1, false);
             }
             else if (hot) Theme.DrawRound(g, Theme.A(Theme.Fg, .45f), Canvas.D(1.5f), tr, Canvas.D(8));
             Theme.DrawCentered(g, label, Theme.Small, chosen ? Theme.Cyan : hot ? Theme.Fg : Theme.Sub,
@@ -360,11 +360,8 @@ namespace GhostSetup
             float py = y + pad;
             Add(new RectangleF(x + pad, py, inner, titleH + Canvas.D(4) + descH), (gg, hot) =>
             {
-                Theme.Draw(gg, o.Title, Theme.Heading, Theme.Fg, new RectangleF(x + pad, py, inner, titleH));
-                // The summary shown is the selected value's index plus one, clamped to the last
-                // entry. This suggests entry 0 is meant for when no value is found, for example
-                // when Find returns -1.
-                Theme.Draw(gg, o.Summaries[Math.Min(plan.Values.Find(o.Key) + 1, o.Summaries.Length - 1)],
+                Theme.DrawText(gg, o.Title, Theme.Heading, Theme.Fg, new RectangleF(x + pad, py, inner, titleH));
+                Theme.DrawText(gg, CurrentSummary(o),
                     Theme.Tiny, Theme.Dim, new RectangleF(x + pad, py + titleH + Canvas.D(4), inner, descH));
             });
             y = py + titleH + Canvas.D(4) + descH + Canvas.D(16);
@@ -384,19 +381,19 @@ namespace GhostSetup
                 // it, so a click between rows selects nothing.
                 Add(new RectangleF(tr.X, tr.Y, tr.Width, tr.Height + Canvas.D(8) + lineH), (gg, hot) =>
                     PaintPointerPick(gg, o, value, label, tr, hot),
-                    () => { plan.Set(o.Key, value); Changed?.Invoke(); });
+                    () => ChooseValue(o.Key, value));
             }
             // The grid height is the number of rows, rounded up, times the cell height. For
             // example, 7 values in 3 columns make 3 rows.
             y += (float)Math.Ceiling(count / (float)cols) * th + Canvas.D(4);
 
             // Colour swatches, wrapped to the card width; the chosen one is ringed.
-            Option colours = plan.Find("pointerColor");
+            Opt colours = plan.Find("pointerColor");
             if (colours != null)
             {
                 float hy = y;
                 Add(new RectangleF(x + pad, hy, inner, Canvas.D(16)), (gg, hot) =>
-                    Theme.Draw(gg, "Colour", Theme.Tiny, Theme.Dim, new RectangleF(x + pad, hy, inner, Canvas.D(16))));
+                    PaintPointerColourLabel(gg, colours, o, x + pad, hy));
                 y += Canvas.D(16) + Canvas.D(10);
                 float cell = Canvas.D(30), cgap = Canvas.D(10);
                 float cx = x + pad;
@@ -412,8 +409,8 @@ namespace GhostSetup
                     // The hit area is inflated by 3 to take in the ring drawn around a chosen or
                     // hovered swatch.
                     Add(RectangleF.Inflate(sr, Canvas.D(3), Canvas.D(3)), (gg, hot) =>
-                        PaintSwatch(gg, colours.Key, sr, value, Theme.Hex(Theme.HexInt(hex)), hot),
-                        () => { plan.Set(colours.Key, value); Changed?.Invoke(); });
+                        PaintColourSwatch(gg, colours.Key, sr, value, hex, hot),
+                        () => ChooseValue(colours.Key, value));
                     cx += cell + cgap;
                 }
                 y += cell;
@@ -456,7 +453,7 @@ namespace GhostSetup
             if (chosen)
             {
                 Theme.DrawRound(g, Theme.Cyan, Canvas.D(2.5f), RectangleF.Inflate(tr, Canvas.D(3), Canvas.D(3)), Canvas.D(12));
-                Theme.RoundCheck(g, new RectangleF(tr.Right - Canvas.D(26), tr.Y + Canvas.D(6), Canvas.D(20), Canvas.D(20)));
+                Theme.RoundCheck(g, new RectangleF(tr.Right - Canvas.D(26), tr.Y + Canvas.D(6), Canvas.D(20), Canvas.D(20)), 1, false);
             }
             else if (hot) Theme.DrawRound(g, Theme.A(Theme.Fg, .45f), Canvas.D(1.5f), tr, Canvas.D(10));
             else if (value != "keep") Theme.DrawRound(g, Theme.A(Theme.Fg, .08f), 1f, tr, Canvas.D(10));

@@ -156,7 +156,7 @@ namespace GhostSetup
                 Add(r, delegate(Graphics pg, bool hot)
                 {
                     PaintMakeover(pg, o, r, pr, hot, textW);
-                }, delegate { Toggle(o.Key); });
+                }, delegate { ToggleTile(o); });
 
                 // The Sounds tile gets a second clickable item, a centred Play disc at most 44 px
                 // or half the preview. It plays a sample instead of toggling the option.
@@ -168,7 +168,7 @@ namespace GhostSetup
                     Add(pr2, delegate(Graphics pg, bool hot)
                     {
                         PaintPlay(pg, pr2, hot);
-                    }, delegate { Sounds.PlayGhost(); });
+                    }, delegate { SoundArt.Play(SoundArt.Names[0]); });
                 }
             }
             // Adds the row count rounded up times the row pitch, minus the gap after the last row,
@@ -383,17 +383,9 @@ namespace GhostSetup
             float ch = ty - y + rows * pitch + pad - Canvas.D(12f);
 
             RectangleF card = new RectangleF(x, y, w, ch);
-            Add(card, delegate
+            Add(card, delegate(Graphics pg, bool hot)
             {
-                Theme.FillRound(g, Theme.Under, card, Canvas.D(14f), true, true,
-                    true, true);
-                Theme.DrawRound(g, Theme.A(Theme.Fg, 0.07f), 1f, card,
-                    Canvas.D(14f));
-                Theme.DrawText(g, o.Title, Theme.Heading, Theme.Fg,
-                    new RectangleF(x + pad, py, inner, titleH));
-                Theme.DrawText(g, o.Desc, Theme.Small, Theme.Sub,
-                    new RectangleF(x + pad, py + titleH + Canvas.D(4f), inner,
-                        descH));
+                PaintTaskbarHeading(pg, o, card, x + pad, py, inner, titleH, descH);
             }, null);
 
             for (int i = 0; i < o.Values.Length; i++)
@@ -410,7 +402,7 @@ namespace GhostSetup
                         lineH),
                     delegate(Graphics pg, bool hot)
                     {
-                        if (o.Key == "taskbar")
+                        if (o.Kind == "taskbar")
                         {
                             // a bar preview: the wallpaper with the bar at the foot
                             PaintTaskbarPick(pg, o, value, label, tr, hot);
@@ -479,12 +471,12 @@ namespace GhostSetup
                     {
                         // A taskbar tile picks its value directly and repaints. Any other picker
                         // tile toggles the option instead.
-                        if (o.Key == "taskbar")
+                        if (o.Kind == "taskbar")
                         {
-                            Pick(o.Key, value);
+                            ChooseValue(o.Key, value);
                             Invalidate();
                         }
-                        else Toggle(o.Key);
+                        else ToggleTile(o);
                     });
             }
             return y + ch;
@@ -598,14 +590,14 @@ namespace GhostSetup
                     Theme.FillRound(pg, Theme.Card, r, Canvas.D(10f), true, true,
                         true, true);
                     Theme.DrawRound(pg, Theme.Cyan, Canvas.D(1.5f), r, Canvas.D(10f));
-                    PaintCheck(pg, plan.Checks[o.Key], new RectangleF(
+                    Theme.Check(pg, new RectangleF(
                         r.X + Canvas.D(13f), r.Y + (r.Height - Canvas.D(22f)) / 2,
-                        Canvas.D(22f), Canvas.D(22f)), hot);
+                        Canvas.D(22f), Canvas.D(22f)), plan.Get(o.Key), true, hot);
                     Theme.DrawLine(pg, o.Title, Theme.Body,
-                        plan.Checks[o.Key] != CheckState.Skip ? Theme.Fg : Theme.Off,
+                        plan.Get(o.Key) ? Theme.Fg : Theme.Off,
                         new RectangleF(r.X + Canvas.D(44f), r.Y,
                             r.Width - Canvas.D(52f), r.Height));
-                }, delegate { Cycle(o.Key); });
+                }, delegate { ToggleOption(o); });
             }
             if (Undo != null)
             {
@@ -616,13 +608,7 @@ namespace GhostSetup
                     bw, Canvas.D(28f));
                 Add(r, delegate(Graphics pg, bool hot)
                 {
-                    Theme.FillRound(pg, Theme.CardHover, r, Canvas.D(8f), true,
-                        true, true, true);
-                    Theme.DrawText(pg, "Undo an earlier run", Theme.Small,
-                        hot ? Theme.Cyan : Theme.Sub,
-                        new RectangleF(r.X, r.Y + (r.Height - Canvas.D(17f)) / 2,
-                            r.Width, Canvas.D(17f)),
-                        false, TextAlignment.Center);
+                    PaintLateOption(pg, r, hot);
                 }, delegate { Undo(); });
             }
             return y + h;
@@ -697,20 +683,14 @@ namespace GhostSetup
                 Add(new RectangleF(x + pad, gy, w - pad * 2, Canvas.D(20f)),
                     delegate(Graphics pg, bool hot)
                     {
-                        Theme.DrawText(pg, group, Theme.Heading, Theme.Fg,
-                            new RectangleF(x + pad, gy, nameW, Canvas.D(20f)));
-                        float left = x + pad + nameW + Canvas.D(10f);
-                        if (!string.IsNullOrEmpty(note))
-                            Theme.DrawText(pg, note, Theme.Small, Theme.Dim,
-                                new RectangleF(left, gy + Canvas.D(4f),
-                                    allR.X - left - Canvas.D(8f), Canvas.D(16f)));
+                        PaintAppGroupHeader(pg, group, note, x + pad, gy, nameW, allR);
                     }, null);
 
                 Add(allR, delegate(Graphics pg, bool hot)
                 {
                     Theme.FillRound(pg, list.All(delegate(AppEntry e)
                         {
-                            return plan.Checks[e.Id] != CheckState.Skip;
+                            return plan.Apps.Contains(e.Pattern);
                         }) ? Theme.CardHover : Theme.Card, allR, Canvas.D(6f), true,
                         true, true, true);
                     Theme.DrawCentered(pg, "All", Theme.Small, Theme.Sub, allR);
@@ -721,10 +701,9 @@ namespace GhostSetup
                     // clearing it changes nothing.
                     bool allOn = list.All(delegate(AppEntry e)
                     {
-                        return plan.Checks[e.Id] != CheckState.Skip;
+                        return plan.Apps.Contains(e.Pattern);
                     });
-                    foreach (AppEntry e in list) plan.Checks[e.Id] = allOn ?
-                            CheckState.Skip : CheckState.Remove;
+                    if (allOn) SelectNoApps(list); else SelectAllApps(list);
                 });
                 Add(noneR, delegate(Graphics pg, bool hot)
                 {
@@ -733,7 +712,7 @@ namespace GhostSetup
                     Theme.DrawCentered(pg, "None", Theme.Small, Theme.Sub, noneR);
                 }, delegate
                 {
-                    foreach (AppEntry e in list) plan.Checks[e.Id] = CheckState.Skip;
+                    SelectNoApps(list);
                 });
 
                 // App rows start 30 px below the group title line.
@@ -749,17 +728,8 @@ namespace GhostSetup
                         rowH - Canvas.D(4f));
                     Add(cr, delegate(Graphics pg, bool hot)
                     {
-                        CheckState cs = plan.Checks[app.Id];
-                        Theme.FillRound(pg, hot ? Theme.CardHover : Theme.Card, cr,
-                            Canvas.D(8f), true, true, true, true);
-                        PaintCheck(pg, cs, new RectangleF(cr.X + Canvas.D(10f),
-                            cr.Y + (cr.Height - Canvas.D(18f)) / 2,
-                            Canvas.D(18f), Canvas.D(18f)), false);
-                        Theme.DrawLine(pg, app.Name, Theme.Small,
-                            cs != CheckState.Skip ? Theme.Fg : Theme.Off,
-                            new RectangleF(cr.X + Canvas.D(40f), cr.Y, cr.Width -
-                                Canvas.D(48f), cr.Height));
-                    }, delegate { Cycle(app.Id); });
+                        PaintAppRow(pg, app, cr, hot);
+                    }, delegate { ToggleApp(app); });
                 }
                 // Rounds up so a part-filled last row still takes a full row height.
                 y += (float)Math.Ceiling((float)list.Count / cols) * rowH;

@@ -44,7 +44,7 @@ namespace GhostSetup
                 // group's name rather than reading the loop variable.
                 string name = group;
                 Add(new RectangleF(x + px, gy, w - px * 2, Canvas.D(20)),
-                    delegate(Graphics gr, bool hot) { Theme.DrawLine(gr, name, Theme.Small, Theme.Accent, gr.ClipBounds); }, null);
+                    delegate(Graphics gr, bool hot) { PaintInstallGroupHeader(gr, name, x + px, gy); }, null);
                 y = gy + Canvas.D(30);
 
                 var row = plan.GetApps.Where(a => a.Group == group).ToList();
@@ -55,13 +55,7 @@ namespace GhostSetup
                     // with 3 columns the fifth app (n = 4) lands in column 1 of row 1.
                     RectangleF cr = new RectangleF(x + px + n % cols * colW, y + n / cols * rowH, colW - Canvas.D(8), rowH - Canvas.D(6));
                     Add(cr, delegate(Graphics gr, bool hot) { PaintInstallCell(gr, app, cr, hot); },
-                        app.Installed ? null : new Action(delegate
-                        {
-                            // Remove returns false when the id wasn't picked, so one call both
-                            // unticks a picked app and, failing that, ticks it.
-                            if (!plan.Install.Remove(app.Id)) plan.Install.Add(app.Id);
-                            OnChanged();
-                        }));
+                        app.Installed ? null : new Action(delegate { ToggleInstallApp(app); }));
                 }
                 // The group takes up whole rows only. Five apps in 3 columns round up to 2 rows,
                 // which is 2 × rowH.
@@ -128,9 +122,9 @@ namespace GhostSetup
             foreach (var it in plan.Startup)
             {
                 StartupItem item = it;
-                Add(new RectangleF(x + Canvas.D(8), y, w - Canvas.D(16f), cell - Canvas.D(4)),
-                    delegate(Graphics g2, bool hot) { PaintToggleRow(g2, item.Name, item.Effect, item.Stops, hot); },
-                    delegate { TogglePick(item.Stops); });
+                RectangleF rr = new RectangleF(x + Canvas.D(8), y, w - Canvas.D(16f), cell - Canvas.D(4));
+                Add(rr, delegate(Graphics g2, bool hot) { PaintStartupRow(g2, item, rr, hot); },
+                    delegate { ToggleStartup(item); });
                 y += cell;
             }
             y += Canvas.D(8);
@@ -162,11 +156,11 @@ namespace GhostSetup
             // The narrow layout has no room for a column heading, so it draws an empty string.
             string colHead = wide ? "WINDOWS' APP" : "";
             Add(new RectangleF(x + px, headY, w - px * 2, Canvas.D(18)),
-                delegate(Graphics gr, bool hot) { Theme.DrawText(gr, colHead, Theme.Small, Theme.Mix(Theme.Dim, Theme.Accent, 0.35f), new RectangleF(x + px, headY, ghostX0 - x - px, Canvas.D(18))); }, null);
+                delegate(Graphics gr, bool hot) { PaintSwapHeadings(gr, colHead, x + Canvas.D(8), headY, ghostX0, wide); }, null);
             // Swap all and Keep all set every app to an explicit value instead of flipping, so
             // pressing either one twice changes nothing.
-            Add(allR, delegate(Graphics gr, bool hot) { Theme.Selector(gr, allR, "Swap all", true, hot, false, true); }, delegate { foreach (SwapApp s in plan.SwapList) plan.SetSwap(s.Id, true); OnChanged(); });
-            Add(noneR, delegate(Graphics gr, bool hot) { Theme.Selector(gr, noneR, "Keep all", false, hot, false, true); }, delegate { foreach (SwapApp s in plan.SwapList) plan.SetSwap(s.Id, false); OnChanged(); });
+            Add(allR, delegate(Graphics gr, bool hot) { PaintLink(gr, allR, "Swap all", hot, true); }, delegate { foreach (SwapApp s in plan.SwapList) plan.SetSwap(s.Id, true); OnChanged(); });
+            Add(noneR, delegate(Graphics gr, bool hot) { PaintLink(gr, noneR, "Keep all", hot, true, true); }, delegate { foreach (SwapApp s in plan.SwapList) plan.SetSwap(s.Id, false); OnChanged(); });
             y = headY + Canvas.D(30);
 
             float segW = Canvas.D(136), segH = Canvas.D(32);
@@ -198,16 +192,16 @@ namespace GhostSetup
                 RectangleF seg = new RectangleF(rr.Right - Canvas.D(12) - segW, rr.Y + (rowH - segH) / 2f, segW, segH);
                 // Clicking anywhere on the row flips the choice. The two halves below set a fixed
                 // side instead.
-                Add(rr, delegate(Graphics g2, bool hot) { PaintSwapRow(g2, swapApp, seg, rowH, segW, narrowTop, wide, gx, badge, gtx, gtw, whyH, effH, headingH, hot); }, delegate { SwapFlip(swapApp.Id, !plan.Swap.Contains(swapApp.Id)); });
+                Add(rr, delegate(Graphics g2, bool hot) { PaintSwapRow(g2, swapApp, seg, rowH, segW, narrowTop, wide, gx, badge, gtx, gtw, whyH, effH, headingH, hot, rr, ghostX0); }, delegate { plan.SetSwap(swapApp.Id, !plan.Swaps.Contains(swapApp.Id)); OnChanged(); });
                 RectangleF keepR = new RectangleF(seg.X, seg.Y, seg.Width / 2f, seg.Height);
                 RectangleF swapR = new RectangleF(seg.X + seg.Width / 2f, seg.Y, seg.Width / 2f, seg.Height);
                 // The segment is painted with both hover flags off and has no action of its own.
                 // Its clicks go through the Keep and Swap halves.
-                Add(seg, delegate(Graphics gr, bool hot) { PaintSegment(gr, seg, plan.Swap.Contains(swapApp.Id), false, false); }, null);
+                Add(seg, delegate(Graphics gr, bool hot) { PaintSegment(gr, seg, plan.Swaps.Contains(swapApp.Id), false, false); }, null);
                 // The halves draw nothing themselves; they only act as click targets split down
                 // the middle of the segment.
-                Add(keepR, delegate(Graphics gr, bool hot) { }, delegate { SwapFlip(swapApp.Id, false); });
-                Add(swapR, delegate(Graphics gr, bool hot) { }, delegate { SwapFlip(swapApp.Id, true); });
+                Add(keepR, delegate(Graphics gr, bool hot) { }, delegate { plan.SetSwap(swapApp.Id, false); OnChanged(); });
+                Add(swapR, delegate(Graphics gr, bool hot) { }, delegate { plan.SetSwap(swapApp.Id, true); OnChanged(); });
                 y += rowH + Canvas.D(4);
             }
             y += Canvas.D(8);

@@ -141,19 +141,19 @@ namespace GhostSetup {
 
         float LayoutTiles(Graphics g, string cat, float x, float y, float w) {
             var groups = plan.TileGroupsIn(cat);
-            List<Opt> levels = plan.OfKind("level").Where(delegate(Opt o) { return o.Section == cat; }).ToList();
+            List<Opt> levels = plan.OfKind("level").Where(delegate(Opt o) { return o.Cat == cat; }).ToList();
             bool first = true;
             foreach (var group in groups) {
                 // The first group sits directly under the header; each later one gets a 26-unit
                 // gap.
                 y = LayoutGroup(g, group.Key, group.Value, x, first ? y : y + Canvas.D(26f), w);
                 first = false;
-                foreach (Opt level in levels.Where(delegate(Opt o) { return o.Category == group.Key; }))
+                foreach (Opt level in levels.Where(delegate(Opt o) { return o.Group == group.Key; }))
                     y = LayoutAnyLevel(g, level, x, y + Canvas.D(TilePad), w);
             }
             // Levels whose category matches no tile group would otherwise never show, so they are
             // drawn after all groups. Levels with an empty category are left out here.
-            foreach (Opt level in levels.Where(delegate(Opt o) { return o.Category != "" && !groups.Any(delegate(KeyValuePair<string, List<Opt>> kv) { return kv.Key == o.Category; }); }))
+            foreach (Opt level in levels.Where(delegate(Opt o) { return o.Group != "" && !groups.Any(delegate(KeyValuePair<string, List<Opt>> kv) { return kv.Key == o.Group; }); }))
                 y = LayoutAnyLevel(g, level, x, first ? y : y + Canvas.D(26f), w);
             if (groups.Count == 0 && levels.Count == 0) y = AddText(g, "Nothing here for this PC right now.", Theme.Body, Theme.Sub, x + Canvas.D(2f), y, w);
             return y;
@@ -234,7 +234,7 @@ namespace GhostSetup {
             for (int i = 0; i < pages.Count; i++) {
                 NavSection sec = pages[i];
                 RectangleF r = new RectangleF(x + (i % cols) * (cw + gap), y + (i / cols) * (ch + gap), cw, ch);
-                Add(r, delegate(Graphics gr, bool hot) { Card(gr, r, hot); PaintCard(gr, r, hot, sec.Icon, sec.Title, sec.Sub, "", false); },
+                Add(r, delegate(Graphics gr, bool hot) { PaintCard(gr, r, hot, sec.Icon, sec.Title, sec.Sub, "", false); },
                     delegate { if (Navigate != null) Navigate(sec.Key); });
             }
             return y + (float)Math.Ceiling((float)pages.Count / cols) * (ch + gap) - gap;
@@ -279,6 +279,71 @@ namespace GhostSetup {
                 AddButton(g, st == UpdateStatus.Ready ? "Restart and update" : "Update now", r.Right - pad - bw, r.Y + (h - Canvas.D(36f)) / 2f, true, delegate { if (InstallUpdate != null) InstallUpdate(); });
             return y + h;
         }
+        /// <summary>
+        /// The home page's top: the sky, the ghost floating over its shadow, the greeting and, once
+        /// scanned, this PC's parts as chips. The backdrop, text and chips are drawn once into
+        /// heroPic; the stars, the ghost and its sparkles are drawn live on top.
+        /// </summary>
+        float LayoutHero(Graphics g, float width, float x, float w) {
+            const string hello = "Hi! Let's tune up your PC";
+            string sub = NavSection.Find("home").Sub;
+            float gr = Canvas.D(40f), gx = x + gr * 1.3f, tx = x + gr * 3.4f, tw = x + w - tx;
+            float th = Theme.Measure(g, hello, Theme.Title, tw), sh = Theme.Measure(g, sub, Theme.Body, tw);
+            float chipH = Canvas.D(28f), gap = Canvas.D(8f), cx = tx, cy = Canvas.D(40f) + th + Canvas.D(4f) + sh + Canvas.D(16f);
+            List<RectangleF> chips = new List<RectangleF>();
+            foreach (KeyValuePair<string, string> kv in plan.Hardware) {
+                float cw = Math.Min(tw, Theme.Width(g, kv.Value, Theme.Small) + Canvas.D(44f));
+                // A chip that would overflow starts a new row, unless it is the row's first.
+                if (cx + cw > tx + tw && cx > tx) { cx = tx; cy += chipH + gap; }
+                chips.Add(new RectangleF(cx, cy, cw, chipH));
+                cx += cw + gap;
+            }
+            float h = Math.Max(Canvas.D(186f), (chips.Count > 0 ? cy + chipH : cy) + Canvas.D(24f));
+            RectangleF hero = new RectangleF(0, 0, width, h), text = new RectangleF(tx, Canvas.D(36f), tw, h - Canvas.D(36f));
+            heroR = hero;
+            float gy = Canvas.D(86f);
+            string key = width + "x" + h + "|" + string.Join("|", plan.Hardware.Select(delegate(KeyValuePair<string, string> kv) { return kv.Value; }).ToArray());
+            Add(hero, delegate(Graphics g2, bool hot) {
+                if (heroPic == null || heroPicKey != key) {
+                    if (heroPic != null) heroPic.Dispose();
+                    heroPic = new Bitmap(Math.Max(1, (int)Math.Ceiling(width)), Math.Max(1, (int)Math.Ceiling(h)), System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
+                    heroPicKey = key;
+                    using (Graphics pg = Graphics.FromImage(heroPic)) {
+                        Theme.Smooth(pg);
+                        Theme.SkyBackground(pg, heroPic.Width, heroPic.Height);
+                        Color u = Theme.Under; Theme.Under = Theme.SkyTop;
+                        Theme.DrawText(pg, hello, Theme.Title, Theme.Fg, new RectangleF(tx, Canvas.D(36f), tw, th));
+                        Theme.DrawText(pg, sub, Theme.Body, Theme.Sub, new RectangleF(tx, Canvas.D(40f) + th, tw, sh));
+                        for (int i = 0; i < chips.Count; i++) PaintChip(pg, chips[i], plan.Hardware[i].Key, plan.Hardware[i].Value);
+                        Theme.Under = u;
+                    }
+                }
+                Theme.Blit(g2, heroPic, hero.X, hero.Y);
+                Theme.Stars(g2, hero, T, text);
+                float bob = (float)Math.Sin(T * 1.6) * Canvas.D(5f);
+                Theme.GhostShadow(g2, gx, gy + gr * 1.58f, gr, 0.5f + 0.5f * (float)Math.Sin(T * 1.6));
+                Theme.Ghost(g2, gx, gy + bob, gr, 1f, (float)Math.Sin(T * 1.1) * 5, T % 4.3f < 0.13f ? Mood.Blink : Mood.Normal, true,
+                    (float)Math.Sin(T * 0.7) * 0.15f, T, true);
+                for (int i = 0; i < 3; i++) {
+                    double a = T * 0.8 + i * Math.PI * 2 / 3;
+                    Theme.Sparkle(g2, gx + (float)Math.Cos(a) * gr * 1.6f, gy + bob + (float)Math.Sin(a) * gr * 0.9f,
+                        Canvas.D(i == 0 ? 6f : 4f), i == 0 ? Theme.Mint : Theme.Cyan, 0.45f + 0.45f * (float)Math.Sin(T * 3 + i * 1.7));
+                }
+            });
+            return h;
+        }
+
+        // The index of the option's current pick in its Values, or -1.
+        int ChoiceAt(string key) {
+            Opt o = plan.Find(key);
+            return o == null ? -1 : Array.IndexOf(o.Values, plan.Pick(key));
+        }
+
+        // The thumbnail that ships for that choice, else "".
+        string ScreenshotFor(string key, string value) {
+            return Thumb(value) != null ? "thumb-" + value + ".jpg" : "";
+        }
+
         float LayoutChoiceLevel(Graphics g, Opt o, float x, float y, float w) {
             // Remembers where this card's items start, so CardAt can draw one background behind
             // everything added after it.
@@ -321,7 +386,7 @@ namespace GhostSetup {
                         Theme.DrawIcon(gr, "image", new RectangleF(bx, by, Canvas.D(20f), Canvas.D(20f)), lit ? Theme.Eye : Theme.Sub);
                         Theme.Under = u;
                     }
-                }, delegate { SetChoice(o.Key, v); });
+                }, delegate { ChooseValue(o.Key, v); });
                 cx += cw + gapC;
             }
             y = cy + chipH + Canvas.D(14f);
@@ -390,6 +455,9 @@ namespace GhostSetup {
             rows.Add(new PingRow { Name = "Cloudflare", Target = "1.1.1.1" });
             rows.Add(new PingRow { Name = "Google", Target = "8.8.8.8" });
             rows.Add(new PingRow { Name = "Quad9", Target = "9.9.9.9" });
+            // The pingTarget setting points every row at one address of its own instead.
+            string only = Store.Get("pingTarget", "");
+            if (only != "") foreach (PingRow r in rows) r.Target = only;
             pings.AddRange(rows);
             // Counts down as each worker finishes. The worker that takes it to zero sets pingState
             // to 2, so "finished" means every row is done, not just the first one.

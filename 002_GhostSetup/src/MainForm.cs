@@ -84,12 +84,19 @@ namespace GhostSetup
             timer.Start();
 
             ShowPage(home);
-            StartScan();
 
             // Look for a newer version once it's due, but never in the demo or
             // while taking screenshots.
             if (shot == null && !engine.Demo && Store.Bool("autoCheck", true) && Updater.Due())
                 Updater.Check();
+        }
+
+        // The scan starts once the window has its handle, so its lines (and a PowerShell that
+        // can't start at all) are posted to the window rather than dropped.
+        protected override void OnLoad(EventArgs e)
+        {
+            base.OnLoad(e);
+            StartScan();
         }
 
         protected override void OnResize(EventArgs e)

@@ -54,6 +54,7 @@ namespace GhostSetup
 
             if (makeIcon != null) { MakeIcon(makeIcon); return; }                 // dev: writes the icon
             if (makeover != null) { CheckMakeover(makeover); return; }           // dev: writes the cursor set
+            if (Array.Exists(args, a => a == "--widget")) { Application.Run(new DesktopClock()); return; }   // the makeover's desktop clock
 
             var bench = Arg(args, "--bench=");
             if (bench != null) { Bench(bench); return; }

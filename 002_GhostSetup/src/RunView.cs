@@ -145,7 +145,7 @@ namespace GhostSetup {
         bool working = Mode == State.Running;
         float bob = (float)Math.Sin(T * (working ? 3.2 : 1.6)) * Canvas.D(5);
         Theme.GhostShadow(gr2, gx, gy + gr * 1.58f, gr, 0.5f + 0.5f * (float)Math.Sin(T * (working ? 3.2 : 1.6)));
-        Mood mood = Mode == State.Done ? Mood.Happy : Mode == State.Failed ? Mood.Confused : (T % 4.3f < 0.13f ? Mood.Bored : Mood.Normal);
+        Mood mood = Mode == State.Done ? Mood.Happy : Mode == State.Failed ? Mood.Worried : (T % 4.3f < 0.13f ? Mood.Blink : Mood.Normal);
         Theme.Ghost(gr2, gx, gy + bob, gr, 1f, (float)Math.Sin(T * (working ? 2.2 : 1.1)) * 5, mood, true,
           (float)Math.Sin(T * 0.7) * 0.15f, T * (working ? 1.6f : 1f), true);
         int orbit = Mode == State.Done ? 8 : (working ? 3 : 0);

@@ -31,6 +31,8 @@ namespace GhostSetup
 		// Colours - hex per Value, parallel to it.
 		public string[] Colors = new string[0];
 		public string[] Details = new string[0];
+		// Option keys whose switch ticks each summary line of a level.
+		public string[] Ours = new string[0];
 
 		public bool IsPick
 		{
@@ -59,7 +61,7 @@ namespace GhostSetup
 				Key = Str(d, "key"), Kind = Str(d, "kind"), Title = Str(d, "title"),
 				Desc = Str(d, "desc"), Icon = Str(d, "icon"), Note = Str(d, "note"),
 				Group = Str(d, "group"), Page = Str(d, "page"), Cat = Str(d, "cat"),
-				Values = Arr(d, "values"), Labels = Arr(d, "labels"), Summaries = Arr(d, "summaries"), Colors = Arr(d, "colors"), Details = Arr(d, "details")
+				Values = Arr(d, "values"), Labels = Arr(d, "labels"), Summaries = Arr(d, "summaries"), Colors = Arr(d, "colors"), Details = Arr(d, "details"), Ours = Arr(d, "ours")
 			};
 			// A missing or non-numeric time leaves Minutes at 0.
 			int.TryParse(Str(d, "time"), out o.Minutes);

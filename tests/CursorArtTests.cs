@@ -1,0 +1,60 @@
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Xunit;
+
+namespace GhostSetup.Tests
+{
+    public class CursorArtTests
+    {
+        static string Written(string style)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            CursorArt.WriteAll(dir, style, Theme.Cyan);
+            return dir;
+        }
+
+        [Fact]
+        public void CurReadsBackWithItsSizesAndHotspot()
+        {
+            string dir = Written("ghost");
+            Assert.Contains("link.cur  ok: 32px hotspot 7,0, 48px hotspot 10,1, 64px hotspot 14,1",
+                CursorArt.Check(dir, Path.Combine(dir, "loaded.png")));
+        }
+
+        [Fact]
+        public void AniReadsBackWithItsFrames()
+        {
+            string dir = Written("crosshair");
+            Assert.Contains("busy.ani  ok: 8 frames 100 ms apart, each 32px hotspot 16,16",
+                CursorArt.Check(dir, Path.Combine(dir, "loaded.png")));
+        }
+
+        [Fact]
+        public void CutFileIsReportedBroken()
+        {
+            string dir = Written("neon"), arrow = Path.Combine(dir, "arrow.cur");
+            File.WriteAllBytes(arrow, File.ReadAllBytes(arrow).Take(500).ToArray());
+            Assert.Contains("arrow.cur  broken: the 32px image is cut short", CursorArt.Check(dir, Path.Combine(dir, "loaded.png")));
+        }
+
+        [Fact]
+        public void CursorsJobWritesEveryStyleSoundsAndPictures()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            typeof(CursorArt).Assembly.GetType("GhostSetup.Program")
+                .GetMethod("CheckMakeover", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { dir });
+            foreach (string style in CursorArt.Styles)
+            {
+                Assert.Equal(new[] { "arrow.cur", "busy.ani", "link.cur", "text.cur" },
+                    Directory.GetFiles(Path.Combine(dir, style)).Select(Path.GetFileName).OrderBy(f => f));
+                Assert.True(File.Exists(Path.Combine(dir, "loaded-" + style + ".png")));
+            }
+            Assert.Equal(5, Directory.GetFiles(Path.Combine(dir, "sounds"), "*.wav").Length);
+            Assert.True(File.Exists(Path.Combine(dir, "drawn.png")));
+            string[] lines = File.ReadAllLines(Path.Combine(dir, "check.txt"));
+            Assert.Equal(CursorArt.Styles.Length * (1 + CursorArt.Kinds.Length), lines.Length);
+            Assert.All(lines.Where(l => !l.StartsWith("== ")), l => Assert.Contains("  ok: ", l));
+        }
+    }
+}
