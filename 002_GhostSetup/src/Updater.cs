@@ -22,7 +22,8 @@ namespace GhostSetup
     // Checks for a new version and swaps the running copy for it once the download has been verified.
     internal static class Updater
     {
-        internal static string Base = "https://renvinor.example/";
+        // settings.ini's updateBase, when set, names another update site (e.g. a local stand-in).
+        internal static string Base { get { return Store.Get("updateBase", "https://renvinor.example/"); } }
         static string ManifestUrl { get { return Base + "downloads/ghost-setup.json"; } }
         static string TrustedHost { get { return Base; } }
 
