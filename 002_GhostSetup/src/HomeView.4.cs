@@ -202,7 +202,7 @@ namespace GhostSetup
                 // clickable area does not shrink when it reads "Hide details".
                 var lr = new RectangleF(x + pad - Canvas.D(8), y, Theme.Width(g, "Exactly what changes  ▾", Theme.Small) + Canvas.D(16), Canvas.D(24));
                 Add(lr, (gr, hot) => Theme.DrawLine(gr, link, Theme.Small, hot ? Theme.Fg : Theme.Sub, lr),
-                    () => { ToggleDetails(o); ScrollTo(lr.Y - top - Canvas.D(40), false); });
+                    () => { ToggleDetails(o); ScrollTo(lr.Y - Canvas.D(40), false); });
                 y += Canvas.D(24);
 
                 // The details are laid out only while open, so a closed block takes just the
