@@ -26,6 +26,7 @@ namespace GhostSetup.Tests
         [Fact]
         public void FailedScanOffersTryAgain()
         {
+            Theme.Init(1f);
             Store.UseFolder(ProgramTests.TempDir());
             Store.Set("autoCheck", "0");
             string path = Environment.GetEnvironmentVariable("PATH");

@@ -20,6 +20,7 @@ namespace GhostSetup.Tests
                 "@opt {\"key\":\"swap\",\"kind\":\"tile\",\"cat\":\"apps\",\"page\":\"swap\"}",
                 "@opt {\"key\":\"games\",\"kind\":\"tile\",\"cat\":\"speed\",\"time\":3}",
                 "@opt {\"key\":\"dnsServer\",\"kind\":\"level\",\"cat\":\"network\",\"def\":\"keep\",\"values\":[\"keep\",\"auto\",\"quad9\"],\"labels\":[\"Keep\",\"Automatic\",\"Quad9\"],\"ours\":\"netfresh\"}",
+                "@opt {\"key\":\"pointerColor\",\"kind\":\"pointercolor\",\"values\":[\"accent\",\"green\"],\"colors\":[\"\",\"3DFF7A\"]}",
                 "@note games|Good for shooters",
                 "@note nothere|lost",
                 "@app WINWORD*|Word|Office|1|1",
@@ -49,7 +50,7 @@ namespace GhostSetup.Tests
         {
             var plan = Scanned();
             Assert.True(plan.Scanned);
-            Assert.Equal(6, plan.Options.Count);
+            Assert.Equal(7, plan.Options.Count);
             var dns = plan.Find("dnsServer");
             Assert.Equal(new[] { "keep", "auto", "quad9" }, dns.Values);
             Assert.Equal("Quad9", dns.Label(2));
@@ -86,6 +87,9 @@ namespace GhostSetup.Tests
             Assert.Equal(new[] { "snip" }, plan.Swaps.ToArray());
             Assert.True(plan.Get("swap"));
             Assert.False(plan.Get("install"));
+            // Neither the restore point nor the pointer colour is a change on its own.
+            plan.SetSwap("snip", false);
+            Assert.False(plan.AnythingPicked());
         }
 
         [Fact]
@@ -145,7 +149,7 @@ namespace GhostSetup.Tests
             plan.ToggleInstall("VideoLAN.VLC");
             string saved = plan.ToJson();
             var other = Scanned();
-            Assert.Equal(6, other.ApplyJson(saved));
+            Assert.Equal(7, other.ApplyJson(saved));
             Assert.Equal(saved, other.ToJson());
             Assert.True(other.Get("install"));
             Assert.Equal("quad9", other.Pick("dnsServer"));

@@ -304,8 +304,9 @@ namespace GhostSetup
 
 		public bool AnythingPicked()
 		{
-			// The restore point doesn't count as a change on its own.
-			return Options.Exists(o => o.Key != "restorePoint" && IsOn(o.Key));
+			// The restore point doesn't count as a change on its own, nor does the pointer colour,
+			// which has no keep-as-is value and only colours a chosen pointer.
+			return Options.Exists(o => o.Key != "restorePoint" && o.Kind != "pointercolor" && IsOn(o.Key));
 		}
 
 		// The accent and pointer colours are not counted.
