@@ -928,6 +928,18 @@ namespace GhostSetup
                         g.DrawLines(p, new PointF[] { P(0.14f, 0.7f), P(0.14f, 0.88f), P(0.86f, 0.88f), P(0.86f, 0.7f) });
                     }
                     break;
+                case "forward":  // chevron pointing on
+                    using (Pen p = IconPen(c, s))
+                        g.DrawLines(p, new PointF[] { P(0.38f, 0.2f), P(0.66f, 0.5f), P(0.38f, 0.8f) });
+                    break;
+                case "image":  // picture: frame, sun and hill
+                    using (Pen p = IconPen(c, s))
+                    {
+                        g.DrawRectangle(p, r.X + s * 0.12f, r.Y + s * 0.2f, s * 0.76f, s * 0.6f);
+                        g.DrawEllipse(p, r.X + s * 0.28f, r.Y + s * 0.32f, s * 0.14f, s * 0.14f);
+                        g.DrawLines(p, new PointF[] { P(0.14f, 0.74f), P(0.42f, 0.5f), P(0.62f, 0.66f), P(0.72f, 0.58f), P(0.86f, 0.72f) });
+                    }
+                    break;
                 case "search":
                     using (Pen p = IconPen(c, s))
                     {

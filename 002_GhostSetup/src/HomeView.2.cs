@@ -392,7 +392,7 @@ namespace GhostSetup
                     Color card = hot ? Theme.CardHover : Theme.Card;
                     Theme.Under = card;
 
-                    const float pad = 16f, iconBox = 36f, arrowW = 34f;
+                    float pad = Canvas.D(16f), iconBox = Canvas.D(36f), arrowW = Canvas.D(34f);
                     float tx = r.X + pad + iconBox + Canvas.D(14f);
                     // Text keeps at least 60 units of width, and leaves room for the arrow only
                     // when the tool can run.
