@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using GhostSetup;
@@ -11,11 +10,6 @@ namespace GhostSetup.Tests
 {
     public class HomeTests
     {
-        static object Field(object o, string name)
-        {
-            return o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
-        }
-
         static void Until(Func<bool> done)
         {
             for (int i = 0; i < 600 && !done(); i++) { Application.DoEvents(); Thread.Sleep(100); }
@@ -33,13 +27,13 @@ namespace GhostSetup.Tests
             Environment.SetEnvironmentVariable("PATH", "/usr/bin:/bin");
             using (var form = new MainForm(new Engine(false), null))
             {
-                var plan = (Plan)Field(form, "plan");
-                object footer = Field(form, "footer");
+                var plan = (Plan)PingTests.Field(form, "plan");
+                object footer = PingTests.Field(form, "footer");
                 form.Show();
                 Until(() => plan.ScanFailed);
                 Assert.StartsWith("Couldn't start PowerShell", plan.ScanError);
-                Assert.Equal("Couldn't look at this PC.", Field(footer, "note"));
-                var buttons = (List<Btn>)Field(footer, "buttons");
+                Assert.Equal("Couldn't look at this PC.", PingTests.Field(footer, "note"));
+                var buttons = (List<Btn>)PingTests.Field(footer, "buttons");
                 Assert.Equal(new[] { "Try again", "Close" }, buttons.Select(b => b.Text));
 
                 Environment.SetEnvironmentVariable("PATH", path);
@@ -47,7 +41,7 @@ namespace GhostSetup.Tests
                 buttons[0].Click();
                 Until(() => plan.Scanned);
                 Assert.False(plan.ScanFailed);
-                Assert.Equal("Start", ((List<Btn>)Field(footer, "buttons")).Single().Text);
+                Assert.Equal("Start", ((List<Btn>)PingTests.Field(footer, "buttons")).Single().Text);
             }
         }
     }

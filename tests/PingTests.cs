@@ -9,7 +9,7 @@ namespace GhostSetup.Tests
 {
     public class PingTests
     {
-        static object Field(object o, string name)
+        internal static object Field(object o, string name)
         {
             return o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).GetValue(o);
         }
