@@ -15,7 +15,7 @@ dotnet build tests/GhostSetup.Tests.csproj -nologo -v q
 if [ -z "${DISPLAY:-}" ]; then
   Xvfb :97 -screen 0 1280x900x24 -nolisten tcp >/dev/null 2>&1 &
   xvfb=$!
-  trap 'kill $xvfb' EXIT
+  trap 'kill $xvfb 2>/dev/null || true' EXIT
   export DISPLAY=:97
   sleep 1
 fi

@@ -350,7 +350,6 @@ function Do-Run {
             Reg "$Cur\Explorer\Accent" AccentColorMenu $abgr
             Reg "$Cur\Explorer\Accent" StartColorMenu $abgr
             Reg $Pers ColorPrevalence 1
-            $script:n.restart = 1
         }
     }
     if ($c.wallpaper -ne 'keep') {
@@ -482,7 +481,7 @@ function Do-Run {
                 Line $t (F $v)[1] { param($svc) Stop-Service $svc -Force -ErrorAction Stop; Set-Service $svc -StartupType Disabled -ErrorAction Stop; $script:n.changed++ } (F $v)[0]
             }
             Line $t 'Windows services will share fewer processes after a restart.' {
-                Reg 'HKLM:\SYSTEM\CurrentControlSet\Control' SvcHostSplitThresholdInKB ([int]((Get-CimInstance Win32_ComputerSystem).TotalPhysicalMemory / 1KB)); $script:n.restart = 1 }
+                Reg 'HKLM:\SYSTEM\CurrentControlSet\Control' SvcHostSplitThresholdInKB ([int]((Get-CimInstance Win32_ComputerSystem).TotalPhysicalMemory / 1KB)) }
             Line $t 'Snappier: window animations off. The taskbar still slides.' { Reg 'HKCU:\Control Panel\Desktop\WindowMetrics' MinAnimate '0' String }
         }
     }
@@ -534,7 +533,6 @@ function Do-Run {
         Line 'No Sticky Keys pop-up' 'The Sticky Keys, Filter Keys and Toggle Keys shortcuts are off (after you sign out and back in).' {
             $k = 'HKCU:\Control Panel\Accessibility'
             Reg "$k\StickyKeys" Flags '506' String; Reg "$k\Keyboard Response" Flags '122' String; Reg "$k\ToggleKeys" Flags '58' String
-            $script:n.restart = 1
         }
     }
     if ($c.parts) {
@@ -548,7 +546,6 @@ function Do-Run {
         Line 'Faster shutdown' 'Shutdown and restart wait 2 seconds for stuck apps and services, not 5 or more.' {
             Reg 'HKLM:\SYSTEM\CurrentControlSet\Control' WaitToKillServiceTimeout '2000' String
             Reg 'HKCU:\Control Panel\Desktop' WaitToKillAppTimeout '2000' String; Reg 'HKCU:\Control Panel\Desktop' HungAppTimeout '2000' String
-            $script:n.restart = 1
         }
     }
     if ($c.privplus) {
@@ -565,7 +562,6 @@ function Do-Run {
         Line $t 'Game Mode, GPU scheduling, faster menus and start-up.' {
             Reg 'HKCU:\Software\Microsoft\GameBar' AutoGameModeEnabled 1; Reg 'HKLM:\SYSTEM\CurrentControlSet\Control\GraphicsDrivers' HwSchMode 2
             Reg 'HKCU:\Control Panel\Desktop' MenuShowDelay '0' String; Reg "$Cur\Explorer\Serialize" StartupDelayInMSec 0
-            $script:n.restart = 1
         }
         Line $t 'Optimisations for windowed games and variable refresh rate on.' {
             Reg 'HKCU:\Software\Microsoft\DirectX\UserGpuPreferences' DirectXUserGlobalSettings 'SwapEffectUpgradeEnable=1;VRROptimizeEnable=1;' String }

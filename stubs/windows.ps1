@@ -52,11 +52,11 @@ function Set-ItemProperty {
 
 # ---- store apps ----
 function Get-AppxPackage {
-    param([Parameter(Position = 0)][string]$Name = '*', [switch]$AllUsers)
+    param([Parameter(Position = 0)][string]$Name = '*')
     foreach ($n in FakeLines appx.txt) { if ($n -like $Name) { [pscustomobject]@{ Name = $n; PackageFullName = "$($n)_1.0.0.0_x64__8wekyb3d8bbwe" } } }
 }
 function Remove-AppxPackage {
-    param([Parameter(Position = 0, ValueFromPipelineByPropertyName = $true)][Alias('PackageFullName')][string]$Package, [switch]$AllUsers)
+    param([Parameter(Position = 0, ValueFromPipelineByPropertyName = $true)][Alias('PackageFullName')][string]$Package)
     process
     {
         $n = ($Package -split '_')[0]
@@ -82,7 +82,7 @@ function Stop-Process {
 # A program the script starts runs detached (a Windows .exe through Mono), so it holds none of
 # PowerShell's output open; it then counts as running. Opening a .theme file applies it.
 function Start-Process {
-    param([Parameter(Position = 0)][string]$FilePath, [Parameter(Position = 1)][string[]]$ArgumentList, $WindowStyle)
+    param([Parameter(Position = 0)][string]$FilePath, [Parameter(Position = 1)][string[]]$ArgumentList)
     if ($FilePath -like '*.theme') {
         $r = FakeReg; $k = 'HKCU:\Software\Microsoft\Windows\CurrentVersion\Themes'
         if (-not $r.ContainsKey($k)) { $r[$k] = @{} }
@@ -102,13 +102,6 @@ function FakeServices($Name, [scriptblock]$change) {
         $f -join '|'
     }
     FakeSetLines services.txt $out
-}
-function Get-Service {
-    param([Parameter(Position = 0)][string[]]$Name = '*')
-    foreach ($l in FakeLines services.txt) {
-        $f = $l -split '\|'
-        if ($Name | Where-Object { $f[0] -like $_ }) { [pscustomobject]@{ Name = $f[0]; StartType = $f[1]; Status = $f[2]; DisplayName = $f[3] } }
-    }
 }
 function Stop-Service {
     param([Parameter(Position = 0)][string]$Name, [switch]$Force)
@@ -202,7 +195,7 @@ function New-Object {
         [pscustomobject]@{ Updates = $null } | Add-Member ScriptMethod Install {
             $done = @($this.Updates | ForEach-Object { $_.Title })
             FakeSetLines drivers.txt (FakeLines drivers.txt | Where-Object { $done -notcontains $_ })
-            [pscustomobject]@{ ResultCode = 2; RebootRequired = $true } } -PassThru }
+            [pscustomobject]@{ ResultCode = 2; RebootRequired = $done.Count -gt 0 } } -PassThru }
     $s
 }
 

@@ -57,7 +57,7 @@ namespace GhostSetup
             try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
 
             home = new HomeView(plan) { Dock = DockStyle.Fill };
-            home.Changed += () => { SyncAccent(); UpdateFooter(); };
+            home.Changed += () => { SyncAccent(); UpdateFooter(); nav.Invalidate(); };
             home.PageChanged += UpdateFooter;
             home.Undo = OpenSystemRestore;
             run.Dock = DockStyle.Fill;
@@ -595,7 +595,12 @@ namespace GhostSetup
             catch { logPath = null; }
         }
 
-        private void OpenLog() { if (logPath != null) Try(() => Process.Start("notepad.exe", "\"" + logPath + "\"")); }
+        // A start that has made no log yet opens the one the last run left on the Desktop.
+        private void OpenLog()
+        {
+            string path = logPath ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "GhostSetup-log.txt");
+            if (File.Exists(path)) Try(() => Process.Start("notepad.exe", "\"" + path + "\""));
+        }
 
         private void Restart()
         {
