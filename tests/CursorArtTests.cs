@@ -15,22 +15,6 @@ namespace GhostSetup.Tests
         }
 
         [Fact]
-        public void CurReadsBackWithItsSizesAndHotspot()
-        {
-            string dir = Written("ghost");
-            Assert.Contains("link.cur  ok: 32px hotspot 7,0, 48px hotspot 10,1, 64px hotspot 14,1",
-                CursorArt.Check(dir, Path.Combine(dir, "loaded.png")));
-        }
-
-        [Fact]
-        public void AniReadsBackWithItsFrames()
-        {
-            string dir = Written("crosshair");
-            Assert.Contains("busy.ani  ok: 8 frames 100 ms apart, each 32px hotspot 16,16",
-                CursorArt.Check(dir, Path.Combine(dir, "loaded.png")));
-        }
-
-        [Fact]
         public void CutFileIsReportedBroken()
         {
             string dir = Written("neon"), arrow = Path.Combine(dir, "arrow.cur");

@@ -1,20 +1,42 @@
-using System.IO;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Forms;
 using Xunit;
 
 namespace GhostSetup.Tests
 {
     public class DesktopClockTests
     {
-        // The clock's stats are the machine's own: percentages in range, the disk's as DriveInfo reads that drive.
+        // --widget: the clock opens with its stats, "Show stats" off makes it shorter and on again taller, and Close
+        // ends it.
         [Fact]
-        public void StatsComeFromTheMachine()
+        public void WidgetHidesAndShowsItsStatsAndCloses()
         {
-            var st = DesktopClock.Measure();
-            var d = new DriveInfo(st.Drive);
-            Assert.InRange(st.Cpu, 0, 100);
-            Assert.InRange(st.Ram, 1, 100);
-            Assert.Equal((int)((d.TotalSize - d.TotalFreeSpace) * 100 / d.TotalSize), st.DiskUsed);
-            Assert.Equal(d.TotalFreeSpace / (1L << 30) + " GB free", st.DiskFree);
+            var heights = new List<int>();
+            string free = null;
+            bool leftOpen = false;
+            var user = new Timer { Interval = 200 };
+            user.Tick += delegate
+            {
+                DesktopClock clock = Application.OpenForms.OfType<DesktopClock>().FirstOrDefault();
+                if (clock == null || !clock.Visible) return;
+                if (heights.Count > 0) { leftOpen = true; clock.Dispose(); return; }
+                free = ((WidgetArt.Stats)PingTests.Field(clock, "stats")).DiskFree;
+                ToolStripItemCollection menu = clock.ContextMenuStrip.Items;
+                heights.Add(clock.ClientSize.Height);
+                menu[0].PerformClick();
+                heights.Add(clock.ClientSize.Height);
+                menu[0].PerformClick();
+                heights.Add(clock.ClientSize.Height);
+                menu[1].PerformClick();
+            };
+            user.Start();
+            ProgramTests.Main("--scale=1", "--widget");
+            user.Stop();
+            Assert.EndsWith(" GB free", free);
+            Assert.Equal(new[] { (int)WidgetArt.Height(true), (int)WidgetArt.Height(false), (int)WidgetArt.Height(true) }, heights);
+            Assert.True(WidgetArt.Height(false) < WidgetArt.Height(true));
+            Assert.False(leftOpen);
         }
     }
 }

@@ -1,5 +1,10 @@
 using System;
+using System.Globalization;
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
 using GhostSetup;
 using Xunit;
 
@@ -60,6 +65,50 @@ namespace GhostSetup.Tests
             string[] lines = File.ReadAllLines(path);
             Assert.Equal(10, lines.Length);
             Assert.All(lines, l => Assert.EndsWith(" ms", l));
+        }
+
+        // "1.5" is half as big again where the culture writes it 1,5.
+        [Fact]
+        public void ScaleIsReadWithTheInvariantCulture()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Main("--scale=1.5", "--icon=" + Path.Combine(TempDir(), "out.ico"));
+                Assert.Equal(15f, Theme.D(10));
+            }
+            finally { Thread.CurrentThread.CurrentCulture = culture; Theme.Init(1f); }
+        }
+
+        // Every crash is written to crash.txt in the settings folder; only the first one shows the dialog, which the
+        // user closes with its button.
+        [Fact]
+        public void CrashesAreLoggedWithOneDialog()
+        {
+            string dir = TempDir();
+            Store.UseFolder(dir);
+            Type program = typeof(Engine).Assembly.GetType("GhostSetup.Program");
+            program.GetField("crashShown", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+            MethodInfo crash = program.GetMethod("CrashLog", BindingFlags.NonPublic | BindingFlags.Static);
+            int dialogs = 0;
+            var user = new System.Windows.Forms.Timer { Interval = 200 };
+            user.Tick += delegate
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Text == "Ghost Windows Setup").ToList())
+                {
+                    dialogs++;
+                    f.Controls.OfType<Button>().First().PerformClick();
+                }
+            };
+            user.Start();
+            crash.Invoke(null, new object[] { new InvalidOperationException("first") });
+            crash.Invoke(null, new object[] { new ArgumentException("second") });
+            user.Stop();
+            string log = File.ReadAllText(Path.Combine(dir, "crash.txt"));
+            Assert.Contains("System.InvalidOperationException: first", log);
+            Assert.Contains("System.ArgumentException: second", log);
+            Assert.Equal(1, dialogs);
         }
 
         [Fact]

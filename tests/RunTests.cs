@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.Serialization;
 using System.Threading;
+using GhostSetup;
 using Xunit;
 
 namespace GhostSetup.Tests
@@ -50,6 +51,60 @@ namespace GhostSetup.Tests
             Plan after = ScanTests.Scan(pc);
             Assert.DoesNotContain(after.FoundApps(), a => plan.Apps.Contains(a.Pattern));
             Assert.True(after.GetApps.Single(a => a.Id == "VideoLAN.VLC").Installed);
+        }
+
+        // --demo: the preview goes through its steps to the done screen with the results its lines say, and the PC is
+        // left as it was.
+        [Fact]
+        public void DemoRunsToDoneAndChangesNothing()
+        {
+            Plan plan; HomeView home;
+            using (var form = HomeTests.Open(new Engine(true), out plan, out home))
+            {
+                string pc = Environment.GetEnvironmentVariable("GHOST_PC");
+                string before = State(pc);
+                plan.Set("clean", true);
+                plan.SetPick("dnsServer", "quad9");
+                typeof(MainForm).GetMethod("Go", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null);
+                HomeTests.Until(() => !(bool)PingTests.Field(form, "running"));
+                var run = (RunView)PingTests.Field(form, "run");
+                var log = (List<string>)PingTests.Field(form, "fullLog");
+                Assert.Equal(RunView.State.Done, run.Mode);
+                Assert.Equal(log.Count(l => l.StartsWith("== ")), run.StepCount);
+                Assert.Equal(run.StepCount, run.StepNo);
+                Assert.Contains("== Faster DNS", log);
+                Assert.Equal(plan.ChosenApps().Count, run.Removed);
+                Assert.Equal(plan.ChosenApps().Select(a => "    removed " + a.Name), log.Where(l => l.StartsWith("    removed ")));
+                Assert.Equal("Demo log saved", HomeTests.Footer(form));
+                Assert.Equal(before, State(pc));
+            }
+        }
+
+        // Every file of the fake PC but the record of calls.
+        static string State(string pc)
+        {
+            return string.Join("\n", Directory.GetFiles(pc, "*", SearchOption.AllDirectories).Where(f => !f.EndsWith("calls.log"))
+                .OrderBy(f => f).Select(f => f + "\n" + File.ReadAllText(f)));
+        }
+
+        // --shot=DIR: every page as a picture and checks.txt with every check ok, then the preview run's result and log.
+        [Fact]
+        public void ShotsSaveEveryPageAndOkChecks()
+        {
+            Theme.Init(1f);
+            Store.UseFolder(ProgramTests.TempDir());
+            ScanTests.UseFakePc(ScanTests.NewFakePc());
+            string dir = Path.Combine(ProgramTests.TempDir(), "shots");
+            var form = new MainForm(new Engine(true), dir);
+            form.Show();
+            HomeTests.Until(() => form.IsDisposed);
+            Assert.False(File.Exists(Path.Combine(dir, "error.txt")));
+            foreach (NavSection s in NavSection.All) Assert.True(File.Exists(Path.Combine(dir, "page-" + s.Key + ".png")));
+            string[] checks = File.ReadAllLines(Path.Combine(dir, "checks.txt"));
+            Assert.Equal(6, checks.Length);
+            Assert.All(checks, l => Assert.Matches(": ok( |$)", l));
+            Assert.True(File.Exists(Path.Combine(dir, "4-done.png")));
+            Assert.Contains("== Finishing up", File.ReadAllLines(Path.Combine(dir, "5-log.txt")));
         }
     }
 }

@@ -10,12 +10,19 @@ namespace GhostSetup.Tests
     {
         internal static string NewFakePc() { return Path.Combine(Path.GetTempPath(), "ghost-pc-" + Guid.NewGuid().ToString("N")); }
 
-        // Engine's own unpack and scan, with stubs/ on PATH and the fake PC named, as the start command has them.
-        internal static Plan Scan(string pc)
+        // stubs/ on PATH and the fake PC named, as the start command has them.
+        internal static string UseFakePc(string pc)
         {
             string stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs"));
             Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
             Environment.SetEnvironmentVariable("GHOST_PC", pc);
+            return pc;
+        }
+
+        // Engine's own unpack and scan on the fake PC.
+        internal static Plan Scan(string pc)
+        {
+            UseFakePc(pc);
             var engine = new Engine(false);
             engine.Unpack();
             var plan = new Plan();

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
@@ -91,6 +92,39 @@ namespace GhostSetup.Tests
             Updater.ResetForTest(); Updater.Check(); Wait();
             Assert.Equal(UpdateStatus.Failed, Updater.Status);
             Assert.StartsWith("Couldn't check for updates: ", Updater.Message);
+        }
+
+        // The go-between (--finish-update, --pid) puts the download in place of the old copy and starts it with --updated;
+        // that start empties the update folder.
+        [Fact]
+        public void GoBetweenReplacesTheOldCopyAndTheNewStartCleansUp()
+        {
+            Assert.Equal(UpdateStatus.Ready, Update(site.Json));
+            byte[] download = File.ReadAllBytes(Updater.ReadyPath);
+            string old = Path.Combine(ProgramTests.TempDir(), "GhostSetup.exe");
+            File.Copy(typeof(Engine).Assembly.Location, old);
+            Process running = Process.Start("sleep", "1");
+            var psi = new ProcessStartInfo("mono", "\"" + Updater.ReadyPath + "\" --finish-update=\"" + old + "\" --pid=" + running.Id)
+                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            psi.EnvironmentVariables["XDG_DATA_HOME"] = site.Pc;
+            // The new start finds no PowerShell, so its scan stops there.
+            psi.EnvironmentVariables["PATH"] = "/usr/bin:/bin";
+            try
+            {
+                Assert.True(Process.Start(psi).WaitForExit(60000));
+                Assert.Equal(download, File.ReadAllBytes(old));
+                HomeTests.Until(() => Directory.GetFiles(Path.GetDirectoryName(Updater.ReadyPath)).Length == 0);
+                Assert.EndsWith(old + "\0--updated\0", CommandLine(Process.GetProcesses().Single(p => CommandLine(p).Contains(old))));
+            }
+            finally
+            {
+                foreach (Process p in Process.GetProcesses().Where(p => CommandLine(p).Contains(old))) p.Kill();
+            }
+        }
+
+        static string CommandLine(Process p)
+        {
+            try { return File.ReadAllText("/proc/" + p.Id + "/cmdline"); } catch { return ""; }
         }
     }
 }
