@@ -19,9 +19,18 @@ namespace GhostSetup.Tests
             Assert.True(done());
         }
 
+        // The engine as Program.Main makes it: its setup files unpacked into the temp folder.
+        internal static Engine Unpacked(bool demo)
+        {
+            var engine = new Engine(demo);
+            engine.Unpack();
+            return engine;
+        }
+
         // The window as the program opens it on a new fake PC, once its scan is in.
         internal static MainForm Open(Engine engine, out Plan plan, out HomeView home)
         {
+            engine.Unpack();
             Theme.Init(1f);
             Store.UseFolder(ProgramTests.TempDir());
             Store.Set("autoCheck", "0");
@@ -79,7 +88,7 @@ namespace GhostSetup.Tests
             Store.Set("autoCheck", "0");
             string path = Environment.GetEnvironmentVariable("PATH");
             Environment.SetEnvironmentVariable("PATH", "/usr/bin:/bin");
-            using (var form = new MainForm(new Engine(false), null))
+            using (var form = new MainForm(Unpacked(false), null))
             {
                 var plan = (Plan)PingTests.Field(form, "plan");
                 object footer = PingTests.Field(form, "footer");
@@ -196,7 +205,7 @@ namespace GhostSetup.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(log));
             File.WriteAllText(log, "Ghost Windows Setup");
             Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", Path.GetDirectoryName(log));
-            using (var form = new MainForm(new Engine(false), null))
+            using (var form = new MainForm(Unpacked(false), null))
             {
                 var home = (HomeView)PingTests.Field(form, "home");
                 home.Section = "settings";

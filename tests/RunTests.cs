@@ -26,7 +26,7 @@ namespace GhostSetup.Tests
             plan.ToggleInstall("VideoLAN.VLC");
             var lines = new List<string>();
             var done = new ManualResetEvent(false);
-            new Engine(false).Run(plan, l => { lock (lines) lines.Add(l); }, code => done.Set());
+            HomeTests.Unpacked(false).Run(plan, l => { lock (lines) lines.Add(l); }, code => done.Set());
             Assert.True(done.WaitOne(120000));
 
             var form = (MainForm)FormatterServices.GetUninitializedObject(typeof(MainForm));
@@ -95,7 +95,7 @@ namespace GhostSetup.Tests
             Store.UseFolder(ProgramTests.TempDir());
             ScanTests.UseFakePc(ScanTests.NewFakePc());
             string dir = Path.Combine(ProgramTests.TempDir(), "shots");
-            var form = new MainForm(new Engine(true), dir);
+            var form = new MainForm(HomeTests.Unpacked(true), dir);
             form.Show();
             HomeTests.Until(() => form.IsDisposed);
             Assert.False(File.Exists(Path.Combine(dir, "error.txt")));
