@@ -177,7 +177,7 @@ function Do-Scan {
         (Opt ultimate tile speed 'Windows itself' bolt 'Max performance power plan' 'The Ultimate Performance power plan: no power saving at all.' 0 @(
             'Adds the Ultimate Performance power plan and turns it on.', 'Change it back in Settings > System > Power, or with Balanced power plan on Tools.')),
         (Opt lite level speed 'Windows itself' lite 'Ghost Lite' 'Stop the background extras Windows keeps running.' 1 @(
-            'light|Edge only runs when you open it.', 'light|Widgets board off.', 'light|11 background data-collection tasks off.',
+            'light|Edge only runs when you open it.', 'light|Widgets board off.', "light|$($Tasks.Count) background data-collection tasks off.",
             'light|Crash reports aren''t sent to Microsoft.', 'light|Downloaded Maps Manager and Distributed Link Tracking Client start only when needed.',
             'ultra|Store apps don''t run in the background.', 'ultra|Phone Link only runs when you open it.',
             'ultra|Search indexing off. Start still finds apps and settings.', 'ultra|SysMain off.',
@@ -187,7 +187,7 @@ function Do-Scan {
         (Opt dnsServer level network Connection dns 'Faster DNS' "Pick who looks up website names for you. Now: $now." 1 @(
             'Sets the DNS servers, IPv4 and IPv6, on every connected network adapter.', 'Automatic puts back the ones your router gives.',
             'DNS back to automatic on Tools undoes it.') `
-            (Pick (@('keep', 'auto') + $Dns.Keys) 'No change', Automatic, Cloudflare, Google, Quad9, AdGuard @(
+            (Pick (@('keep', 'auto') + $Dns.Keys) (@('No change', 'Automatic') + ($Dns.Keys | ForEach-Object { Name $_ })) @(
                 'DNS stays as it is.', 'Your router''s DNS, as Windows comes.', 'Cloudflare: 1.1.1.1, usually the fastest.',
                 'Google: 8.8.8.8, fast and steady.', 'Quad9: 9.9.9.9, blocks known harmful sites.', 'AdGuard: blocks ads and trackers for every app.') keep)),
         (Opt netfresh tile network Connection dns 'Refresh the connection' 'Clear remembered addresses: fixes sites that won''t load.' 0 @(
@@ -213,10 +213,10 @@ function Do-Scan {
             'The wallpaper on the desktop, the lock screen and the sign-in screen.', 'Shuffle changes the wallpaper every 30 minutes.') `
             (Pick (@('keep', 'shuffle') + $Walls) (@('No change', 'Shuffle') + ($Walls | ForEach-Object { Name $_ })) @() keep)),
         (Opt accentColor accent look '' palette 'Accent colour' 'The colour of Start, the taskbar and title bars.' 0 @() `
-            ((Pick (@('keep') + $Accents.Keys) 'No change', 'Ghost cyan', Violet, Pink, Green, Amber, Red @() keep) + @{ colors = @('') + $Accents.Values })),
+            ((Pick (@('keep') + $Accents.Keys) (@('No change') + ($Accents.Keys | ForEach-Object { Name $_ })) @() keep) + @{ colors = @('') + $Accents.Values })),
         (Opt pointer pointer look '' cursor 'Mouse pointer' 'Ghost''s own pointers, made for this PC.' 0 @(
             'Sets the arrow, link, busy and text pointers as your pointer scheme.', 'Windows puts Windows'' own pointers back.') `
-            (Pick (@('keep', 'windows') + $Styles) 'No change', Windows, 'Small red', Crosshair, Dot, Ghost, Neon @(
+            (Pick (@('keep', 'windows') + $Styles) (@('No change', 'Windows') + ($Styles | ForEach-Object { Name $_ })) @(
                 'Your pointer stays as it is.', 'Windows'' own white arrow, as it came.', 'A small red crosshair you can see in any game.',
                 'A crosshair in the colour you pick.', 'Just a dot, for aiming.', 'Ghost''s own arrow.', 'A glowing neon arrow.') keep)),
         (Opt pointerColor pointercolor look '' cursor 'Pointer colour' 'The colour of the Ghost and gaming pointers.' 0 @() `
@@ -392,7 +392,7 @@ function Do-Run {
                 foreach ($role in $roles.Keys) { Reg $k $role "$dir\$($roles[$role])" ExpandString }
                 $scheme = 'Ghost ' + (Name $c.pointer)
                 $order = 'Arrow', 'Help', 'AppStarting', 'Wait', 'Crosshair', 'IBeam', 'NWPen', 'No', 'SizeNS', 'SizeWE', 'SizeNWSE', 'SizeNESW', 'SizeAll', 'UpArrow', 'Hand'
-                Reg "$k\Schemes" $scheme (($order | ForEach-Object { if ($roles[$_]) { "$dir\$($roles[$_])" } }) -join ',') ExpandString
+                Reg "$k\Schemes" $scheme (($order | ForEach-Object { if ($roles[$_]) { "$dir\$($roles[$_])" } else { '' } }) -join ',') ExpandString
                 Reg $k '(default)' $scheme String; Reg $k 'Scheme Source' 1
                 [void][Ghost.Win]::SystemParametersInfo(87, 0, $null, 3)
             }

@@ -26,7 +26,7 @@ function Test-Path {
     (FakeReg).ContainsKey("$($args[0])".TrimEnd('\'))
 }
 function New-Item {
-    param([Parameter(Position = 0)]$Path, $ItemType, $Value, [switch]$Force)
+    param([Parameter(Position = 0)]$Path, $ItemType, [switch]$Force)
     if (-not (FakeIsReg $Path)) { return Microsoft.PowerShell.Management\New-Item @PSBoundParameters }
     $r = FakeReg; $k = "$Path".TrimEnd('\')
     if (-not $r.ContainsKey($k)) { $r[$k] = @{}; FakeSaveReg $r }
@@ -41,7 +41,7 @@ function Get-ItemProperty {
     [pscustomobject]$v
 }
 function Set-ItemProperty {
-    param([Parameter(Position = 0)]$Path, [Parameter(Position = 1)]$Name, [Parameter(Position = 2)]$Value, $Type, [switch]$Force)
+    param([Parameter(Position = 0)]$Path, [Parameter(Position = 1)]$Name, [Parameter(Position = 2)]$Value, $Type)
     if (-not (FakeIsReg $Path)) { return Microsoft.PowerShell.Management\Set-ItemProperty @PSBoundParameters }
     $r = FakeReg; $k = "$Path".TrimEnd('\')
     if (-not $r.ContainsKey($k)) { throw "Cannot find path '$k' because it does not exist." }
@@ -72,7 +72,7 @@ function Get-Process {
         $f = -split $l
         if (-not ($Name | Where-Object { $f[0] -like $_ })) { continue }
         $count = 1; if ($f.Count -gt 2) { $count = [int]$f[2] }
-        for ($i = 0; $i -lt $count; $i++) { [pscustomobject]@{ Name = $f[0]; ProcessName = $f[0]; WorkingSet64 = [long]$f[1] * 1MB } }
+        for ($i = 0; $i -lt $count; $i++) { [pscustomobject]@{ Name = $f[0]; WorkingSet64 = [long]$f[1] * 1MB } }
     }
 }
 function Stop-Process {
@@ -133,16 +133,15 @@ function Checkpoint-Computer {
 
 # ---- network adapters: "name|status|IPv4 DNS|IPv6 DNS" (dhcp: from the router) ----
 function Get-NetAdapter {
-    foreach ($l in FakeLines adapters.txt) { $f = $l -split '\|'; [pscustomobject]@{ Name = $f[0]; InterfaceAlias = $f[0]; Status = $f[1] } }
+    foreach ($l in FakeLines adapters.txt) { $f = $l -split '\|'; [pscustomobject]@{ Name = $f[0]; Status = $f[1] } }
 }
 function Get-DnsClientServerAddress {
-    param($InterfaceAlias, $AddressFamily = 'IPv4')
+    param($InterfaceAlias, $AddressFamily)
     foreach ($l in FakeLines adapters.txt) {
         $f = $l -split '\|'
         if ($f[0] -ne $InterfaceAlias) { continue }
-        $d = $f[2]; if ($AddressFamily -eq 'IPv6') { $d = $f[3] }
-        if ($d -eq 'dhcp') { $d = '192.168.1.1' }
-        [pscustomobject]@{ InterfaceAlias = $f[0]; ServerAddresses = @($d -split ',') }
+        $d = $f[2]; if ($d -eq 'dhcp') { $d = '192.168.1.1' }
+        [pscustomobject]@{ ServerAddresses = @($d -split ',') }
     }
 }
 function Set-DnsClientServerAddress {
@@ -167,7 +166,7 @@ function Get-CimInstance {
         'Win32_LogicalDisk' { [pscustomobject]@{ DeviceID = 'C:'; Size = [long]$h.diskGB * 1GB; FreeSpace = [long]$h.freeGB * 1GB } }
         'Win32_OperatingSystem' {
             $used = $h.baseMB + ((Get-Process | Measure-Object WorkingSet64 -Sum).Sum / 1MB)
-            [pscustomobject]@{ Caption = $h.os; Version = $h.version; BuildNumber = $h.build
+            [pscustomobject]@{ Caption = $h.os; BuildNumber = $h.build
                 TotalVisibleMemorySize = [long]$h.ramGB * 1MB; FreePhysicalMemory = [long](($h.ramGB * 1KB - $used) * 1KB) }
         }
         'Win32_Process' {
@@ -195,7 +194,7 @@ function New-Object {
         [pscustomobject]@{ Updates = $null } | Add-Member ScriptMethod Install {
             $done = @($this.Updates | ForEach-Object { $_.Title })
             FakeSetLines drivers.txt (FakeLines drivers.txt | Where-Object { $done -notcontains $_ })
-            [pscustomobject]@{ ResultCode = 2; RebootRequired = $done.Count -gt 0 } } -PassThru }
+            [pscustomobject]@{ RebootRequired = $done.Count -gt 0 } } -PassThru }
     $s
 }
 

@@ -1,23 +1,16 @@
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using Xunit;
 
 namespace GhostSetup.Tests
 {
     public class CursorArtTests
     {
-        static string Written(string style)
-        {
-            string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-            CursorArt.WriteAll(dir, style, Theme.Cyan);
-            return dir;
-        }
-
         [Fact]
         public void CutFileIsReportedBroken()
         {
-            string dir = Written("neon"), arrow = Path.Combine(dir, "arrow.cur");
+            string dir = ProgramTests.TempDir(), arrow = Path.Combine(dir, "arrow.cur");
+            CursorArt.WriteAll(dir, "neon", Theme.Cyan);
             File.WriteAllBytes(arrow, File.ReadAllBytes(arrow).Take(500).ToArray());
             Assert.Contains("arrow.cur  broken: the 32px image is cut short", CursorArt.Check(dir, Path.Combine(dir, "loaded.png")));
         }
@@ -25,9 +18,8 @@ namespace GhostSetup.Tests
         [Fact]
         public void CursorsJobWritesEveryStyleSoundsAndPictures()
         {
-            string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-            typeof(CursorArt).Assembly.GetType("GhostSetup.Program")
-                .GetMethod("CheckMakeover", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { dir });
+            string dir = ProgramTests.TempDir();
+            ProgramTests.Main("--scale=1", "--cursors=" + dir);
             foreach (string style in CursorArt.Styles)
             {
                 Assert.Equal(new[] { "arrow.cur", "busy.ani", "link.cur", "text.cur" },

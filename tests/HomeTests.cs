@@ -6,7 +6,6 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
-using GhostSetup;
 using Xunit;
 
 namespace GhostSetup.Tests
@@ -27,15 +26,20 @@ namespace GhostSetup.Tests
             return engine;
         }
 
-        // The window as the program opens it on a new fake PC, once its scan is in.
-        internal static MainForm Open(Engine engine, out Plan plan, out HomeView home)
+        // The window as the program makes it, on a new fake PC, before it is shown.
+        internal static MainForm New(bool demo, string shot)
         {
-            engine.Unpack();
             Theme.Init(1f);
             Store.UseFolder(ProgramTests.TempDir());
             Store.Set("autoCheck", "0");
             ScanTests.UseFakePc(ScanTests.NewFakePc());
-            var form = new MainForm(engine, null);
+            return new MainForm(Unpacked(demo), shot);
+        }
+
+        // The window as the program opens it on a new fake PC, once its scan is in.
+        internal static MainForm Open(bool demo, out Plan plan, out HomeView home)
+        {
+            var form = New(demo, null);
             Plan scanned = plan = (Plan)PingTests.Field(form, "plan");
             home = (HomeView)PingTests.Field(form, "home");
             form.Show();
@@ -50,7 +54,7 @@ namespace GhostSetup.Tests
         {
             home.RenderFull(900).Dispose();
             var shown = new List<KeyValuePair<string, Action>>();
-            foreach (object item in (IEnumerable)typeof(ScrollView).GetField("Items", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(home))
+            foreach (object item in (IEnumerable)PingTests.Field(home, "Items"))
                 foreach (string text in Texts(((Delegate)PingTests.Field(item, "Paint")).Target, 0))
                     shown.Add(new KeyValuePair<string, Action>(text, (Action)PingTests.Field(item, "Click")));
             return shown;
@@ -83,24 +87,20 @@ namespace GhostSetup.Tests
         [Fact]
         public void FailedScanOffersTryAgain()
         {
-            Theme.Init(1f);
-            Store.UseFolder(ProgramTests.TempDir());
-            Store.Set("autoCheck", "0");
-            string path = Environment.GetEnvironmentVariable("PATH");
-            Environment.SetEnvironmentVariable("PATH", "/usr/bin:/bin");
-            using (var form = new MainForm(Unpacked(false), null))
+            using (var form = New(false, null))
             {
+                string path = Environment.GetEnvironmentVariable("PATH");
+                Environment.SetEnvironmentVariable("PATH", "/usr/bin:/bin");
                 var plan = (Plan)PingTests.Field(form, "plan");
                 object footer = PingTests.Field(form, "footer");
                 form.Show();
                 Until(() => plan.ScanFailed);
                 Assert.StartsWith("Couldn't start PowerShell", plan.ScanError);
-                Assert.Equal("Couldn't look at this PC.", PingTests.Field(footer, "note"));
+                Assert.Equal("Couldn't look at this PC.", Footer(form));
                 var buttons = (List<Btn>)PingTests.Field(footer, "buttons");
                 Assert.Equal(new[] { "Try again", "Close" }, buttons.Select(b => b.Text));
 
                 Environment.SetEnvironmentVariable("PATH", path);
-                Environment.SetEnvironmentVariable("GHOST_PC", ScanTests.NewFakePc());
                 buttons[0].Click();
                 Until(() => plan.Scanned);
                 Assert.False(plan.ScanFailed);
@@ -113,7 +113,7 @@ namespace GhostSetup.Tests
         public void TilesLevelsAndQuickPicksChangeThePlanAndTheCount()
         {
             Plan plan; HomeView home;
-            using (var form = Open(new Engine(false), out plan, out home))
+            using (var form = Open(false, out plan, out home))
             {
                 int count = plan.PickedCount();
                 home.Section = "speed";
@@ -137,7 +137,7 @@ namespace GhostSetup.Tests
         public void RemovePageCountsTheTickedApps()
         {
             Plan plan; HomeView home;
-            using (var form = Open(new Engine(false), out plan, out home))
+            using (var form = Open(false, out plan, out home))
             {
                 home.Section = "apps";
                 home.Page = "remove";
@@ -153,7 +153,7 @@ namespace GhostSetup.Tests
         public void SearchFindsTypedWordsAndOpensOtherPages()
         {
             Plan plan; HomeView home;
-            using (var form = Open(new Engine(false), out plan, out home))
+            using (var form = Open(false, out plan, out home))
             {
                 home.Section = "search";
                 foreach (char c in "swap") home.TypeChar(c);
@@ -198,15 +198,12 @@ namespace GhostSetup.Tests
         [Fact]
         public void SettingsOpensSystemRestoreAndTheLastLog()
         {
-            Theme.Init(1f);
-            Store.UseFolder(ProgramTests.TempDir());
-            Store.Set("autoCheck", "0");
-            string pc = ScanTests.UseFakePc(ScanTests.NewFakePc()), log = Path.Combine(pc, "Desktop", "GhostSetup-log.txt");
-            Directory.CreateDirectory(Path.GetDirectoryName(log));
-            File.WriteAllText(log, "Ghost Windows Setup");
-            Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", Path.GetDirectoryName(log));
-            using (var form = new MainForm(Unpacked(false), null))
+            using (var form = New(false, null))
             {
+                string pc = Environment.GetEnvironmentVariable("GHOST_PC"), log = Path.Combine(pc, "Desktop", "GhostSetup-log.txt");
+                Directory.CreateDirectory(Path.GetDirectoryName(log));
+                File.WriteAllText(log, "Ghost Windows Setup");
+                Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", Path.GetDirectoryName(log));
                 var home = (HomeView)PingTests.Field(form, "home");
                 home.Section = "settings";
                 Click(home, "Undo an earlier run");

@@ -1,8 +1,5 @@
 using System.Collections;
 using System.Reflection;
-using System.Threading;
-using System.Windows.Forms;
-using GhostSetup;
 using Xunit;
 
 namespace GhostSetup.Tests
@@ -21,7 +18,7 @@ namespace GhostSetup.Tests
             Store.Set("pingTarget", "127.0.0.1");
             var home = new HomeView(new Plan());
             typeof(HomeView).GetMethod("StartPing", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(home, null);
-            for (int i = 0; i < 300 && (int)Field(home, "pingState") != 2; i++) { Application.DoEvents(); Thread.Sleep(100); }
+            HomeTests.Until(() => (int)Field(home, "pingState") == 2);
             Assert.Equal(2, (int)Field(home, "pingState"));
             var rows = (IList)Field(home, "pings");
             Assert.True(rows.Count >= 3);

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Windows.Forms;
-using GhostSetup;
 using Xunit;
 
 namespace GhostSetup.Tests
@@ -134,7 +133,7 @@ namespace GhostSetup.Tests
             Assert.Equal("Takes about 3 minutes", plan.Duration());
             plan.Set("games", true);
             Assert.Equal("Takes about 10 minutes", plan.Duration());
-            // Office counts four minutes on top when not installed.
+            // Office counts four minutes on top when not installed: 10 still, and one more minute makes 15.
             plan.SetSwap("office", true);
             Assert.Equal("Takes about 10 minutes", plan.Duration());
             plan.ToggleInstall("VideoLAN.VLC");

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
-using GhostSetup;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.Serialization;
 using System.Threading;
-using GhostSetup;
 using Xunit;
 
 namespace GhostSetup.Tests
@@ -59,7 +58,7 @@ namespace GhostSetup.Tests
         public void DemoRunsToDoneAndChangesNothing()
         {
             Plan plan; HomeView home;
-            using (var form = HomeTests.Open(new Engine(true), out plan, out home))
+            using (var form = HomeTests.Open(true, out plan, out home))
             {
                 string pc = Environment.GetEnvironmentVariable("GHOST_PC");
                 string before = State(pc);
@@ -87,15 +86,12 @@ namespace GhostSetup.Tests
                 .OrderBy(f => f).Select(f => f + "\n" + File.ReadAllText(f)));
         }
 
-        // --shot=DIR: every page as a picture and checks.txt with every check ok, then the preview run's result and log.
+        // --shot=DIR: every page as a picture and checks.txt with every check ok, then the done screen and the preview run's log.
         [Fact]
         public void ShotsSaveEveryPageAndOkChecks()
         {
-            Theme.Init(1f);
-            Store.UseFolder(ProgramTests.TempDir());
-            ScanTests.UseFakePc(ScanTests.NewFakePc());
             string dir = Path.Combine(ProgramTests.TempDir(), "shots");
-            var form = new MainForm(HomeTests.Unpacked(true), dir);
+            var form = HomeTests.New(true, dir);
             form.Show();
             HomeTests.Until(() => form.IsDisposed);
             Assert.False(File.Exists(Path.Combine(dir, "error.txt")));

@@ -23,8 +23,7 @@ namespace GhostSetup.Tests
         internal static Plan Scan(string pc)
         {
             UseFakePc(pc);
-            var engine = new Engine(false);
-            engine.Unpack();
+            var engine = HomeTests.Unpacked(false);
             var plan = new Plan();
             var done = new ManualResetEvent(false);
             engine.Scan(plan.Parse, code => done.Set());

@@ -6,7 +6,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading;
-using GhostSetup;
 using Xunit;
 
 namespace GhostSetup.Tests
