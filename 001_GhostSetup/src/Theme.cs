@@ -265,10 +265,12 @@ namespace GhostSetup
             // premultiplied ARGB for fast compositing
             b = new Bitmap(Math.Max(1, w), Math.Max(1, h), System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
             using (Graphics g = Graphics.FromImage(b)) { Smooth(g); draw(g); }
-            // Clearing drops every bitmap, including ones other callers may still hold and draw;
-            // nothing here disposes them, so an entry returned earlier stays valid only because it
-            // is never disposed.
-            if (cache.Count > 40) cache.Clear();   // bounded: start over past 40 entries
+            // Every caller draws the bitmap it gets at once, so the dropped ones can be disposed.
+            if (cache.Count > 40)   // bounded: start over past 40 entries
+            {
+                foreach (Bitmap old in cache.Values) old.Dispose();
+                cache.Clear();
+            }
             cache[k] = b;
             return b;
         }
