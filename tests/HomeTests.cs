@@ -148,7 +148,7 @@ namespace GhostSetup.Tests
             }
         }
 
-        // Typing finds tiles and cards on other pages, which open their page; a word with no match says so; Escape clears.
+        // Typing finds a tweak that lives on another page once, as a card that opens its page; a word with no match says so; Escape clears.
         [Fact]
         public void SearchFindsTypedWordsAndOpensOtherPages()
         {
@@ -161,7 +161,7 @@ namespace GhostSetup.Tests
                 string title = plan.Find("swap").Title;
                 var shown = Shown(home);
                 int other = shown.FindIndex(s => s.Key == "ON OTHER PAGES");
-                Assert.Contains(shown.Take(other), s => s.Key == title);
+                Assert.DoesNotContain(shown.Take(other), s => s.Key == title);
                 shown.Skip(other).First(s => s.Key == title && s.Value != null).Value();
                 Assert.Equal("apps", home.Section);
                 Assert.Equal("swap", home.Page);
@@ -177,7 +177,8 @@ namespace GhostSetup.Tests
             }
         }
 
-        // Tools › Flush DNS now runs ipconfig.exe on the fake PC, whose DNS cache is then empty.
+        // Tools › Flush DNS now runs ipconfig.exe on the fake PC, whose DNS cache is then empty; DNS back to automatic
+        // counts only the connections that netsh took.
         [Fact]
         public void FlushDnsCardEmptiesTheCache()
         {
@@ -191,6 +192,10 @@ namespace GhostSetup.Tests
                 Until(() => (string)PingTests.Field(home, "toast") == "DNS cache cleared.");
                 Assert.Contains("ipconfig.exe /flushdns", File.ReadAllLines(Path.Combine(pc, "calls.log")));
                 Assert.Equal("", File.ReadAllText(Path.Combine(pc, "dnscache.txt")));
+
+                // The fake PC's netsh knows none of this machine's connections, so none counts as changed.
+                Click(home, "DNS back to automatic");
+                Until(() => (string)PingTests.Field(home, "toast") == "No connection to change was found. Are you online?");
             }
         }
 

@@ -82,7 +82,7 @@ namespace GhostSetup
             // Exited can fire before the redirected streams are drained; WaitForExit() with no
             // timeout waits for the asynchronous readers to finish, so onLine calls are not cut
             // off after onExit.
-            p.Exited += delegate { p.WaitForExit(); onExit(p.ExitCode); };
+            p.Exited += delegate { p.WaitForExit(); int code = p.ExitCode; p.Dispose(); onExit(code); };
             p.Start();
             p.BeginOutputReadLine();
             p.BeginErrorReadLine();

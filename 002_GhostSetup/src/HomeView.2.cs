@@ -320,8 +320,9 @@ namespace GhostSetup
             // under the box.
             bool first = true;
 
-            // The tweaks: the "Switches" group first, then each other match
-            List<Opt> realOpts = opts;
+            // The tweaks: the "Switches" group first, then each other match. A tweak that lives on
+            // another page is left to the cards below, so it shows once.
+            List<Opt> realOpts = opts.Where(o => o.Page == "" || o.Group == "Switches").ToList();
             List<Opt> switches = realOpts.Where(o => o.IsSwitch).ToList();
             if (switches.Count > 0)
             {
@@ -458,12 +459,14 @@ namespace GhostSetup
             {
                 try
                 {
-                    Process p = Process.Start(new ProcessStartInfo(exe, args) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true });
-                    // Output is read to the end before waiting, so a full output pipe can't stall
-                    // the child while this thread waits on it.
-                    p.StandardOutput.ReadToEnd();
-                    // The wait is capped at 15 seconds. Either way the "done" message follows.
-                    p.WaitForExit(15000);
+                    using (Process p = Process.Start(new ProcessStartInfo(exe, args) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true }))
+                    {
+                        // Output is read to the end before waiting, so a full output pipe can't
+                        // stall the child while this thread waits on it.
+                        p.StandardOutput.ReadToEnd();
+                        // The wait is capped at 15 seconds. Either way the "done" message follows.
+                        p.WaitForExit(15000);
+                    }
                     // Messages go back to the UI thread through BeginInvoke. It can throw once the
                     // control is gone, and that is ignored.
                     try { BeginInvoke(new Action(delegate { Say(done); })); } catch { }
@@ -586,11 +589,16 @@ namespace GhostSetup
                             {
                                 ProcessStartInfo si = new ProcessStartInfo("netsh.exe", "interface " + fam + " set dnsservers name=\"" + n.Name + "\" source=dhcp");
                                 si.UseShellExecute = false; si.CreateNoWindow = true; si.RedirectStandardOutput = true;
-                                Process p = Process.Start(si);
-                                p.StandardOutput.ReadToEnd();
-                                p.WaitForExit(10000);
+                                using (Process p = Process.Start(si))
+                                {
+                                    p.StandardOutput.ReadToEnd();
+                                    p.WaitForExit(10000);
+                                    // netsh refuses (no such connection, no admin rights) with a
+                                    // non-zero exit code.
+                                    if (p.ExitCode != 0) throw new InvalidOperationException();
+                                }
                             }
-                            // Counted only after both commands were started without throwing. A
+                            // Counted only after both commands ran and netsh took them. A
                             // failure on one connection is skipped and the others still run.
                             done++;
                         }
@@ -599,9 +607,11 @@ namespace GhostSetup
                     // The cache is flushed only when at least one connection was changed.
                     if (done > 0)
                     {
-                        Process p = Process.Start(new ProcessStartInfo("ipconfig.exe", "/flushdns") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true });
-                        p.StandardOutput.ReadToEnd();
-                        p.WaitForExit(10000);
+                        using (Process p = Process.Start(new ProcessStartInfo("ipconfig.exe", "/flushdns") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true }))
+                        {
+                            p.StandardOutput.ReadToEnd();
+                            p.WaitForExit(10000);
+                        }
                     }
                     // The message uses the singular for exactly one connection, for example "on 1
                     // connection.", and "on 2 connections." otherwise.

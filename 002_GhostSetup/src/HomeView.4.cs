@@ -175,24 +175,26 @@ namespace GhostSetup
 
             // Summary lines, each with a check that shows whether it is on.
             float sumH = o.Summaries.Select(s => Theme.Measure(g, s, Theme.Heading, inner)).DefaultIfEmpty(0).Max();
-            float sy = y;
-            Add(new RectangleF(x + pad, sy, inner, sumH), (gr, hot) =>
+            // One row of that height for each entry of Ours, one under the other.
+            float sy = y, rowsH = o.Ours.Length * (sumH + Canvas.D(6));
+            Add(new RectangleF(x + pad, sy, inner, rowsH), (gr, hot) =>
             {
                 // Summaries is indexed by the position in Ours, so it must have at least as many
                 // entries as Ours.
                 for (int i = 0; i < o.Ours.Length; i++)
                 {
                     bool on = plan.Get(o.Ours[i]);
-                    RectangleF row = new RectangleF(x + pad, sy, inner, sumH);
-                    RectangleF cr = new RectangleF(row.X, sy + (sumH - Canvas.D(18)) / 2, Canvas.D(18), Canvas.D(18));
+                    float ry = sy + i * (sumH + Canvas.D(6));
+                    RectangleF row = new RectangleF(x + pad, ry, inner, sumH);
+                    RectangleF cr = new RectangleF(row.X, ry + (sumH - Canvas.D(18)) / 2, Canvas.D(18), Canvas.D(18));
                     if (on) Theme.RoundCheck(gr, cr, 1, false);
                     else using (Pen p = new Pen(Theme.Off, Canvas.D(1.3f))) gr.DrawEllipse(p, RectangleF.Inflate(cr, -Canvas.D(1), -Canvas.D(1)));
                     Color c = Theme.Under; Theme.Under = Theme.Card;
-                    Theme.DrawText(gr, o.Summaries[i], Theme.Heading, on ? Theme.Fg : Theme.Dim, row.X + Canvas.D(24), sy);
+                    Theme.DrawText(gr, o.Summaries[i], Theme.Heading, on ? Theme.Fg : Theme.Dim, row.X + Canvas.D(24), ry);
                     Theme.Under = c;
                 }
             });
-            y += sumH + Canvas.D(6);
+            y += rowsH;
 
             if (o.Details.Length > 0)
             {

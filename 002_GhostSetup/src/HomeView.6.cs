@@ -469,14 +469,9 @@ namespace GhostSetup
                     },
                     delegate
                     {
-                        // A taskbar tile picks its value directly and repaints. Any other picker
-                        // tile toggles the option instead.
-                        if (o.Kind == "taskbar")
-                        {
-                            ChooseValue(o.Key, value);
-                            Invalidate();
-                        }
-                        else ToggleTile(o);
+                        // A tile picks its value directly and repaints.
+                        ChooseValue(o.Key, value);
+                        Invalidate();
                     });
             }
             return y + ch;
@@ -578,13 +573,16 @@ namespace GhostSetup
             float bw = Theme.Width(g, "Undo an earlier run", Theme.Small) +
                 Canvas.D(44f);
 
+            // Each check pill sits 12 px after the one before it.
+            float px = x;
             foreach (Opt o in plan.OfKind("check"))
             {
                 // When Undo exists, check pills are narrowed so they do not run under the
                 // right-aligned Undo button and its 12 px gap.
                 float rightEdge = Undo != null ? bw + Canvas.D(12f) : 0f;
-                RectangleF r = new RectangleF(x, y, Math.Min(w - rightEdge,
+                RectangleF r = new RectangleF(px, y, Math.Min(x + w - rightEdge - px,
                     Theme.Width(g, o.Title, Theme.Body) + Canvas.D(52f)), h);
+                px = r.Right + Canvas.D(12f);
                 Add(r, delegate(Graphics pg, bool hot)
                 {
                     Theme.FillRound(pg, Theme.Card, r, Canvas.D(10f), true, true,

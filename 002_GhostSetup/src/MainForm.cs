@@ -248,7 +248,7 @@ namespace GhostSetup
                 Updater.Download();
             }
             // A download that finishes mid-run keeps applyWhenReady set. It gets applied on the
-            // first tick after running clears, because the next stamp change re-checks this.
+            // first tick after running clears, because Finished forgets lastStamp.
             if (Updater.Status == UpdateStatus.Ready && applyWhenReady && !running)
             {
                 applyWhenReady = false;
@@ -562,6 +562,8 @@ namespace GhostSetup
         private void Finished(int code)
         {
             running = false;
+            // So the next tick looks again at an update found or downloaded during the run.
+            lastStamp = -1;
             // Without @done the counters were never filled. A line is added to the log so the
             // saved file shows how the run ended.
             if (!gotDone) AddLog('!', "PowerShell stopped early (exit code " + code + ").");

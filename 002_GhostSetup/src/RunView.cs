@@ -362,9 +362,10 @@ namespace GhostSetup {
     static string Dir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GhostSetup");
     public static string Folder { get { return Dir; } }
     // Points the settings at another folder.
-    internal static void UseFolder(string dir) { Dir = dir; data = null; }
+    internal static void UseFolder(string dir) { Dir = dir; data = null; unread = false; }
     static string FilePath { get { return System.IO.Path.Combine(Dir, "settings.ini"); } }
     static Dictionary<string, string> data;
+    static bool unread;   // the file is there but couldn't be read, so Set leaves it as it is
 
     static void Load() {
       // The file is read once. Later changes made to it by hand are not seen until UseFolder is
@@ -379,7 +380,7 @@ namespace GhostSetup {
           // repeated key keeps its last value.
           if (eq > 0) data[line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
         }
-      } catch { }
+      } catch { unread = true; }
     }
 
     public static string Get(string key, string def) { Load(); string v; return data.TryGetValue(key, out v) ? v : def; }
@@ -389,9 +390,10 @@ namespace GhostSetup {
     public static bool Bool(string key, bool def) { var v = Get(key, def ? "1" : "0"); return v == "1" || v.Equals("true", StringComparison.OrdinalIgnoreCase); }
     public static long Long(string key, long def) { long v; return long.TryParse(Get(key, ""), out v) ? v : def; }
     public static void Set(string key, string value) {
-      // The whole file is rewritten on every Set. A failed write is ignored, but the value stays
-      // in memory for this run.
+      // The whole file is rewritten on every Set, unless it couldn't be read. A failed write is
+      // ignored, but the value stays in memory for this run.
       Load(); data[key] = value;
+      if (unread) return;
       try {
         System.IO.Directory.CreateDirectory(Dir);
         var lines = new List<string>();
