@@ -320,9 +320,12 @@ namespace GhostSetup
             // under the box.
             bool first = true;
 
-            // The tweaks: the "Switches" group first, then each other match. A tweak that lives on
-            // another page is left to the cards below, so it shows once.
-            List<Opt> realOpts = opts.Where(o => o.Page == "" || o.Group == "Switches").ToList();
+            // Tweaks that live on another page: same tile as everywhere else
+            List<Opt> others = opts.Where(o => o.Page != "" && o.Group != "Switches").ToList();
+
+            // The tweaks: the "Switches" group first, then each other match. The ones on another
+            // page are left to the cards below, so each shows once.
+            List<Opt> realOpts = opts.Except(others).ToList();
             List<Opt> switches = realOpts.Where(o => o.IsSwitch).ToList();
             if (switches.Count > 0)
             {
@@ -336,8 +339,6 @@ namespace GhostSetup
                 first = false;
             }
 
-            // Tweaks that live on another page: same tile as everywhere else
-            List<Opt> others = opts.Where(o => o.Page != "" && o.Group != "Switches").ToList();
             if (others.Count > 0)
             {
                 y = SubHeading(g, "ON OTHER PAGES", x, first ? y : y + Canvas.D(26f), w);
