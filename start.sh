@@ -3,8 +3,8 @@
 # folder, on $DISPLAY or on a new Xvfb display :99. Arguments go to the program.
 set -eu
 here=$(cd "$(dirname "$0")" && pwd)
-exe="$here/002_GhostSetup/bin/Debug/net48/GhostSetup.exe"
-[ -f "$exe" ] || dotnet build "$here/002_GhostSetup/GhostSetup.csproj" -nologo -v q
+exe="$here/GhostSetup/bin/Debug/net48/GhostSetup.exe"
+[ -f "$exe" ] || dotnet build "$here/GhostSetup/GhostSetup.csproj" -nologo -v q
 export GHOST_PC="${GHOST_PC:-${TMPDIR:-/tmp}/ghost-pc}"
 # The program's own work folder (Path.GetTempPath) is in the fake PC as well.
 export TMPDIR="$GHOST_PC/Temp"
