@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace GhostSetup
 {
-    // The home screen: effect blocks, their level choices and details,
+    // Tiles, their details, level cards with their choices,
     // and "How it'll look" with a live preview.
     partial class HomeView : ScrollView
     {

@@ -10,7 +10,7 @@ using System.Windows.Forms;
 
 namespace GhostSetup
 {
-    /// <summary>Home's quieter surface: choosing what to keep, set up or switch over.</summary>
+    // The app pages: choosing what to install, open at start-up or swap over.
     internal partial class HomeView : ScrollView
     {
         static readonly float[] MeterBars = { 0.55f, 0.82f, 0.45f, 0.95f, 0.62f, 0.76f, 0.4f, 0.88f, 0.5f, 0.7f, 0.92f, 0.46f, 0.66f, 0.8f };

@@ -9,7 +9,7 @@ using System.Windows.Forms;
 
 namespace GhostSetup
 {
-    // ---- Home, search, and tools ---------------------------------------------
+    // The connection check and This PC cards, search, and the Tools cards.
     internal partial class HomeView : ScrollView
     {
         // Connection check: how quickly the router and three big services answer.
