@@ -53,10 +53,10 @@ namespace GhostSetup
         // PowerShell through Sysnative.
         private static string PowerShellExe()
         {
-            string arch = (Environment.Is64BitOperatingSystem && !Environment.Is64BitProcess)
+            string systemDir = (Environment.Is64BitOperatingSystem && !Environment.Is64BitProcess)
                 ? Path.Combine(Environment.GetEnvironmentVariable("windir") ?? @"C:\Windows", "Sysnative")
                 : Environment.SystemDirectory;
-            string exe = Path.Combine(arch, @"WindowsPowerShell\v1.0\powershell.exe");
+            string exe = Path.Combine(systemDir, @"WindowsPowerShell\v1.0\powershell.exe");
             // Falls back to a bare name, leaving the lookup to the PATH search.
             return File.Exists(exe) ? exe : "powershell.exe";
         }
@@ -229,21 +229,21 @@ namespace GhostSetup
                     "File Explorer shows file extensions and opens on This PC."));
                 if (plan.IsOn("lite"))
                 {
-                    List<string> litel = new List<string>(new[] { "Edge only runs when you open it.",
+                    List<string> liteLines = new List<string>(new[] { "Edge only runs when you open it.",
                         "Widgets board off.", "11 background data-collection tasks off.",
                         "Crash reports aren't sent to Microsoft any more.",
                         "Start only when needed now: Downloaded Maps Manager and Distributed Link Tracking Client." });
-                    if (plan.Pick("lite") == "ultra") litel.AddRange(new[] { "Store apps don't run in the background any more.",
+                    if (plan.Pick("lite") == "ultra") liteLines.AddRange(new[] { "Store apps don't run in the background any more.",
                         "Phone Link only runs when you open it.",
                         "Search indexing off. Start still finds apps and settings; File Explorer searches without the index.",
                         "SysMain off (on an SSD it mostly just fills memory).",
                         "Windows services will share fewer processes after a restart.",
                         "Snappier: window and menu animations off. The taskbar still slides." });
-                    steps.Add(Step("Lighter Windows", litel.ToArray()));
+                    steps.Add(Step("Lighter Windows", liteLines.ToArray()));
                 }
-                List<StartupItem> on = plan.Get("startup") ? plan.ChosenStartup() : new List<StartupItem>();
-                if (on.Count > 0) steps.Add(Step("Faster start-up",
-                    on.Select(delegate(StartupItem s) { return s.Name + " won't open at start-up."; }).ToArray()));
+                List<StartupItem> startupOff = plan.Get("startup") ? plan.ChosenStartup() : new List<StartupItem>();
+                if (startupOff.Count > 0) steps.Add(Step("Faster start-up",
+                    startupOff.Select(delegate(StartupItem s) { return s.Name + " won't open at start-up."; }).ToArray()));
                 if (plan.IsOn("dnsServer"))
                 {
                     Opt dns = plan.Find("dnsServer"); string d = plan.Pick("dnsServer");
@@ -292,8 +292,8 @@ namespace GhostSetup
                     bool anyApps = newApps > 0 || ticked.Count > 0;
                     // The title depends on how many of drivers, updates and apps are present, e.g.
                     // drivers plus updates gives 2 and "Downloads and installs".
-                    int parts2 = (drivers ? 1 : 0) + (updates ? 1 : 0) + (anyApps ? 1 : 0);
-                    steps.Add(Step(parts2 > 1 ? "Downloads and installs" : anyApps ? "Installing apps"
+                    int kinds = (drivers ? 1 : 0) + (updates ? 1 : 0) + (anyApps ? 1 : 0);
+                    steps.Add(Step(kinds > 1 ? "Downloads and installs" : anyApps ? "Installing apps"
                         : drivers ? "Drivers" : "Updating your apps", put.ToArray()));
                 }
                 steps.Add(Step("Finishing up", "Taskbar restarted."));

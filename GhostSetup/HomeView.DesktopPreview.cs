@@ -104,7 +104,7 @@ namespace GhostSetup
             // The taskbar is always 8.5% of the preview height and sits on the bottom edge, so it
             // is drawn last, over the wallpaper and icons.
             float b = r.Height * .085f;
-            DrawBar(g, new RectangleF(r.X, r.Bottom - b, r.Width, b), style, r);
+            DrawTaskbar(g, new RectangleF(r.X, r.Bottom - b, r.Width, b), style, r);
         }
 
         private static void WindowsPointer(Graphics g, float x, float y, float s)
@@ -201,7 +201,7 @@ namespace GhostSetup
             }
         }
 
-        private void DrawBar(Graphics g, RectangleF bar, string style, RectangleF screen)
+        private void DrawTaskbar(Graphics g, RectangleF bar, string style, RectangleF screen)
         {
             float h = bar.Height;
             // The hidden taskbar is only a thin strip along the bottom, at least 2 pixels tall,
@@ -224,18 +224,18 @@ namespace GhostSetup
                 using (var pen = new Pen(Theme.A(Theme.Fg, .1f))) g.DrawLine(pen, bar.X, bar.Y, bar.Right, bar.Y);
             }
             float d = h * .5f, gap = d * .45f;
-            float cy2 = bar.Y + (h - d) / 2;
+            float iconY = bar.Y + (h - d) / 2;
             var colors = new[] { Theme.Hex(0x4F8EF7), Theme.Warn, Theme.Violet, Theme.Good };
             if (style == "left")
             {
                 // Start sits against the left edge, followed by three labelled app buttons.
                 float x = bar.X + h * .3f;
-                Theme.WindowsLogo(g, x, cy2, d, Theme.Cyan);
+                Theme.WindowsLogo(g, x, iconY, d, Theme.Cyan);
                 x += d + gap * 1.4f;
                 for (int i = 0; i < 3; i++)
                 {
-                    Theme.FillRound(g, colors[i], new RectangleF(x, cy2, d, d), d * .25f);
-                    Theme.FillRound(g, Theme.A(Theme.Fg, .55f), new RectangleF(x + d * 1.25f, cy2 + d * .36f, d * 1.5f, d * .28f), d * .14f);
+                    Theme.FillRound(g, colors[i], new RectangleF(x, iconY, d, d), d * .25f);
+                    Theme.FillRound(g, Theme.A(Theme.Fg, .55f), new RectangleF(x + d * 1.25f, iconY + d * .36f, d * 1.5f, d * .28f), d * .14f);
                     x += d * 3.2f;
                 }
             }
@@ -245,15 +245,15 @@ namespace GhostSetup
                 // four gaps between them. The group is centred on the bar width.
                 float startW = 5 * d + 4 * gap;
                 float x = bar.X + (bar.Width - startW) / 2;
-                Theme.WindowsLogo(g, x, cy2, d, Theme.Cyan);
+                Theme.WindowsLogo(g, x, iconY, d, Theme.Cyan);
                 for (int i = 0; i < 4; i++)
-                    Theme.FillRound(g, colors[i], new RectangleF(x + (i + 1) * (d + gap), cy2, d, d), d * .25f);
+                    Theme.FillRound(g, colors[i], new RectangleF(x + (i + 1) * (d + gap), iconY, d, d), d * .25f);
             }
             // Two stacked bars at the right edge stand in for the clock and date.
             float cw = d * 1.3f, ctx = bar.Right - h * .35f - cw;
-            Theme.FillRound(g, Theme.A(Theme.Fg, .75f), new RectangleF(ctx, cy2 + d * .1f, cw, d * .26f), d * .13f);
+            Theme.FillRound(g, Theme.A(Theme.Fg, .75f), new RectangleF(ctx, iconY + d * .1f, cw, d * .26f), d * .13f);
             Theme.FillRound(g, Theme.A(Theme.Fg, .4f), new RectangleF(
-                ctx + cw * .15f, cy2 + d * .6f, cw * .7f, d * .22f), d * .11f);
+                ctx + cw * .15f, iconY + d * .6f, cw * .7f, d * .22f), d * .11f);
         }
 
         // Wallpaper tile: a rendered picture (or a dashed "No change" plate) with its label underneath.

@@ -315,7 +315,7 @@ namespace GhostSetup
             Theme.DrawLine(g, o.Title, Theme.Body, hot ? Theme.Fg : Theme.Sub, new RectangleF(box.Right + Canvas.D(12f), cb.Y + (h - lineH) / 2f, cb.Right - box.Right - Canvas.D(TilePad), lineH + Canvas.D(4f)));
         }
 
-        void PaintLateOption(Graphics g, RectangleF undoLink, bool hot)
+        void PaintUndoButton(Graphics g, RectangleF undoLink, bool hot)
         {
             if (hot) Theme.FillRound(g, Theme.A(Theme.Cyan, 0.13f), undoLink, Canvas.D(8f), true, true, true, true);
             Theme.DrawIcon(g, "undo", new RectangleF(undoLink.X + Canvas.D(10f), undoLink.Y + (undoLink.Height - Canvas.D(14f)) / 2f, Canvas.D(14f), Canvas.D(14f)), hot ? Theme.Cyan : Theme.Sub);

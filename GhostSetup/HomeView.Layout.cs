@@ -15,9 +15,9 @@ namespace GhostSetup
         /// Handlers live in the backing delegates that OnChanged and the Page setter call after a
         /// null check.
         /// </summary>
-        public event Action Changed { add { fr += value; } remove { fr -= value; } }
-        public event Action PageChanged { add { fs += value; } remove { fs -= value; } }
-        Action fr, fs;
+        public event Action Changed { add { changed += value; } remove { changed -= value; } }
+        public event Action PageChanged { add { pageChanged += value; } remove { pageChanged -= value; } }
+        Action changed, pageChanged;
 
         string section = "home";
         float fade = 1;
@@ -47,7 +47,7 @@ namespace GhostSetup
                 page = value ?? "";
                 Relayout();
                 ScrollTo(0, true);
-                if (fs != null) fs();
+                if (pageChanged != null) pageChanged();
             }
         }
 
@@ -63,7 +63,7 @@ namespace GhostSetup
 
         public HomeView(Plan plan) { this.plan = plan; }
 
-        void OnChanged() { if (fr != null) fr(); Invalidate(); }
+        void OnChanged() { if (changed != null) changed(); Invalidate(); }
 
         float Anim(string key)
         {
@@ -398,11 +398,11 @@ namespace GhostSetup
             if (plan.Presets.Count == 0) return y;
             // Buttons start after the label's width plus 16, and wrapped rows indent to the same
             // place.
-            float h = Canvas.D(34), a = Theme.Width(g, "QUICK PICKS", Theme.Section) + Canvas.D(16), px = x + a, py = y;
-            float lh0 = Theme.Measure(g, "QUICK PICKS", Theme.Section, 1000f), lyp = y;
-            Add(new RectangleF(x, lyp, a, h), delegate(Graphics gr, bool hot)
+            float h = Canvas.D(34), labelW = Theme.Width(g, "QUICK PICKS", Theme.Section) + Canvas.D(16), px = x + labelW, py = y;
+            float labelH = Theme.Measure(g, "QUICK PICKS", Theme.Section, 1000f), lyp = y;
+            Add(new RectangleF(x, lyp, labelW, h), delegate(Graphics gr, bool hot)
             {
-                PaintQuickPicksLabel(gr, x, lyp, h, lh0);
+                PaintQuickPicksLabel(gr, x, lyp, h, labelH);
             });
             foreach (Preset p in plan.Presets)
             {
@@ -410,7 +410,7 @@ namespace GhostSetup
                 // A button moves to a new row only if something is already on this row. An
                 // over-wide button therefore sits alone on its row instead of leaving an empty row
                 // before it.
-                if (px + pw > x + w && px > x + a) { px = x + a; py += h + Canvas.D(8); }
+                if (px + pw > x + w && px > x + labelW) { px = x + labelW; py += h + Canvas.D(8); }
                 RectangleF r = new RectangleF(px, py, pw, h);
                 Add(r, delegate(Graphics gr, bool hot)
                 {
@@ -493,7 +493,7 @@ namespace GhostSetup
             Add(r, delegate(Graphics gr, bool hot) { PaintTile(gr, t, r, hot); }, delegate { ToggleTile(t); });
             // The link row along the bottom of the tile: the page link first,
             // then the drawer's.
-            float bx2 = TileTextX(r) - Canvas.D(8);
+            float linkX = TileTextX(r) - Canvas.D(8);
             // The link row's top sits 36 units above the tile's bottom.
             float by = r.Bottom - Canvas.D(16) - Canvas.D(24) + Canvas.D(4);
             if (HasPageLink(t))
@@ -501,13 +501,13 @@ namespace GhostSetup
                 // Sized for the widest its text can get, so it does not jump
                 // as things are ticked.
                 string widest = t.Page == "install" ? "Pick apps (99 picked)  ›" : t.Page == "swap" ? "Choose apps (99 to swap)  ›" : "Choose apps (99 ticked)  ›";
-                RectangleF pr = new RectangleF(bx2, by, Theme.Width(g, widest, Theme.Small) + Canvas.D(16), Canvas.D(24));
+                RectangleF pr = new RectangleF(linkX, by, Theme.Width(g, widest, Theme.Small) + Canvas.D(16), Canvas.D(24));
                 Add(pr, delegate(Graphics gr, bool hot) { PaintTilePageLink(gr, t, pr, hot); }, delegate { OpenTilePage(t); ScrollTo(0, true); });
-                bx2 = pr.Right + Canvas.D(4);
+                linkX = pr.Right + Canvas.D(4);
             }
             if (t.Details.Length > 0)
             {
-                RectangleF dr = new RectangleF(bx2, by, Theme.Width(g, "What changes?  ▾", Theme.Small) + Canvas.D(16), Canvas.D(24));
+                RectangleF dr = new RectangleF(linkX, by, Theme.Width(g, "What changes?  ▾", Theme.Small) + Canvas.D(16), Canvas.D(24));
                 Add(dr, delegate(Graphics gr, bool hot) { PaintTileDetailsLink(gr, t, dr, hot); }, delegate { ToggleDetails(t); });
             }
         }

@@ -15,7 +15,7 @@ namespace GhostSetup
             // > .5) the text switches to its stronger colours, so the switch lands mid-animation.
             float a = Anim(t.Key);
             float pad = Canvas.D(16), ic = Canvas.D(TileIcon);
-            bool off = a > .5f;
+            bool lit = a > .5f;
             if (hot) // soft drop shadow under a hovered card
                 Theme.FillRound(g, Theme.A(Color.Black, .35f),
                     new RectangleF(r.X + Canvas.D(2), r.Y + Canvas.D(4), r.Width, r.Height),
@@ -40,10 +40,10 @@ namespace GhostSetup
             var saved = Theme.Under; Theme.Under = fill;
             float tx = TileTextX(r), tw = TileTextW(r), y = r.Y + pad - Canvas.D(2);
             float th = Theme.Measure(g, t.Title, Theme.Heading, tw);
-            Theme.DrawText(g, t.Title, Theme.Heading, off ? Theme.Fg : Theme.Sub, new RectangleF(tx, y, tw, th));
+            Theme.DrawText(g, t.Title, Theme.Heading, lit ? Theme.Fg : Theme.Sub, new RectangleF(tx, y, tw, th));
             y += th + Canvas.D(3);
             float dh = Theme.Measure(g, t.Desc, Theme.Small, tw);
-            Theme.DrawText(g, t.Desc, Theme.Small, off ? Theme.Sub : Theme.Dim, new RectangleF(tx, y, tw, dh));
+            Theme.DrawText(g, t.Desc, Theme.Small, lit ? Theme.Sub : Theme.Dim, new RectangleF(tx, y, tw, dh));
             if (t.Note != "")
             {
                 // The "space" card and any note starting "All " are shown as good news, "startup"
@@ -52,7 +52,7 @@ namespace GhostSetup
                 Color c = t.Key == "space" || t.Note.StartsWith("All ")
                     ? Theme.Good
                     : (t.Key == "startup" || t.Key == "essentials" ? Theme.Cyan : Theme.Warn);
-                Theme.DrawText(g, t.Note, Theme.Small, off ? c : Theme.Dim,
+                Theme.DrawText(g, t.Note, Theme.Small, lit ? c : Theme.Dim,
                     new RectangleF(tx, y + dh + Canvas.D(5), tw, smallH * 2));
             }
             Theme.Under = saved;
@@ -397,24 +397,24 @@ namespace GhostSetup
             if (acc != null)
             {
                 cy = SubHeading(g, "WINDOW ACCENT", cx, cy, cw);
-                float cols = Canvas.D(30), gap = Canvas.D(10), x2 = cx;
+                float swatch = Canvas.D(30), gap = Canvas.D(10), swatchX = cx;
                 for (int i = 0; i < acc.Values.Length; i++)
                 {
                     string v = acc.Values[i];
                     // An accent with no matching entry in Colors falls back to Color.Empty.
                     Color c = Theme.FromHex(i < acc.Colors.Length ? acc.Colors[i] : "", Color.Empty);
                     // A swatch that would overflow the column starts a new row.
-                    if (x2 + cols > cx + cw) { x2 = cx; cy += cols + gap; }
-                    var r = new RectangleF(x2, cy, cols, cols);
+                    if (swatchX + swatch > cx + cw) { swatchX = cx; cy += swatch + gap; }
+                    var r = new RectangleF(swatchX, cy, swatch, swatch);
                     // The clickable area reaches 3 beyond the swatch on each side.
                     Add(RectangleF.Inflate(r, Canvas.D(3), Canvas.D(3)), (gr, hot) =>
                     {
                         using (var b = new SolidBrush(c)) gr.FillEllipse(b, r);
                         Theme.DrawRound(gr, plan.Pick("accentColor") == v ? Theme.Cyan : Theme.A(Theme.Fg, .2f), 1.2f, r, r.Width / 2);
                     }, () => ChooseValue("accentColor", v));
-                    x2 += cols + gap;
+                    swatchX += swatch + gap;
                 }
-                cy += cols;
+                cy += swatch;
             }
             // The block ends below whichever is lower, the preview with its caption or the last
             // choice.

@@ -113,9 +113,9 @@ namespace GhostSetup
                 {
                     Theme.DrawText(pg, MakeoverTitle, Theme.Heading, Theme.Fg,
                         new RectangleF(x + pad, pad + scan, inner, titleH));
-                    float p2 = pad + scan + titleH + Canvas.D(4f);
+                    float descY = pad + scan + titleH + Canvas.D(4f);
                     Theme.DrawText(pg, MakeoverDesc, Theme.Small, Theme.Sub,
-                        new RectangleF(x + pad, p2, inner, descH));
+                        new RectangleF(x + pad, descY, inner, descH));
                 }, null);
             // Advances past the header: top pad, title, 4 px gap, description, then 18 px before
             // the tiles.
@@ -163,11 +163,11 @@ namespace GhostSetup
                 if (o.Key == "sounds")
                 {
                     float s = Math.Min(Canvas.D(44f), preview * 0.5f);
-                    RectangleF pr2 = new RectangleF(pr.X + (pr.Width - s) / 2,
+                    RectangleF playR = new RectangleF(pr.X + (pr.Width - s) / 2,
                         pr.Y + (pr.Height - s) / 2, s, s);
-                    Add(pr2, delegate(Graphics pg, bool hot)
+                    Add(playR, delegate(Graphics pg, bool hot)
                     {
-                        PaintPlay(pg, pr2, hot);
+                        PaintPlay(pg, playR, hot);
                     }, delegate { SoundArt.Play(SoundArt.Names[0]); });
                 }
             }
@@ -314,34 +314,34 @@ namespace GhostSetup
                     float sx = r.Width / 160f;
                     DesktopIcons(g, new RectangleF(r.X + 2 * sx, r.Y,
                         r.Width, r.Height), r.Width / 200f, 0.3f);
-                    float face = r.Height * 0.3f;
-                    RectangleF rr = new RectangleF(r.X + r.Width * 0.55f - face / 2,
-                        r.Y + (r.Height - face) / 2, face, face);
-                    using (SolidBrush pit = new SolidBrush(Theme.A(
+                    float eyeSize = r.Height * 0.3f;
+                    RectangleF eyeR = new RectangleF(r.X + r.Width * 0.55f - eyeSize / 2,
+                        r.Y + (r.Height - eyeSize) / 2, eyeSize, eyeSize);
+                    using (SolidBrush shade = new SolidBrush(Theme.A(
                         Theme.Hex(0x0B0E15), 0.6f)))
-                        g.FillEllipse(pit, RectangleF.Inflate(rr, face * 0.25f,
-                            face * 0.25f));
-                    using (Pen ctrl = new Pen(Color.White,
-                        Math.Max(1.5f, face * 0.08f))
+                        g.FillEllipse(shade, RectangleF.Inflate(eyeR, eyeSize * 0.25f,
+                            eyeSize * 0.25f));
+                    using (Pen pen = new Pen(Color.White,
+                        Math.Max(1.5f, eyeSize * 0.08f))
                     { StartCap = LineCap.Round, EndCap = LineCap.Round })
                     {
-                        using (GraphicsPath smile = new GraphicsPath())
+                        using (GraphicsPath eye = new GraphicsPath())
                         {
-                            smile.AddBezier(rr.X, rr.Y + face / 2,
-                                rr.X + face * 0.3f, rr.Y + face * 0.1f,
-                                rr.Right - face * 0.3f, rr.Y + face * 0.1f, rr.Right,
-                                rr.Y + face / 2);
-                            smile.AddBezier(rr.Right, rr.Y + face / 2,
-                                rr.Right - face * 0.3f, rr.Bottom - face * 0.1f,
-                                rr.X + face * 0.3f, rr.Bottom - face * 0.1f, rr.X,
-                                rr.Y + face / 2);
-                            g.DrawPath(ctrl, smile);
+                            eye.AddBezier(eyeR.X, eyeR.Y + eyeSize / 2,
+                                eyeR.X + eyeSize * 0.3f, eyeR.Y + eyeSize * 0.1f,
+                                eyeR.Right - eyeSize * 0.3f, eyeR.Y + eyeSize * 0.1f, eyeR.Right,
+                                eyeR.Y + eyeSize / 2);
+                            eye.AddBezier(eyeR.Right, eyeR.Y + eyeSize / 2,
+                                eyeR.Right - eyeSize * 0.3f, eyeR.Bottom - eyeSize * 0.1f,
+                                eyeR.X + eyeSize * 0.3f, eyeR.Bottom - eyeSize * 0.1f, eyeR.X,
+                                eyeR.Y + eyeSize / 2);
+                            g.DrawPath(pen, eye);
                         }
-                        g.DrawEllipse(ctrl, rr.X + face * 0.38f, rr.Y + face * 0.38f,
-                            face * 0.24f, face * 0.24f);
-                        g.DrawLine(ctrl, rr.X + face * 0.05f,
-                            rr.Bottom - face * 0.05f, rr.Right - face * 0.05f,
-                            rr.Y + face * 0.05f);
+                        g.DrawEllipse(pen, eyeR.X + eyeSize * 0.38f, eyeR.Y + eyeSize * 0.38f,
+                            eyeSize * 0.24f, eyeSize * 0.24f);
+                        g.DrawLine(pen, eyeR.X + eyeSize * 0.05f,
+                            eyeR.Bottom - eyeSize * 0.05f, eyeR.Right - eyeSize * 0.05f,
+                            eyeR.Y + eyeSize * 0.05f);
                     }
                     break;
                 }
@@ -561,7 +561,7 @@ namespace GhostSetup
             }
             // The bar takes the bottom 24% of the preview.
             float barH = r.Height * 0.24f;
-            DrawBar(g, new RectangleF(r.X, r.Bottom - barH, r.Width, barH), style, r);
+            DrawTaskbar(g, new RectangleF(r.X, r.Bottom - barH, r.Width, barH), style, r);
         }
 
         // The foot line: the check options and the Undo button.
@@ -606,7 +606,7 @@ namespace GhostSetup
                     bw, Canvas.D(28f));
                 Add(r, delegate(Graphics pg, bool hot)
                 {
-                    PaintLateOption(pg, r, hot);
+                    PaintUndoButton(pg, r, hot);
                 }, delegate { Undo(); });
             }
             return y + h;

@@ -23,7 +23,7 @@ namespace GhostSetup
 
             float icon = Canvas.D(TileIcon);
             float tx = x + pad + icon + Canvas.D(14f);
-            float top2 = y + pad;
+            float headY = y + pad;
             string desc = pingState == 1 ? "Testing... this takes a few seconds."
                 : pingState == 2 ? "Lower is better. Under 30 ms is great for games."
                 : "See how quickly your connection answers, to your router and to three big services.";
@@ -34,9 +34,9 @@ namespace GhostSetup
             // The header is as tall as the icon or the title plus description, whichever is
             // taller. The button is centred on that height.
             float head = Math.Max(icon, titleH + Canvas.D(3f) + descH);
-            Add(new RectangleF(x, top2, w, head), delegate(Graphics gr, bool hot)
+            Add(new RectangleF(x, headY, w, head), delegate(Graphics gr, bool hot)
             {
-                RectangleF ic = new RectangleF(x + pad, top2, icon, icon);
+                RectangleF ic = new RectangleF(x + pad, headY, icon, icon);
                 // A soft glow behind the icon.
                 Theme.GlowFast(gr, ic.X + icon / 2f, ic.Y + icon / 2f, icon * 0.95f, Theme.Cyan, 0.22f);
                 Theme.FillRound(gr, Theme.A(Theme.Cyan, 0.16f), ic, Canvas.D(12f));
@@ -48,15 +48,15 @@ namespace GhostSetup
                 Color under = Theme.Under;
                 Theme.Under = Theme.Card;
                 Theme.DrawText(gr, "Connection check", Theme.Heading, Theme.Fg,
-                    new RectangleF(tx, top2 - Canvas.D(2f), textW, titleH));
+                    new RectangleF(tx, headY - Canvas.D(2f), textW, titleH));
                 Theme.DrawText(gr, desc, Theme.Small, Theme.Sub,
-                    new RectangleF(tx, top2 - Canvas.D(2f) + titleH + Canvas.D(3f), textW, descH));
+                    new RectangleF(tx, headY - Canvas.D(2f) + titleH + Canvas.D(3f), textW, descH));
                 Theme.Under = under;
             }, null);
             // The button is disabled only while a test is running (state 1), so a test can't be
             // started twice.
-            AddButton(g, "Test now", x + w - pad - bw, top2 + (head - Canvas.D(36f)) / 2f, false, StartPing, pingState != 1);
-            y = top2 + head + Canvas.D(14f);
+            AddButton(g, "Test now", x + w - pad - bw, headY + (head - Canvas.D(36f)) / 2f, false, StartPing, pingState != 1);
+            y = headY + head + Canvas.D(14f);
 
             foreach (PingRow row in pings)
             {
@@ -176,14 +176,14 @@ namespace GhostSetup
             if (section != "search" || page != "") return false;
             // The old text is kept to tell whether anything changed, so unchanged keys skip the
             // relayout.
-            string next = query;
+            string before = query;
             if (c == '\b') { if (query.Length > 0) query = query.Substring(0, query.Length - 1); }
             else if (c == 27) query = "";
             else if (c == '\r' || c == '\n') return true;
             else if (!char.IsControl(c)) { if (query.Length < 40) query += c; }
             else return false;
             // Any other control character is not handled and is passed on.
-            if (query != next) { Relayout(); ScrollTo(0f, true); }
+            if (query != before) { Relayout(); ScrollTo(0f, true); }
             return true;
         }
 

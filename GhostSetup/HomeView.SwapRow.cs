@@ -36,20 +36,20 @@ namespace GhostSetup
 				string line = s.WinName + (s.WinFound ? "" : " (not on this PC)") + "  →";
 				Theme.DrawLine(gr, line, Theme.Small, Theme.Dim, new RectangleF(gtx, rr.Y + Canvas.D(12f), gtw, smallH + Canvas.D(2f)));
 			}
-			float nt = rr.Y + Canvas.D(12f) + narrowTop;
+			float textTop = rr.Y + Canvas.D(12f) + narrowTop;
 			Theme.AppBadge(gr, new RectangleF(gx, rr.Y + (rowH - badge) / 2f + (wide ? 0f : narrowTop / 2f), badge, badge), s.Color, s.Letters, swapping ? 1f : 0.7f);
 			float nameW = Theme.Width(gr, s.Name, Theme.Heading);
-			Theme.DrawLine(gr, s.Name, Theme.Heading, swapping ? Theme.Fg : Theme.Sub, new RectangleF(gtx, nt, gtw, headingH + Canvas.D(2f)));
+			Theme.DrawLine(gr, s.Name, Theme.Heading, swapping ? Theme.Fg : Theme.Sub, new RectangleF(gtx, textTop, gtw, headingH + Canvas.D(2f)));
 			// The Installed tag appears only when the name leaves at least 90 scaled units
 			// of room, so it never overlaps the name.
 			if (s.Installed && nameW + Canvas.D(90f) < gtw) {
 				string tag = "Installed";
-				RectangleF ig = new RectangleF(gtx + nameW + Canvas.D(10f), nt + (headingH - Canvas.D(20f)) / 2f, Theme.Width(gr, tag, Theme.Tiny) + Canvas.D(TilePad), Canvas.D(20f));
-				Theme.FillRound(gr, Theme.A(Theme.Good, 0.14f), ig, Canvas.D(10f), true, true, true, true);
-				Theme.DrawCentered(gr, tag, Theme.Tiny, Theme.Good, ig, false);
+				RectangleF tagR = new RectangleF(gtx + nameW + Canvas.D(10f), textTop + (headingH - Canvas.D(20f)) / 2f, Theme.Width(gr, tag, Theme.Tiny) + Canvas.D(TilePad), Canvas.D(20f));
+				Theme.FillRound(gr, Theme.A(Theme.Good, 0.14f), tagR, Canvas.D(10f), true, true, true, true);
+				Theme.DrawCentered(gr, tag, Theme.Tiny, Theme.Good, tagR, false);
 			}
-			Theme.DrawText(gr, s.Why, Theme.Small, swapping ? Theme.Sub : Theme.Dim, new RectangleF(gtx, nt + headingH + Canvas.D(2f), gtw, whyH));
-			Theme.DrawText(gr, s.Effect, Theme.Small, swapping ? Theme.Cyan : Theme.Dim, new RectangleF(gtx, nt + headingH + Canvas.D(2f) + whyH + Canvas.D(3f), gtw, effH));
+			Theme.DrawText(gr, s.Why, Theme.Small, swapping ? Theme.Sub : Theme.Dim, new RectangleF(gtx, textTop + headingH + Canvas.D(2f), gtw, whyH));
+			Theme.DrawText(gr, s.Effect, Theme.Small, swapping ? Theme.Cyan : Theme.Dim, new RectangleF(gtx, textTop + headingH + Canvas.D(2f) + whyH + Canvas.D(3f), gtw, effH));
 			Theme.Under = savedUnder;
 		}
 	}

@@ -61,16 +61,16 @@ namespace GhostSetup {
         /// ticking.
         /// </summary>
         bool TickMore() {
-            bool anim = false;
+            bool moving = false;
             // Fade rises 0.085 per frame, so a full fade-in takes 12 frames, about 0.2 s at 60
             // fps.
-            if (fade < 1f) { fade = Math.Min(1f, fade + 0.085f); anim = true; }
-            if (toastLeft > 0) { toastLeft -= 1f / 60f; anim = true; }
+            if (fade < 1f) { fade = Math.Min(1f, fade + 0.085f); moving = true; }
+            if (toastLeft > 0) { toastLeft -= 1f / 60f; moving = true; }
             // A change in the updater's stamp relays out only home and settings, the pages that
             // show update state.
             if (updStamp != Updater.Stamp) { updStamp = Updater.Stamp;
-                if (section == "home" || section == "settings") { Relayout(); anim = true; } }
-            return anim;
+                if (section == "home" || section == "settings") { Relayout(); moving = true; } }
+            return moving;
         }
 
         protected override void PaintOverlay(Graphics g) {
@@ -189,14 +189,14 @@ namespace GhostSetup {
         void PaintCard(Graphics g, RectangleF r, bool hot, string icon, string title, string text, string chip, bool lit) {
             float pad = Canvas.D(14f), iconSz = Canvas.D(40f);
             if (hot) Theme.FillRound(g, Theme.A(Color.Black, 0.35f), new RectangleF(r.X + Canvas.D(2f), r.Y + Canvas.D(4f), r.Width, r.Height), Canvas.D(TilePad));
-            Color F = hot ? Theme.CardHover : Theme.Card;
+            Color fill = hot ? Theme.CardHover : Theme.Card;
             using (GraphicsPath p = Theme.Round(r, Canvas.D(TilePad)))
-            using (LinearGradientBrush b = new LinearGradientBrush(new RectangleF(r.X, r.Y - 1f, r.Width, r.Height + 2f), Theme.Mix(F, Theme.Fg, 0.03f), F, 90f)) g.FillPath(b, p);
+            using (LinearGradientBrush b = new LinearGradientBrush(new RectangleF(r.X, r.Y - 1f, r.Width, r.Height + 2f), Theme.Mix(fill, Theme.Fg, 0.03f), fill, 90f)) g.FillPath(b, p);
             Theme.DrawRound(g, Theme.A(Theme.Fg, hot ? 0.14f : 0.06f), 1f, r, Canvas.D(TilePad));
             RectangleF iconR = new RectangleF(r.X + pad, r.Y + (r.Height - iconSz) / 2f, iconSz, iconSz);
             Theme.FillRound(g, Theme.A(Theme.Cyan, lit ? 0.16f : 0.08f), iconR, Canvas.D(12f));
             Theme.DrawIcon(g, icon, RectangleF.Inflate(iconR, -Canvas.D(10f), -Canvas.D(10f)), lit ? Theme.Cyan : Theme.Sub);
-            Color saved = Theme.Under; Theme.Under = F;
+            Color saved = Theme.Under; Theme.Under = fill;
             float chipW = 0f;
             if (chip != "") {
                 chipW = Theme.Width(g, chip, Theme.Small) + Canvas.D(20f);
@@ -287,7 +287,7 @@ namespace GhostSetup {
         float LayoutHero(Graphics g, float width, float x, float w) {
             const string hello = "Hi! Let's tune up your PC";
             string sub = NavSection.Find("home").Sub;
-            float gr = Canvas.D(40f), gx = x + gr * 1.3f, tx = x + gr * 3.4f, tw = x + w - tx;
+            float ghostR = Canvas.D(40f), gx = x + ghostR * 1.3f, tx = x + ghostR * 3.4f, tw = x + w - tx;
             float th = Theme.Measure(g, hello, Theme.Title, tw), sh = Theme.Measure(g, sub, Theme.Body, tw);
             float chipH = Canvas.D(28f), gap = Canvas.D(8f), cx = tx, cy = Canvas.D(40f) + th + Canvas.D(4f) + sh + Canvas.D(16f);
             List<RectangleF> chips = new List<RectangleF>();
@@ -321,12 +321,12 @@ namespace GhostSetup {
                 Theme.Blit(g2, heroPic, hero.X, hero.Y);
                 Theme.Stars(g2, hero, T, text);
                 float bob = (float)Math.Sin(T * 1.6) * Canvas.D(5f);
-                Theme.GhostShadow(g2, gx, gy + gr * 1.58f, gr, 0.5f + 0.5f * (float)Math.Sin(T * 1.6));
-                Theme.Ghost(g2, gx, gy + bob, gr, 1f, (float)Math.Sin(T * 1.1) * 5, T % 4.3f < 0.13f ? Mood.Blink : Mood.Normal, true,
+                Theme.GhostShadow(g2, gx, gy + ghostR * 1.58f, ghostR, 0.5f + 0.5f * (float)Math.Sin(T * 1.6));
+                Theme.Ghost(g2, gx, gy + bob, ghostR, 1f, (float)Math.Sin(T * 1.1) * 5, T % 4.3f < 0.13f ? Mood.Blink : Mood.Normal, true,
                     (float)Math.Sin(T * 0.7) * 0.15f, T, true);
                 for (int i = 0; i < 3; i++) {
                     double a = T * 0.8 + i * Math.PI * 2 / 3;
-                    Theme.Sparkle(g2, gx + (float)Math.Cos(a) * gr * 1.6f, gy + bob + (float)Math.Sin(a) * gr * 0.9f,
+                    Theme.Sparkle(g2, gx + (float)Math.Cos(a) * ghostR * 1.6f, gy + bob + (float)Math.Sin(a) * ghostR * 0.9f,
                         Canvas.D(i == 0 ? 6f : 4f), i == 0 ? Theme.Mint : Theme.Cyan, 0.45f + 0.45f * (float)Math.Sin(T * 3 + i * 1.7));
                 }
             });
@@ -483,14 +483,14 @@ namespace GhostSetup {
                                 } catch { pr.Sent++; }
                                 // Redraws after every second probe instead of every probe, which
                                 // gives four progress updates per row.
-                                if (j % 2 == 1) Refresh2();
+                                if (j % 2 == 1) PostRelayout();
                                 Thread.Sleep(120);
                             }
                         }
                     } catch { }
                     pr.Done = true;
                     if (Interlocked.Decrement(ref remaining) == 0) pingState = 2;
-                    Refresh2();
+                    PostRelayout();
                 });
             }
             Relayout();
@@ -500,7 +500,7 @@ namespace GhostSetup {
         /// is skipped when there is no window handle yet, and an error thrown while the form is
         /// closing is swallowed.
         /// </summary>
-        void Refresh2() { try { if (IsHandleCreated) BeginInvoke((Action)Relayout); } catch { } }
+        void PostRelayout() { try { if (IsHandleCreated) BeginInvoke((Action)Relayout); } catch { } }
 
 
         /// <summary>Fills the ping card with fixed sample results.</summary>

@@ -500,26 +500,26 @@ namespace GhostSetup
                 int sp = rest.IndexOf(' ');
                 // The step header is "n/total title". The total may be missing, and then the
                 // planned step count is used.
-                string[] fr = (sp > 0 ? rest.Substring(0, sp) : rest).Split('/');
+                string[] parts = (sp > 0 ? rest.Substring(0, sp) : rest).Split('/');
                 int n;
                 // A header whose step number won't parse is dropped whole, with no step and no log
                 // entry.
-                if (!int.TryParse(fr[0], out n)) return;
+                if (!int.TryParse(parts[0], out n)) return;
                 int t = run.StepCount;
-                if (fr.Length > 1) int.TryParse(fr[1], out t);
+                if (parts.Length > 1) int.TryParse(parts[1], out t);
                 string title = sp > 0 ? rest.Substring(sp + 1) : "";
                 run.BeginStep(n, t, title);
                 AddLog('=', title);
             }
             else if (line.StartsWith("@sub "))
             {
-                string[] fr = After(line, "@sub ").Split('/');
+                string[] parts = After(line, "@sub ").Split('/');
                 // Invariant culture matters because PowerShell writes "0.5". On a comma-decimal
                 // locale a plain parse would fail or misread it. A zero total is ignored to avoid
                 // dividing by zero, and the result is capped at 1.
-                if (fr.Length == 2 && float.TryParse(fr[0], System.Globalization.NumberStyles.Float,
+                if (parts.Length == 2 && float.TryParse(parts[0], System.Globalization.NumberStyles.Float,
                     System.Globalization.CultureInfo.InvariantCulture, out float p)
-                    && float.TryParse(fr[1], System.Globalization.NumberStyles.Float,
+                    && float.TryParse(parts[1], System.Globalization.NumberStyles.Float,
                     System.Globalization.CultureInfo.InvariantCulture, out float tot) && tot > 0f)
                     run.SubProgress = Math.Min(1f, p / tot);
             }

@@ -139,20 +139,20 @@ namespace GhostSetup {
       // The bar and spinner rectangles are reset each layout, because only the Running layout sets
       // them and Tick invalidates whatever is left.
       heroR = hero; barR = spinR = RectangleF.Empty;
-      float gx = width / 2, gy = Canvas.D(86), gr = Canvas.D(46);
-      Add(hero, (gr2, _) => {
-        Theme.Sky(gr2, hero, T);
+      float gx = width / 2, gy = Canvas.D(86), ghostR = Canvas.D(46);
+      Add(hero, (gr, _) => {
+        Theme.Sky(gr, hero, T);
         bool working = Mode == State.Running;
         float bob = (float)Math.Sin(T * (working ? 3.2 : 1.6)) * Canvas.D(5);
-        Theme.GhostShadow(gr2, gx, gy + gr * 1.58f, gr, 0.5f + 0.5f * (float)Math.Sin(T * (working ? 3.2 : 1.6)));
+        Theme.GhostShadow(gr, gx, gy + ghostR * 1.58f, ghostR, 0.5f + 0.5f * (float)Math.Sin(T * (working ? 3.2 : 1.6)));
         Mood mood = Mode == State.Done ? Mood.Happy : Mode == State.Failed ? Mood.Worried : (T % 4.3f < 0.13f ? Mood.Blink : Mood.Normal);
-        Theme.Ghost(gr2, gx, gy + bob, gr, 1f, (float)Math.Sin(T * (working ? 2.2 : 1.1)) * 5, mood, true,
+        Theme.Ghost(gr, gx, gy + bob, ghostR, 1f, (float)Math.Sin(T * (working ? 2.2 : 1.1)) * 5, mood, true,
           (float)Math.Sin(T * 0.7) * 0.15f, T * (working ? 1.6f : 1f), true);
         int orbit = Mode == State.Done ? 8 : (working ? 3 : 0);
         for (int i = 0; i < orbit; i++) {
           double a = T * (working ? 1.6 : 0.8) + i * Math.PI * 2 / orbit;
-          float rr = gr * (Mode == State.Done ? 2f + 0.15f * (float)Math.Sin(T * 3 + i) : 1.75f);
-          Theme.Sparkle(gr2, gx + (float)Math.Cos(a) * rr, gy + bob + (float)Math.Sin(a) * rr * 0.55f,
+          float rr = ghostR * (Mode == State.Done ? 2f + 0.15f * (float)Math.Sin(T * 3 + i) : 1.75f);
+          Theme.Sparkle(gr, gx + (float)Math.Cos(a) * rr, gy + bob + (float)Math.Sin(a) * rr * 0.55f,
             Canvas.D((i % 2 == 0) ? 6 : 4), (i % 3 == 0) ? Theme.Mint : Theme.Cyan, 0.45f + 0.45f * (float)Math.Sin(T * 3 + i * 1.7));
         }
       });
@@ -174,7 +174,7 @@ namespace GhostSetup {
         // Larger than the bar so the glow and the percentage label to its right are repainted as
         // well.
         barR = new RectangleF(bar.X - Canvas.D(12), bar.Y - Canvas.D(8), bar.Width + Canvas.D(70), bar.Height + Canvas.D(16));
-        Add(new RectangleF(bar.X, bar.Y, bar.Width + Canvas.D(60), bar.Height), (gr2, _) => PaintBar(gr2, bar));
+        Add(new RectangleF(bar.X, bar.Y, bar.Width + Canvas.D(60), bar.Height), (gr, _) => PaintBar(gr, bar));
         y += Canvas.D(10) + Canvas.D(24);
       }
       y = LayoutChecklist(g, x, y, w) + Canvas.D(12);
@@ -340,17 +340,17 @@ namespace GhostSetup {
 
     protected override void PaintOverlay(Graphics g) {
       if (doneAt < 0 || confetti == null) return;
-      float star = T - doneAt;
-      if (star > 6f) return;     // the celebration runs once, it isn't a screensaver
+      float elapsed = T - doneAt;
+      if (elapsed > 6f) return;     // the celebration runs once, it isn't a screensaver
       // Full opacity until 4.5 seconds, then a straight fade to nothing at 6.
-      float fade = star > 4.5f ? Math.Max(0, (6 - star) / 1.5f) : 1;
+      float fade = elapsed > 4.5f ? Math.Max(0, (6 - elapsed) / 1.5f) : 1;
       foreach (var p in confetti) {
-        float x = p.X + p.VX * star + (float)Math.Sin(star * 3 + p.Phase) * Canvas.D(14), y = p.Y + p.VY * star;
+        float x = p.X + p.VX * elapsed + (float)Math.Sin(elapsed * 3 + p.Phase) * Canvas.D(14), y = p.Y + p.VY * elapsed;
         // Pieces off-screen still move but are not drawn.
         if (y < -Canvas.D(20) || y > Height + Canvas.D(20)) continue;
-        var st = g.Save(); g.TranslateTransform(x, y); g.RotateTransform(p.Rot + p.VR * star);
+        var st = g.Save(); g.TranslateTransform(x, y); g.RotateTransform(p.Rot + p.VR * elapsed);
         // Never flatter than 0.15, so a piece never vanishes edge-on.
-        g.ScaleTransform(1, Math.Max(0.15f, Math.Abs((float)Math.Cos(star * 5 + p.Phase))));   // pretend to tumble
+        g.ScaleTransform(1, Math.Max(0.15f, Math.Abs((float)Math.Cos(elapsed * 5 + p.Phase))));   // pretend to tumble
         using (var b = new SolidBrush(Theme.A(p.C, fade))) g.FillRectangle(b, -p.W / 2, -p.H / 2, p.W, p.H);
         g.Restore(st);
       }

@@ -199,16 +199,16 @@ namespace GhostSetup
             this.noteR = RectangleF.Empty;
             if (showNote && note != "")
             {
-                bool hot = NoteHot();
+                bool noteHot = NoteHot();
                 float nh = Theme.Measure(g, note, Theme.Small, Width - D(56));
                 noteR = new RectangleF(inset, Height - D(24) - nh - D(20), Width - inset * 2 - 1, nh + D(20));
-                if (hot)
+                if (noteHot)
                 {
                     Theme.FillRound(g, Theme.A(Theme.Cyan, 0.10f), noteR, D(11), true, true, true, true);
                     Theme.DrawRound(g, Theme.A(Theme.Cyan, 0.30f), 1, noteR, D(11));
                 }
-                Theme.DrawIcon(g, hot ? "download" : "info", new RectangleF(this.noteR.X + D(12), this.noteR.Y + (this.noteR.Height - D(16)) / 2, D(16), D(16)), hot ? Theme.Cyan : Theme.Dim);
-                Theme.DrawText(g, note, Theme.Small, hot ? Theme.Cyan : Theme.Dim, new RectangleF(this.noteR.X + D(36), this.noteR.Y + D(10), Width - D(56), nh));
+                Theme.DrawIcon(g, noteHot ? "download" : "info", new RectangleF(this.noteR.X + D(12), this.noteR.Y + (this.noteR.Height - D(16)) / 2, D(16), D(16)), noteHot ? Theme.Cyan : Theme.Dim);
+                Theme.DrawText(g, note, Theme.Small, noteHot ? Theme.Cyan : Theme.Dim, new RectangleF(this.noteR.X + D(36), this.noteR.Y + D(10), Width - D(56), nh));
             }
             Theme.Under = prevUnder;
         }

@@ -391,12 +391,12 @@ namespace GhostSetup
         {
             // The hem baseline sits 1.12 radii below the centre, so the body extends past the dome
             // by that much.
-            float base_ = cy + r * 1.12f;
+            float hemY = cy + r * 1.12f;
             GraphicsPath p = new GraphicsPath();
             p.AddArc(cx - r, cy - r, 2 * r, 2 * r, 180, 180);
             // The right side starts at the end of the dome arc and ends at the first hem point, so
             // the outline stays one continuous figure.
-            p.AddBezier(cx + r, cy, cx + r * 1.01f, cy + r * 0.45f, cx + r * 1.08f, base_ - r * 0.3f, cx + r * 1.12f, base_ + Wave(t, 0) * r);
+            p.AddBezier(cx + r, cy, cx + r * 1.01f, cy + r * 0.45f, cx + r * 1.08f, hemY - r * 0.3f, cx + r * 1.12f, hemY + Wave(t, 0) * r);
             const int N = 7;
             PointF[] pts = new PointF[N];
             for (int i = 0; i < N; i++)
@@ -409,13 +409,13 @@ namespace GhostSetup
                 // exactly.
                 bool apex = i % 2 == 0, end = i == 0 || i == N - 1;
                 float wx = end ? 0 : (float)Math.Sin(t * 2.1f + i * 0.8f) * 0.035f;
-                float wy = apex ? base_ + Wave(t, i) * r : base_ - r * 0.2f + Wave(t, i) * r * 0.5f;
+                float wy = apex ? hemY + Wave(t, i) * r : hemY - r * 0.2f + Wave(t, i) * r * 0.5f;
                 pts[i] = new PointF(cx + (fx + wx) * r, wy);
             }
             p.AddCurve(pts, 0.55f);
             // The left side starts at the last hem point, mirroring the right side, so CloseFigure
             // only has to join back to the dome start.
-            p.AddBezier(pts[N - 1].X, pts[N - 1].Y, cx - r * 1.08f, base_ - r * 0.3f, cx - r * 1.01f, cy + r * 0.45f, cx - r, cy);
+            p.AddBezier(pts[N - 1].X, pts[N - 1].Y, cx - r * 1.08f, hemY - r * 0.3f, cx - r * 1.01f, cy + r * 0.45f, cx - r, cy);
             p.CloseFigure();
             return p;
         }
@@ -521,9 +521,9 @@ namespace GhostSetup
             if (detail)
             {
                 // Blush strength follows the mood: 0.75 happy, 0.3 worried, 0.5 otherwise.
-                float bo = mood == Mood.Happy ? 0.75f : (mood == Mood.Worried ? 0.3f : 0.5f);
+                float blushAlpha = mood == Mood.Happy ? 0.75f : (mood == Mood.Worried ? 0.3f : 0.5f);
                 for (int s = -1; s <= 1; s += 2)
-                    Oval(g, new RectangleF(fx + s * r * 0.5f - r * 0.15f, fy + r * 0.2f, r * 0.30f, r * 0.17f), Blush, bo * alpha);
+                    Oval(g, new RectangleF(fx + s * r * 0.5f - r * 0.15f, fy + r * 0.2f, r * 0.30f, r * 0.17f), Blush, blushAlpha * alpha);
             }
 
             // eyes
@@ -561,29 +561,29 @@ namespace GhostSetup
             // mouth
             if (detail)
             {
-            float cy2 = fy + r * 0.3f;
+            float mouthY = fy + r * 0.3f;
             if (mood == Mood.Happy)
             {
                 using (GraphicsPath m = new GraphicsPath())
                 {
-                    m.AddArc(fx - r * 0.13f, cy2 - r * 0.1f, r * 0.26f, r * 0.24f, 0, 180); m.CloseFigure();
+                    m.AddArc(fx - r * 0.13f, mouthY - r * 0.1f, r * 0.26f, r * 0.24f, 0, 180); m.CloseFigure();
                     using (SolidBrush b = new SolidBrush(A(Eye, alpha))) g.FillPath(b, m);
                     GraphicsState sc = g.Save();
                     // Clipping to the mouth keeps the tongue inside the open mouth shape.
                     g.SetClip(m, System.Drawing.Drawing2D.CombineMode.Intersect);
                     using (SolidBrush tongue = new SolidBrush(A(Hex(0xF27BA0), alpha)))
-                        g.FillEllipse(tongue, fx - r * 0.08f, cy2 + r * 0.04f, r * 0.16f, r * 0.14f);
+                        g.FillEllipse(tongue, fx - r * 0.08f, mouthY + r * 0.04f, r * 0.16f, r * 0.14f);
                     g.Restore(sc);
                 }
             }
             else if (mood == Mood.Worried)
             {
-                using (SolidBrush b = new SolidBrush(A(Eye, alpha))) g.FillEllipse(b, fx - r * 0.05f, cy2 - r * 0.02f, r * 0.10f, r * 0.12f);
+                using (SolidBrush b = new SolidBrush(A(Eye, alpha))) g.FillEllipse(b, fx - r * 0.05f, mouthY - r * 0.02f, r * 0.10f, r * 0.12f);
             }
             else
             {
                 using (Pen p = new Pen(A(Eye, alpha), r * 0.055f) { StartCap = LineCap.Round, EndCap = LineCap.Round })
-                    g.DrawArc(p, fx - r * 0.09f, cy2 - r * 0.07f, r * 0.18f, r * 0.12f, 20, 140);
+                    g.DrawArc(p, fx - r * 0.09f, mouthY - r * 0.07f, r * 0.18f, r * 0.12f, 20, 140);
             }
             }   // detail
 

@@ -25,7 +25,6 @@ namespace GhostSetup
         // settings.ini's updateBase, when set, names another update site (e.g. a local stand-in).
         internal static string Base { get { return Store.Get("updateBase", "https://renvinor.example/"); } }
         static string ManifestUrl { get { return Base + "downloads/ghost-setup.json"; } }
-        static string TrustedHost { get { return Base; } }
 
         public static UpdateStatus Status = UpdateStatus.Idle;
         public static string Latest = "", Notes = "", Message = "", Url = "", Sha256 = "", ReadyPath = "";
@@ -59,10 +58,10 @@ namespace GhostSetup
         // True when the first dotted string is a higher number than the second.
         public static bool Newer(string a, string b)
         {
-            int[] A = Parts(a), B = Parts(b);
-            for (int i = 0; i < Math.Max(A.Length, B.Length); i++)
+            int[] partsA = Parts(a), partsB = Parts(b);
+            for (int i = 0; i < Math.Max(partsA.Length, partsB.Length); i++)
             {
-                int x = i < A.Length ? A[i] : 0, y = i < B.Length ? B[i] : 0;
+                int x = i < partsA.Length ? partsA[i] : 0, y = i < partsB.Length ? partsB[i] : 0;
                 if (x != y) return x > y;
             }
             return false;
@@ -90,15 +89,7 @@ namespace GhostSetup
         public static bool Due()
         {
             long last = Store.Long("lastCheck", 0);
-            return DateTimeOffset.UtcNow.ToUnixTimeSecondsSafe() - last > 12 * 3600;
-        }
-
-        /// <summary>
-        /// Seconds since 1970-01-01 UTC, with the fraction cut off.
-        /// </summary>
-        static long ToUnixTimeSecondsSafe(this DateTimeOffset t)
-        {
-            return (long)(t.UtcDateTime - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
+            return DateTimeOffset.UtcNow.ToUnixTimeSeconds() - last > 12 * 3600;
         }
 
         public static void Check()
@@ -128,14 +119,14 @@ namespace GhostSetup
                 // The version must have two to four numeric parts, e.g. "2.1.0". lastCheck is
                 // stored only after this passes, so a broken manifest is tried again next time.
                 if (!Regex.IsMatch(version, @"^\d+(\.\d+){1,3}$")) throw new Exception("The update file had no version.");
-                Store.Set("lastCheck", DateTimeOffset.UtcNow.ToUnixTimeSecondsSafe().ToString());
+                Store.Set("lastCheck", DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString());
 
                 // Up to date: Url, Sha256 and the other fields keep whatever they held before.
                 if (!Newer(version, Current)) { Latest = version; Set(UpdateStatus.UpToDate); return; }
 
                 // The url must start with Base, compared case-sensitively. The hash must be 64 hex
                 // digits; it was lowercased above, so uppercase in the manifest still passes.
-                if (!url.StartsWith(TrustedHost, StringComparison.Ordinal) || !Regex.IsMatch(sha, @"^[0-9a-f]{64}$"))
+                if (!url.StartsWith(Base, StringComparison.Ordinal) || !Regex.IsMatch(sha, @"^[0-9a-f]{64}$"))
                     throw new Exception("The update file wasn't right, so it was ignored.");
 
                 // These are written together under the lock, so Download never pairs one version
@@ -328,7 +319,7 @@ namespace GhostSetup
         {
             Latest = "2.1.0"; Notes = "Faster scans, new tools and a few fixes.";
             // Puts the tool in Available without any network call.
-            Size = 11500000; Url = TrustedHost + "download/windows"; Sha256 = new string('0', 64);
+            Size = 11500000; Url = Base + "download/windows"; Sha256 = new string('0', 64);
             Set(UpdateStatus.Available);
         }
 

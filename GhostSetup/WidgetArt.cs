@@ -55,9 +55,9 @@ namespace GhostSetup
             {
                 g.FillPath(fill, path);
                 // The glow is clipped to the rounded card, then the clip is restored.
-                var st2 = g.Save(); g.SetClip(path, CombineMode.Intersect);
+                var clipState = g.Save(); g.SetClip(path, CombineMode.Intersect);
                 Theme.Glow(g, rect.X + 60, rect.Y + 60, 120, accent, 0.2f);
-                g.Restore(st2);
+                g.Restore(clipState);
                 using (var p = new Pen(Color.FromArgb(34, 255, 255, 255), 1f)) g.DrawPath(p, path);
             }
 
