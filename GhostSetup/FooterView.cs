@@ -15,10 +15,10 @@ namespace GhostSetup
     {
         public string Text;
         public bool Primary;
-        public System.Action Click;
+        public Action Click;
         public RectangleF R;
         public bool Enabled = true;
-        public static Btn Make(string text, bool primary, System.Action click, bool enabled = true)
+        public static Btn Make(string text, bool primary, Action click, bool enabled = true)
         { return new Btn { Text = text, Primary = primary, Click = click, Enabled = enabled }; }
     }
 

@@ -40,11 +40,8 @@ namespace GhostSetup
             foreach (var group in groups)
             {
                 float gy = y + Canvas.D(12);
-                // The click and paint delegates run later, so each one keeps its own copy of this
-                // group's name rather than reading the loop variable.
-                string name = group;
                 Add(new RectangleF(x + px, gy, w - px * 2, Canvas.D(20)),
-                    delegate(Graphics gr, bool hot) { PaintInstallGroupHeader(gr, name, x + px, gy); }, null);
+                    delegate(Graphics gr, bool hot) { PaintInstallGroupHeader(gr, group, x + px, gy); }, null);
                 y = gy + Canvas.D(30);
 
                 var row = plan.GetApps.Where(a => a.Group == group).ToList();
@@ -119,9 +116,8 @@ namespace GhostSetup
             if (plan.Startup.Count == 0)
                 y = AddText(g, "Nothing extra opens when Windows starts. Nice!", Theme.Body, Theme.Sub, x + px, y + Canvas.D(8), w - px * 2f) + Canvas.D(8);
 
-            foreach (var it in plan.Startup)
+            foreach (var item in plan.Startup)
             {
-                StartupItem item = it;
                 RectangleF rr = new RectangleF(x + Canvas.D(8), y, w - Canvas.D(16f), cell - Canvas.D(4));
                 Add(rr, delegate(Graphics g2, bool hot) { PaintStartupRow(g2, item, rr, hot); },
                     delegate { ToggleStartup(item); });
@@ -164,9 +160,8 @@ namespace GhostSetup
             y = headY + Canvas.D(30);
 
             float segW = Canvas.D(136), segH = Canvas.D(32);
-            foreach (SwapApp s in plan.SwapList)
+            foreach (SwapApp swapApp in plan.SwapList)
             {
-                SwapApp swapApp = s;
                 float badge = Canvas.D(40);
                 float gx = wide ? ghostX0 + Canvas.D(10) : x + px + Canvas.D(12);
                 float gtx = gx + badge + Canvas.D(12);

@@ -424,11 +424,11 @@ namespace GhostSetup
 
         // Where a tile's text starts and how wide it is, in one place for the
         // layout and the draw, since they both have to agree exactly.
-        float TileTextX(RectangleF r) { return r.X + Canvas.D(16) + Canvas.D(42) + Canvas.D(14); }
+        float TileTextX(RectangleF r) { return r.X + Canvas.D(TilePad) + Canvas.D(TileIcon) + Canvas.D(14); }
         /// <summary>
         /// Text starts 72 units in (16 padding, 42 icon, 14 gap) and leaves 46 at the right.
         /// </summary>
-        float TileTextW(RectangleF r) { return r.Right - Canvas.D(16) - Canvas.D(30) - TileTextX(r); }
+        float TileTextW(RectangleF r) { return r.Right - Canvas.D(TilePad) - Canvas.D(30) - TileTextX(r); }
 
         // True when a tile links to a page of its own that has something on it
         // to pick. Read by TileHeight and AddTile, so the two never disagree
@@ -448,12 +448,12 @@ namespace GhostSetup
             // tile.
             RectangleF probe = new RectangleF(0, 0, width, 0);
             float tw = TileTextW(probe);
-            float h = Canvas.D(16) + Theme.Measure(g, t.Title, Theme.Heading, tw) + Canvas.D(3) + Theme.Measure(g, t.Desc, Theme.Small, tw);
+            float h = Canvas.D(TilePad) + Theme.Measure(g, t.Title, Theme.Heading, tw) + Canvas.D(3) + Theme.Measure(g, t.Desc, Theme.Small, tw);
             if (t.Note != "") h += Canvas.D(5) + Theme.Measure(g, t.Note, Theme.Small, tw);
             // Room for the link row, whether it holds a page link, a drawer link or both.
             if (HasPageLink(t) || t.Details.Length > 0) h += Canvas.D(8) + Canvas.D(24);
             // At least 74 units: the icon plus 16 above and below.
-            return Math.Max(h + Canvas.D(16) - Canvas.D(2), Canvas.D(16) * 2 + Canvas.D(42));
+            return Math.Max(h + Canvas.D(TilePad) - Canvas.D(2), Canvas.D(TilePad) * 2 + Canvas.D(TileIcon));
         }
 
         // A group's tiles, one to a row or two across, all of a row's cards the
@@ -481,7 +481,7 @@ namespace GhostSetup
                 var open = row.FirstOrDefault(t => t.Key == expanded);
                 // The last argument is the middle of the open tile's icon: its left edge plus 16
                 // plus half of 42.
-                if (open != null) y = LayoutDetails(g, open, x, y + Canvas.D(8), w, x + row.IndexOf(open) * (tw + gap) + Canvas.D(16) + Canvas.D(42) / 2);
+                if (open != null) y = LayoutDetails(g, open, x, y + Canvas.D(8), w, x + row.IndexOf(open) * (tw + gap) + Canvas.D(TilePad) + Canvas.D(TileIcon) / 2);
                 y += gap;
             }
             // The gap after the last row is taken back.
@@ -495,7 +495,7 @@ namespace GhostSetup
             // then the drawer's.
             float linkX = TileTextX(r) - Canvas.D(8);
             // The link row's top sits 36 units above the tile's bottom.
-            float by = r.Bottom - Canvas.D(16) - Canvas.D(24) + Canvas.D(4);
+            float by = r.Bottom - Canvas.D(TilePad) - Canvas.D(24) + Canvas.D(4);
             if (HasPageLink(t))
             {
                 // Sized for the widest its text can get, so it does not jump

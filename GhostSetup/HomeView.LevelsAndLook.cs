@@ -14,7 +14,7 @@ namespace GhostSetup
             // a is this card's blend weight toward its highlighted look. Past the halfway point (a
             // > .5) the text switches to its stronger colours, so the switch lands mid-animation.
             float a = Anim(t.Key);
-            float pad = Canvas.D(16), ic = Canvas.D(TileIcon);
+            float pad = Canvas.D(TilePad), ic = Canvas.D(TileIcon);
             bool lit = a > .5f;
             if (hot) // soft drop shadow under a hovered card
                 Theme.FillRound(g, Theme.A(Color.Black, .35f),

@@ -415,9 +415,7 @@ namespace GhostSetup
                         if (sel) Theme.GlowFast(pg,
                             tr.X + tr.Width / 2, tr.Y + tr.Height / 2,
                             tr.Width * 0.75f, Theme.Cyan, 0.14f);
-                        using (GraphicsPath p = value == "keep"
-                            ? Theme.Round(sh, Canvas.D(10f), true, true, true, true)
-                            : Theme.Round(sh, Canvas.D(10f), true, true, true, true))
+                        using (GraphicsPath p = Theme.Round(sh, Canvas.D(10f), true, true, true, true))
                         {
                             if (value == "keep")
                             {

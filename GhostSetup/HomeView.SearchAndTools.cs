@@ -58,12 +58,8 @@ namespace GhostSetup
             AddButton(g, "Test now", x + w - pad - bw, headY + (head - Canvas.D(36f)) / 2f, false, StartPing, pingState != 1);
             y = headY + head + Canvas.D(14f);
 
-            foreach (PingRow row in pings)
+            foreach (PingRow pr in pings)
             {
-                // Each row's delegate runs later, at paint time, so it needs its own copy of the
-                // loop variable. Without the copy, older compilers would let every row share the
-                // last element.
-                PingRow pr = row;
                 // One line per target: its name, a bar and the time.
                 float rowH = Canvas.D(34f);
                 // The row's top is captured now because y keeps moving as the rows below are laid
@@ -135,9 +131,8 @@ namespace GhostSetup
             }, null);
             y += h + Canvas.D(10f);
 
-            foreach (KeyValuePair<string, string> kv in plan.Hardware)
+            foreach (KeyValuePair<string, string> item in plan.Hardware)
             {
-                KeyValuePair<string, string> item = kv;
                 float rh = Canvas.D(32f);
                 float ry = y;
                 Add(new RectangleF(x + pad, ry, w - pad * 2f, rh), delegate(Graphics gr, bool hot)
@@ -292,13 +287,11 @@ namespace GhostSetup
                 float by = y;
                 foreach (string pick in new[] { "dns", "game", "privacy", "cache", "taskbar", "start-up", "wallpaper", "power", "wi-fi", "sound", "update" })
                 {
-                    // Each pick's click handler needs its own copy of the loop variable.
-                    string p = pick;
-                    float bw = Theme.Width(g, p, Theme.Body) + Canvas.D(40f);
+                    float bw = Theme.Width(g, pick, Theme.Body) + Canvas.D(40f);
                     // A pick wraps to a new row when it would pass the right edge, except when it
                     // is first on its row. This stops a single wide pick from looping forever.
                     if (bx + bw > x + w && bx > x) { bx = x; by += Canvas.D(46f); }
-                    AddButton(g, p, bx, by, false, delegate { Query = p; }, true);
+                    AddButton(g, pick, bx, by, false, delegate { Query = pick; }, true);
                     bx += bw + Canvas.D(10f);
                 }
                 return by + Canvas.D(36f);
@@ -343,9 +336,8 @@ namespace GhostSetup
             {
                 y = SubHeading(g, "ON OTHER PAGES", x, first ? y : y + Canvas.D(26f), w);
                 first = false;
-                y = LayoutCards(g, x, y, w, others.Select(delegate(Opt o2)
+                y = LayoutCards(g, x, y, w, others.Select(delegate(Opt o)
                 {
-                    Opt o = o2;
                     ToolItem t = new ToolItem { Icon = o.Icon, Title = o.Title, Desc = o.Desc };
                     return new KeyValuePair<ToolItem, Action>(t, delegate { OpenOption(o.Page, o.Cat, o.Group); });
                 }).ToList());
@@ -354,9 +346,8 @@ namespace GhostSetup
             if (tools.Count > 0)
             {
                 y = SubHeading(g, "TOOLS", x, first ? y : y + Canvas.D(26f), w);
-                y = LayoutCards(g, x, y, w, tools.Select(delegate(ToolItem tl)
+                y = LayoutCards(g, x, y, w, tools.Select(delegate(ToolItem t)
                 {
-                    ToolItem t = tl;
                     return new KeyValuePair<ToolItem, Action>(t, t.Run);
                 }).ToList());
             }

@@ -83,7 +83,7 @@ namespace GhostSetup {
             if (toastLeft > 0 && toast != "") {
                 // Fades the toast out over its last third of a second: at 0.1 s left the alpha is
                 // 0.3.
-                float a = Math.Min(1f, Math.Min(toastLeft * 3f, 1f));
+                float a = Math.Min(toastLeft * 3f, 1f);
                 float w = Theme.Width(g, toast, Theme.Body) + Canvas.D(40f), th = Canvas.D(40f);
                 RectangleF r = new RectangleF((Width - w) / 2f, Height - th - Canvas.D(22f), w, th);
                 Theme.FillRound(g, Theme.A(Theme.Hex(0x232A38), a), r, th / 2f);
@@ -379,7 +379,7 @@ namespace GhostSetup {
                     bool lit = ChoiceAt(o.Key) == Array.IndexOf(o.Values, v), shot = ScreenshotFor(o.Key, v) != "";
                     Theme.FillRound(gr, lit ? Theme.Mix(Theme.Cyan, Theme.Fg, 0.20f) : (hot ? Theme.CardHover : Theme.Card), r, chipH / 2f);
                     Theme.DrawRound(gr, lit ? Theme.Cyan : Theme.Line, lit ? 1.5f : 1f, r, chipH / 2f);
-                    Theme.DrawCentered(gr, label, Theme.Body, (lit || hot) ? Theme.Fg : Theme.Fg, r, false);
+                    Theme.DrawCentered(gr, label, Theme.Body, Theme.Fg, r, false);
                     if (shot) {
                         float bx = r.Right - Canvas.D(26f), by = r.Y + Canvas.D(9f);
                         Color u = Theme.Under; Theme.Under = lit ? Theme.Mix(Theme.Cyan, Theme.Fg, 0.20f) : (hot ? Theme.CardHover : Theme.Card);
@@ -462,10 +462,9 @@ namespace GhostSetup {
             // Counts down as each worker finishes. The worker that takes it to zero sets pingState
             // to 2, so "finished" means every row is done, not just the first one.
             int remaining = rows.Count;
-            foreach (PingRow row in rows) {
+            foreach (PingRow pr in rows) {
                 // Each worker gets its own row to write Sent, Got, Sum, Min and Max into. No two
                 // threads write the same row.
-                PingRow pr = row;
                 ThreadPool.QueueUserWorkItem(delegate {
                     try {
                         using (Ping p = new Ping()) {

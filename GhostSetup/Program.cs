@@ -142,7 +142,7 @@ namespace GhostSetup
                 time("text (TextRenderer)", () => Theme.DrawText(g, "Hi! Let's tune up your PC", Theme.Title, Theme.Fg, 200, 30));
                 time("clear 940x200", () => g.Clear(Theme.Bg));
             }
-            System.IO.File.WriteAllLines(path, lines);
+            File.WriteAllLines(path, lines);
         }
 
         // Writes every cursor style and the sounds to a folder, along with a

@@ -15,7 +15,7 @@ namespace GhostSetup {
     public float SubProgress;            // 0..1 inside the current step
     public bool NeedsRestart;
     // Offered on the done screen: send the new apps' documents to them (Windows Settings' Default apps page).
-    public System.Action OpenDefaults;
+    public Action OpenDefaults;
     class Row { public int Stage; public bool Warned; public string Name = "", Last = ""; }
     readonly List<Row> rows = new List<Row>();
     readonly List<KeyValuePair<char, string>> log = new List<KeyValuePair<char, string>>();
@@ -258,27 +258,26 @@ namespace GhostSetup {
       foreach (var row in rows) {
         // Rows with no name are padding from BeginStep and take up no space.
         if (row.Name == "") continue;
-        var r0 = row;
         // A pending row hides its last line even when one has been recorded.
-        bool showLast = r0.Last != "" && r0.Stage != 0;
+        bool showLast = row.Last != "" && row.Stage != 0;
         float rh = Canvas.D(12) + lineH + (showLast ? Canvas.D(2) + smallH : 0) + Canvas.D(12);
         float ry = y;
         // Remembers where the spinner is so Tick can repaint just that rectangle.
-        if (r0.Stage == 1) spinR = new RectangleF(x + pad, ry + Canvas.D(12) + (lineH - icon) / 2, icon, icon);
+        if (row.Stage == 1) spinR = new RectangleF(x + pad, ry + Canvas.D(12) + (lineH - icon) / 2, icon, icon);
         Add(new RectangleF(x, ry, w, rh), delegate(Graphics gr, bool hot) {
           // Everything drawn on a card uses the card colour, so it is set per item - this one sits inside its own slot -
           // and every path that leaves this callback puts it back.
           var saved = Theme.Under; Theme.Under = Theme.Card;
           var st = new RectangleF(x + pad, ry + Canvas.D(12) + (lineH - icon) / 2, icon, icon);
-          if (r0.Stage == 1) Theme.Spinner(gr, RectangleF.Inflate(st, -Canvas.D(2), -Canvas.D(2)), T * 1.3f, Theme.Cyan);
-          else if (r0.Stage == 2) Theme.Badge(gr, st, r0.Warned ? '!' : 'v');
-          else if (r0.Stage == 3) Theme.Badge(gr, st, '!');
+          if (row.Stage == 1) Theme.Spinner(gr, RectangleF.Inflate(st, -Canvas.D(2), -Canvas.D(2)), T * 1.3f, Theme.Cyan);
+          else if (row.Stage == 2) Theme.Badge(gr, st, row.Warned ? '!' : 'v');
+          else if (row.Stage == 3) Theme.Badge(gr, st, '!');
           else using (var pen = new Pen(Theme.Off, Canvas.D(1.5f))) gr.DrawEllipse(pen, RectangleF.Inflate(st, -Canvas.D(3), -Canvas.D(3)));
-          var tc = r0.Stage == 1 ? Theme.Fg : (r0.Stage == 0 ? Theme.Dim : Theme.Sub);
-          Theme.DrawLine(gr, r0.Name, r0.Stage == 1 ? Theme.Heading : Theme.Body, tc, new RectangleF(tx, ry + Canvas.D(12), tw, lineH + Canvas.D(4)));
+          var tc = row.Stage == 1 ? Theme.Fg : (row.Stage == 0 ? Theme.Dim : Theme.Sub);
+          Theme.DrawLine(gr, row.Name, row.Stage == 1 ? Theme.Heading : Theme.Body, tc, new RectangleF(tx, ry + Canvas.D(12), tw, lineH + Canvas.D(4)));
           if (showLast) {
-            var shown = r0.Last;
-            Theme.DrawLine(gr, shown, Theme.Small, r0.Warned && r0.Stage != 1 ? Theme.Warn : Theme.Dim, new RectangleF(tx, ry + Canvas.D(14) + lineH, tw, smallH + Canvas.D(2)));
+            var shown = row.Last;
+            Theme.DrawLine(gr, shown, Theme.Small, row.Warned && row.Stage != 1 ? Theme.Warn : Theme.Dim, new RectangleF(tx, ry + Canvas.D(14) + lineH, tw, smallH + Canvas.D(2)));
           }
           Theme.Under = saved;
         });
@@ -296,14 +295,13 @@ namespace GhostSetup {
       if (log.Count == 0) y = AddText(g, "Starting up...", Theme.Body, Theme.Dim, x + pad, y, w - pad * 2) + Canvas.D(6);
       foreach (var entry in log) {
         if (entry.Key == '=') { y = AddText(g, entry.Value, Theme.Heading, Theme.Fg, x + pad, y + Canvas.D(6), w - pad * 2) + Canvas.D(6); continue; }
-        var e = entry;
         // Each line is at least one body line high, so an empty entry still leaves room for its
         // badge.
-        float tw = w - pad * 2 - Canvas.D(28), h = Math.Max(Theme.Measure(g, e.Value, Theme.Body, tw), lineH), ly = y;
+        float tw = w - pad * 2 - Canvas.D(28), h = Math.Max(Theme.Measure(g, entry.Value, Theme.Body, tw), lineH), ly = y;
         Add(new RectangleF(x, ly, w, h), delegate(Graphics gr, bool hot) {
           var saved = Theme.Under; Theme.Under = Theme.Card;
-          Theme.Badge(gr, new RectangleF(x + pad, ly + (lineH - Canvas.D(16)) / 2, Canvas.D(16), Canvas.D(16)), e.Key == '!' ? '!' : 'v');
-          Theme.DrawText(gr, e.Value, Theme.Body, e.Key == '!' ? Theme.Fg : Theme.Sub, new RectangleF(x + pad + Canvas.D(28), ly, tw, h));
+          Theme.Badge(gr, new RectangleF(x + pad, ly + (lineH - Canvas.D(16)) / 2, Canvas.D(16), Canvas.D(16)), entry.Key == '!' ? '!' : 'v');
+          Theme.DrawText(gr, entry.Value, Theme.Body, entry.Key == '!' ? Theme.Fg : Theme.Sub, new RectangleF(x + pad + Canvas.D(28), ly, tw, h));
           Theme.Under = saved;
         });
         y += h + Canvas.D(6);

@@ -282,7 +282,7 @@ namespace GhostSetup
             var saved = g.InterpolationMode;
             // Nearest-neighbour at native size with rounded coordinates copies pixels one-to-one,
             // so the cached raster is not blurred by resampling.
-            g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.NearestNeighbor;
+            g.InterpolationMode = InterpolationMode.NearestNeighbor;
             g.DrawImage(bmp, (float)Math.Round(x), (float)Math.Round(y), bmp.Width, bmp.Height);
             g.InterpolationMode = saved;
         }
@@ -570,7 +570,7 @@ namespace GhostSetup
                     using (SolidBrush b = new SolidBrush(A(Eye, alpha))) g.FillPath(b, m);
                     GraphicsState sc = g.Save();
                     // Clipping to the mouth keeps the tongue inside the open mouth shape.
-                    g.SetClip(m, System.Drawing.Drawing2D.CombineMode.Intersect);
+                    g.SetClip(m, CombineMode.Intersect);
                     using (SolidBrush tongue = new SolidBrush(A(Hex(0xF27BA0), alpha)))
                         g.FillEllipse(tongue, fx - r * 0.08f, mouthY + r * 0.04f, r * 0.16f, r * 0.14f);
                     g.Restore(sc);

@@ -39,7 +39,7 @@ namespace GhostSetup
             {
                 // Comes from the informational version attribute. Without that attribute it is
                 // "0", so any manifest version with a non-zero part counts as newer.
-                var v = System.Reflection.Assembly.GetExecutingAssembly()
+                var v = Assembly.GetExecutingAssembly()
                     .GetCustomAttributes(typeof(AssemblyInformationalVersionAttribute), false)
                     .OfType<AssemblyInformationalVersionAttribute>().FirstOrDefault();
                 return v == null ? "0" : v.InformationalVersion;
@@ -109,8 +109,7 @@ namespace GhostSetup
             try
             {
                 string json = Fetch(ManifestUrl, 12000);
-                var ser = new JavaScriptSerializer();
-                var d = ser.DeserializeObject(json) as Dictionary<string, object>;
+                var d = new JavaScriptSerializer().DeserializeObject(json) as Dictionary<string, object>;
                 if (d == null) throw new Exception("The update file wasn't readable.");
 
                 string version = Str(d, "version"), url = Str(d, "url"), sha = Str(d, "sha256").ToLowerInvariant();
@@ -228,7 +227,7 @@ namespace GhostSetup
                 // 'M' 'Z' is the header every Windows executable starts with.
                 using (var f = File.OpenRead(path)) f.Read(head, 0, 2);
                 if (head[0] != 'M' || head[1] != 'Z') throw new Exception("the download wasn't a program.");
-                string ver = System.Diagnostics.FileVersionInfo.GetVersionInfo(path).ProductVersion ?? "";
+                string ver = FileVersionInfo.GetVersionInfo(path).ProductVersion ?? "";
                 if (!ver.StartsWith(Latest, StringComparison.Ordinal)) throw new Exception("the download wasn't the version promised.");
 
                 // File.Move fails if the destination exists, so an older copy of the same version

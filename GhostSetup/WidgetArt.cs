@@ -95,7 +95,7 @@ namespace GhostSetup
             // Three columns with 12 px gaps: card width 356 gives (356 − 36 − 24) / 3 ≈ 98.7 each.
             float x = rect.X + pad, w = (rect.Width - pad * 2 - 24) / 3f;
             using (var rule = new Pen(Color.FromArgb(22, 255, 255, 255), 1))
-                g.DrawLine(rule, rect.X + 18, sy - 8, rect.Right - 18, sy - 8);
+                g.DrawLine(rule, rect.X + pad, sy - 8, rect.Right - pad, sy - 8);
             Stat(g, x, sy, w, "CPU", st.Cpu < 0 ? "-" : st.Cpu + "%", st.Cpu, accent);
             Stat(g, x + w + 12, sy, w, "Memory", st.Ram < 0 ? "-" : st.Ram + "%", st.Ram, accent);
             Stat(g, x + (w + 12) * 2, sy, w, st.Drive, st.DiskFree == "" ? "-" : st.DiskFree, st.DiskUsed, accent);
