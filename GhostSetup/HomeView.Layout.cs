@@ -27,13 +27,13 @@ namespace GhostSetup
         string query = "";
         List<PingRow> pings = new List<PingRow>();
         Dictionary<string, Image> thumbs = new Dictionary<string, Image>();
-        // The big pictures on the home page are drawn once and reused until
+        // The Look page's pictures are drawn once and reused until
         // the colour mode changes.
         Dictionary<string, Bitmap> pictures = new Dictionary<string, Bitmap>();
 
         Dictionary<string, float> anim = new Dictionary<string, float>();
 
-        // Which second page is open: "" for the home page itself, otherwise
+        // Which second page is open: "" for the section's own page, otherwise
         // the name of the task whose own page is showing.
         string page = "";
         public string Page
@@ -87,7 +87,7 @@ namespace GhostSetup
             Relayout();
         }
 
-        // A call here means something on screen is still moving, so keep drawing.
+        // Returns true while something on screen is still moving, so drawing goes on.
         public override bool Tick()
         {
             // A single | rather than || so TickMore always runs, even when the base class already

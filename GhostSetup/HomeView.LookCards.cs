@@ -292,7 +292,7 @@ namespace GhostSetup
                         float dist = (float)Math.Abs(i - bars / 2) / (bars / 2);
                         if (dist < 0.2f) continue;   // the middle stays clear for the Play button
                         // Bars shrink towards the ends, to 45% at the edges, and fade with
-                        // distance through the alpha above.
+                        // distance through the alpha below.
                         float half = speak * (1f - dist * 0.55f) *
                             r.Height * 0.34f;
                         Theme.FillRound(g, Theme.A(Theme.Cyan,

@@ -28,7 +28,7 @@ namespace GhostSetup
         private readonly FooterView footer = new FooterView();
         private readonly SideNav nav = new SideNav();
         private int lastStamp = -1;          // spots a changed update check
-        private bool applyWhenReady;         // download arrived: install it now
+        private bool applyWhenReady;         // download asked for: install it once ready
         private bool autoStarted;            // Ghost downloads once on its own
         private readonly RunView run = new RunView();
         private Control page;
@@ -465,8 +465,8 @@ namespace GhostSetup
 
         // --- the run ---------------------------------------------------------
 
-        // Start swaps the home page out for a live view in the same window, drops
-        // the sidebar, and leaves the log open while it works.
+        // Start swaps the home page out for a live view in the same window and drops
+        // the sidebar; the log starts closed.
         private void Go()
         {
             // The flag is set before anything else, so section switches, keys and update installs

@@ -247,8 +247,6 @@ namespace GhostSetup {
     }
 
     float LayoutChecklist(Graphics g, float x, float y, float w) {
-      // The items are added after the card behind them, so it's painted ON TOP - a card laid down here would blank
-      // the whole checklist. Leave a slot for it to draw first and fill it in at the end.
       if (rows.Count == 0) return y;
       // The item index is recorded before the rows are added; CardAt fills this slot afterwards,
       // so the card is painted beneath them.

@@ -99,11 +99,11 @@ namespace GhostSetup
 	// One program the scan knows about.
 	internal class AppEntry
 	{
-		public string Pattern;   // process-name wildcard ("WINWORD*")
-		public string Name;      // "Microsoft Word"
-		public string Group;     // "Microsoft Office"
+		public string Pattern;   // store-app package wildcard ("*CandyCrush*")
+		public string Name;      // "Candy Crush"
+		public string Group;     // "Trial games and promos"
 		public bool Default;     // ticked when nothing is checked already
-		public bool Found;       // one of them is running right now
+		public bool Found;       // installed on this PC
 	}
 
 	// One app that can be installed.
@@ -547,7 +547,7 @@ namespace GhostSetup
 		// ---------- reading the lines the scan printed ----------
 		//
 		//   @opt  {json}
-		//   @app  pattern|name|group|defaultOn|running
+		//   @app  pattern|name|group|defaultOn|installed
 		//   @get  id|name|group|color|letters|desc|installed
 		//   @startup id|name|suggested
 

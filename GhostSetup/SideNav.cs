@@ -59,8 +59,8 @@ namespace GhostSetup
             squeezed = false;
             // fit() splits what's left below the header and above the footer (70dp with the note,
             // 10dp without) among n rows after n-1 gaps. For example, a 600px height with no
-            // scaling, 8 sections and the note gives (600 - 86 - 70 - 21) / 8 ≈ 52.9, clamped to
-            // 42.
+            // scaling, 11 sections and the note gives (600 - 86 - 70 - 30) / 11 ≈ 37.6, under the
+            // 42 cap.
             Func<float> fit = delegate { return (Height - top - (showNote ? D(70) : D(10)) - (n - 1) * gap) / n; };
             rowH = Math.Min(D(42), fit());
             // The first fallback when rows would drop under 34dp is a shorter header, and squeezed

@@ -687,7 +687,7 @@ namespace GhostSetup
                         DrawArrowHead(g, c, cx, cy, s * 0.34f, 270, s);
                     }
                     break;
-                case "cpu":  // memory chip
+                case "cpu":  // processor chip
                     using (Pen p = IconPen(c, s))
                     {
                         g.DrawRectangle(p, r.X + s * 0.24f, r.Y + s * 0.24f, s * 0.52f, s * 0.52f);
@@ -1051,7 +1051,7 @@ namespace GhostSetup
                 g.FillEllipse(k, x, r.Y + D(4), d, d);
         }
 
-        // rounded-square checkbox with animated check
+        // rounded-square checkbox, ticked when on
         public static void Check(Graphics g, RectangleF r, bool on, bool enabled, bool hover)
         {
             if (on)
