@@ -67,7 +67,7 @@ $TempDirs = "$env:TEMP", "$env:WINDIR\Temp", "$env:LOCALAPPDATA\CrashDumps", "$e
 $CacheDirs = "$env:LOCALAPPDATA\Microsoft\Edge\User Data\Default\Cache", "$env:LOCALAPPDATA\Google\Chrome\User Data\Default\Cache",
     "$env:LOCALAPPDATA\D3DSCache", "$env:LOCALAPPDATA\Microsoft\Windows\Explorer\thumbcache_*", "$env:WINDIR\SoftwareDistribution\Download"
 
-function F($s) { $s -split '\|' }
+function Fields($s) { $s -split '\|' }
 function Name($v) { $m = @{ cyan = 'Ghost cyan'; small = 'Small red'; adguard = 'AdGuard' }; if ($m[$v]) { $m[$v] } else { $v.Substring(0, 1).ToUpper() + $v.Substring(1) } }
 function RegGet($path, $name) { $p = Get-ItemProperty -Path $path -Name $name -ErrorAction SilentlyContinue; if ($p) { $p.$name } }
 function Installed {
@@ -122,8 +122,8 @@ function Do-Scan {
     $have = Installed
     $procs = @(Get-Process)
     $startup = @(StartupEntries | Where-Object { $_.On })
-    $found = @($Junk | Where-Object { $appx -like (F $_)[0] })
-    $missing = @($Essentials | Where-Object { -not $have[(F $_)[0]] })
+    $found = @($Junk | Where-Object { $appx -like (Fields $_)[0] })
+    $missing = @($Essentials | Where-Object { -not $have[(Fields $_)[0]] })
     $updates = 0
     if ($have.Count -gt 0 -and ((winget.exe upgrade --accept-source-agreements 2>$null | Out-String) -match '(\d+) upgrades? available')) { $updates = [int]$Matches[1] }
     $space = MB (Files $TempDirs -Old)
@@ -160,7 +160,7 @@ function Do-Scan {
         (Opt updates tile apps 'Install and update' updates 'Update your apps' 'Bring every app winget knows about up to date.' 5 @(
             'Runs winget upgrade for all your apps, quietly.', 'An app that is open may finish updating when it closes.')),
         (Opt essentials tile apps 'Install and update' essentials 'Install the essentials' 'The Visual C++ and .NET runtimes many apps and games need.' 2 @(
-            'Installs whichever of these is missing: ' + (($Essentials | ForEach-Object { (F $_)[1] }) -join ', ') + '.')),
+            'Installs whichever of these is missing: ' + (($Essentials | ForEach-Object { (Fields $_)[1] }) -join ', ') + '.')),
         (Opt startup tile speed 'Start-up' startup 'Faster start-up' 'Stop apps opening by themselves when Windows starts.' 0 @(
             'Turns off the start-up entries ticked on its page, the way Task Manager does.', 'They still open when you click them.') @{ page = 'startup' }),
         (Opt games tile speed Games games 'Speed up games' 'Game Mode, GPU scheduling, snappier menus and no mouse acceleration.' 1 @(
@@ -247,10 +247,10 @@ function Do-Scan {
     }
 
     foreach ($g in $Groups) { Say "@group $g" }
-    foreach ($a in $Junk) { $f = F $a; Say "@app $($f[0])|$($f[1])|$($f[2])|$($f[3])|$([int][bool]($appx -like $f[0]))" }
-    foreach ($a in $Gets) { Say "@get $a|$([int][bool]$have[(F $a)[0]])" }
+    foreach ($a in $Junk) { $f = Fields $a; Say "@app $($f[0])|$($f[1])|$($f[2])|$($f[3])|$([int][bool]($appx -like $f[0]))" }
+    foreach ($a in $Gets) { Say "@get $a|$([int][bool]$have[(Fields $a)[0]])" }
     foreach ($s in $SwapDefs) {
-        $f = F $s; $in = [int][bool]$have[$f[5]]; $win = [int][bool]($appx -like $f[1])
+        $f = Fields $s; $in = [int][bool]$have[$f[5]]; $win = [int][bool]($appx -like $f[1])
         Say "@swap $($f[0])|$($f[2])|$($f[3])|$($f[4])|$($f[6])|$($f[7])|$($f[8])|$($f[9])|$($f[10])|$in|$win|$([int]($in -and $win))|$($f[11])"
     }
     foreach ($s in $startup) { Say "@startup $($s.Id)|$(StartupName $s.Id)|$([int]($s.Id -notmatch '^(SecurityHealth|RtkAud|OneDrive|GhostClock)'))" }
@@ -285,10 +285,10 @@ function Do-Scan {
 function Reg($path, $name, $value, $type = 'DWord') {
     if (-not (Test-Path $path)) { New-Item -Path $path -Force | Out-Null }
     Set-ItemProperty -Path $path -Name $name -Value $value -Type $type -ErrorAction Stop
-    $script:n.changed++
+    $script:counts.changed++
 }
 # A Windows program; a failure (its exit code) stops the line it is in.
-function X {
+function Exe {
     $exe = $args[0]; $rest = @($args | Select-Object -Skip 1)
     $out = & $exe @rest 2>&1 | Out-String
     if ($LASTEXITCODE) { throw "$exe said: $($out.Trim())" }
@@ -301,7 +301,7 @@ function Clear-Files($files) {
         $i++; Say "@sub $i/$($files.Count)"
         try { Remove-Item -LiteralPath $f.FullName -Force -ErrorAction Stop; $gone += $f.Length } catch { }
     }
-    $mb = [int]($gone / 1MB); $script:n.freed += $mb; $mb
+    $mb = [int]($gone / 1MB); $script:counts.freed += $mb; $mb
 }
 # A step's line, planned now and run later with $arg: the change is made and said (@ok), or
 # skipped and said why (@warn). What the change gives back, if anything, is said in place of $text.
@@ -313,7 +313,7 @@ function Copy-To($from, $to) { New-Item -ItemType Directory -Path $to -Force | O
 
 function Do-Run {
     $c = Get-Content -LiteralPath $ChoicesFile -Raw | ConvertFrom-Json
-    $script:n = [ordered]@{ removed = 0; changed = 0; skipped = 0; installed = 0; swapped = 0; freed = 0; restart = 0 }
+    $script:counts = [ordered]@{ removed = 0; changed = 0; skipped = 0; installed = 0; swapped = 0; freed = 0; restart = 0 }
     $steps = [ordered]@{}
     $have = Installed
     $mine = "$env:LOCALAPPDATA\GhostSetup"
@@ -327,13 +327,13 @@ function Do-Run {
     }
     if ($c.clean) {
         foreach ($p in $c.apps) {
-            $a = $Junk | Where-Object { (F $_)[0] -eq $p } | Select-Object -First 1
-            Line 'Removing junk apps' "removed $((F $a)[1])" {
+            $a = $Junk | Where-Object { (Fields $_)[0] -eq $p } | Select-Object -First 1
+            Line 'Removing junk apps' "removed $((Fields $a)[1])" {
                 param($p)
                 $pk = @(Get-AppxPackage -Name $p)
                 if (-not $pk) { throw 'It isn''t on this PC.' }
                 $pk | Remove-AppxPackage -ErrorAction Stop
-                $script:n.removed++
+                $script:counts.removed++
             } $p
         }
     }
@@ -379,7 +379,7 @@ function Do-Run {
             Line 'Mouse pointer' 'Mouse pointer: Windows'' normal pointers are back.' {
                 $k = 'HKCU:\Control Panel\Cursors'
                 Reg $k '(default)' 'Windows Default' String
-                foreach ($role in 'Arrow|arrow.cur', 'Hand|link.cur', 'Wait|busy.ani', 'AppStarting|working.ani') { Reg $k (F $role)[0] "%SystemRoot%\cursors\aero_$((F $role)[1])" ExpandString }
+                foreach ($role in 'Arrow|arrow.cur', 'Hand|link.cur', 'Wait|busy.ani', 'AppStarting|working.ani') { Reg $k (Fields $role)[0] "%SystemRoot%\cursors\aero_$((Fields $role)[1])" ExpandString }
                 Reg $k IBeam '' ExpandString; Reg $k 'Scheme Source' 2
                 [void][Ghost.Win]::SystemParametersInfo(87, 0, $null, 3)
             }
@@ -451,7 +451,7 @@ function Do-Run {
                 Reg "$Cur\AdvertisingInfo" Enabled 0; Reg "$Cur\Privacy" TailoredExperiencesWithDiagnosticDataEnabled 0 }
             Line $t 'Diagnostic data down to the required minimum; its telemetry service off.' {
                 Reg 'HKLM:\SOFTWARE\Policies\Microsoft\Windows\DataCollection' AllowTelemetry 1
-                Stop-Service DiagTrack -Force -ErrorAction Stop; Set-Service DiagTrack -StartupType Disabled -ErrorAction Stop; $script:n.changed++
+                Stop-Service DiagTrack -Force -ErrorAction Stop; Set-Service DiagTrack -StartupType Disabled -ErrorAction Stop; $script:counts.changed++
             }
         }
     }
@@ -462,15 +462,15 @@ function Do-Run {
         Line $t 'Background data-collection tasks off.' {
             $off = 0
             foreach ($k in $Tasks) {
-                $f = F $k
+                $f = Fields $k
                 if (Get-ScheduledTask -TaskPath $f[0] -TaskName $f[1] -ErrorAction SilentlyContinue) {
-                    Disable-ScheduledTask -TaskPath $f[0] -TaskName $f[1] -ErrorAction Stop | Out-Null; $off++; $script:n.changed++ }
+                    Disable-ScheduledTask -TaskPath $f[0] -TaskName $f[1] -ErrorAction Stop | Out-Null; $off++; $script:counts.changed++ }
             }
             "$off background data-collection tasks off."
         }
         Line $t 'Crash reports aren''t sent to Microsoft any more.' { Reg 'HKLM:\SOFTWARE\Microsoft\Windows\Windows Error Reporting' Disabled 1 }
         Line $t 'Start only when needed now: Downloaded Maps Manager and Distributed Link Tracking Client.' {
-            foreach ($v in 'MapsBroker', 'TrkWks') { Set-Service $v -StartupType Manual -ErrorAction Stop; $script:n.changed++ } }
+            foreach ($v in 'MapsBroker', 'TrkWks') { Set-Service $v -StartupType Manual -ErrorAction Stop; $script:counts.changed++ } }
         if ($c.lite -eq 'ultra') {
             Line $t 'Store apps don''t run in the background any more.' { Reg "$Cur\BackgroundAccessApplications" GlobalUserDisabled 1 }
             Line $t 'Phone Link only runs when you open it.' {
@@ -478,7 +478,7 @@ function Do-Run {
                 Stop-Process -Name PhoneExperienceHost -Force -ErrorAction SilentlyContinue
             }
             foreach ($v in 'WSearch|Search indexing off. Start still finds apps and settings; File Explorer searches without the index.', 'SysMain|SysMain off (on an SSD it mostly just fills memory).') {
-                Line $t (F $v)[1] { param($svc) Stop-Service $svc -Force -ErrorAction Stop; Set-Service $svc -StartupType Disabled -ErrorAction Stop; $script:n.changed++ } (F $v)[0]
+                Line $t (Fields $v)[1] { param($svc) Stop-Service $svc -Force -ErrorAction Stop; Set-Service $svc -StartupType Disabled -ErrorAction Stop; $script:counts.changed++ } (Fields $v)[0]
             }
             Line $t 'Windows services will share fewer processes after a restart.' {
                 Reg 'HKLM:\SYSTEM\CurrentControlSet\Control' SvcHostSplitThresholdInKB ([int]((Get-CimInstance Win32_ComputerSystem).TotalPhysicalMemory / 1KB)) }
@@ -505,24 +505,24 @@ function Do-Run {
             foreach ($a in $up) {
                 if ($c.dnsServer -eq 'auto') { Set-DnsClientServerAddress -InterfaceAlias $a.Name -ResetServerAddresses -ErrorAction Stop }
                 else { Set-DnsClientServerAddress -InterfaceAlias $a.Name -ServerAddresses $Dns[$c.dnsServer] -ErrorAction Stop }
-                $script:n.changed++
+                $script:counts.changed++
             }
         }
     }
     $t = 'Connection tune-up'
-    if ($c.netfresh) { Line $t 'DNS and address caches cleared.' { X ipconfig.exe /flushdns | Out-Null; X netsh.exe interface ip delete arpcache | Out-Null; $script:n.changed += 2 } }
+    if ($c.netfresh) { Line $t 'DNS and address caches cleared.' { Exe ipconfig.exe /flushdns | Out-Null; Exe netsh.exe interface ip delete arpcache | Out-Null; $script:counts.changed += 2 } }
     if ($c.wifi) {
         Line $t 'Wi-Fi at full power when plugged in.' {
-            X powercfg.exe /setacvalueindex SCHEME_CURRENT 19cbb8fa-5279-450e-9fac-8a3d5fedd0c1 12bbebe6-58d6-4636-95bb-3217ef867c1a 0 | Out-Null
-            X powercfg.exe /setactive SCHEME_CURRENT | Out-Null; $script:n.changed++
+            Exe powercfg.exe /setacvalueindex SCHEME_CURRENT 19cbb8fa-5279-450e-9fac-8a3d5fedd0c1 12bbebe6-58d6-4636-95bb-3217ef867c1a 0 | Out-Null
+            Exe powercfg.exe /setactive SCHEME_CURRENT | Out-Null; $script:counts.changed++
         }
     }
     if ($c.ultimate) {
         Line 'Max performance power plan' 'Ultimate Performance power plan on. Change it in Settings > System > Power.' {
             $g = $null
-            if ((X powercfg.exe /list) -match '([0-9a-f-]{36})\s+\(Ultimate Performance\)') { $g = $Matches[1] }
-            elseif ((X powercfg.exe /duplicatescheme e9a42b02-d5df-448d-aa00-03f14749eb61) -match '([0-9a-f-]{36})') { $g = $Matches[1] }
-            X powercfg.exe /setactive $g | Out-Null; $script:n.changed++
+            if ((Exe powercfg.exe /list) -match '([0-9a-f-]{36})\s+\(Ultimate Performance\)') { $g = $Matches[1] }
+            elseif ((Exe powercfg.exe /duplicatescheme e9a42b02-d5df-448d-aa00-03f14749eb61) -match '([0-9a-f-]{36})') { $g = $Matches[1] }
+            Exe powercfg.exe /setactive $g | Out-Null; $script:counts.changed++
         }
     }
     if ($c.gamebar) {
@@ -537,9 +537,9 @@ function Do-Run {
     }
     if ($c.parts) {
         Line 'Keep USB and PCI Express awake' 'USB and PCI Express power saving off when plugged in.' {
-            X powercfg.exe /setacvalueindex SCHEME_CURRENT 2a737441-1930-4402-8d77-b2bebba308a3 48e6b7a6-50f5-4782-a5d4-53bb8f07e226 0 | Out-Null
-            X powercfg.exe /setacvalueindex SCHEME_CURRENT 501a4d13-42af-4429-9fd1-a8139be1fa8f ee12f906-d277-404b-b6da-e5fa1a576df5 0 | Out-Null
-            X powercfg.exe /setactive SCHEME_CURRENT | Out-Null; $script:n.changed += 2
+            Exe powercfg.exe /setacvalueindex SCHEME_CURRENT 2a737441-1930-4402-8d77-b2bebba308a3 48e6b7a6-50f5-4782-a5d4-53bb8f07e226 0 | Out-Null
+            Exe powercfg.exe /setacvalueindex SCHEME_CURRENT 501a4d13-42af-4429-9fd1-a8139be1fa8f ee12f906-d277-404b-b6da-e5fa1a576df5 0 | Out-Null
+            Exe powercfg.exe /setactive SCHEME_CURRENT | Out-Null; $script:counts.changed += 2
         }
     }
     if ($c.shutdown) {
@@ -587,34 +587,34 @@ function Do-Run {
             if (-not $found.Count) { return 'Windows Update has no newer drivers: yours are up to date.' }
             Say '@sub 1/3'; $d = $s.CreateUpdateDownloader(); $d.Updates = $found; [void]$d.Download()
             Say '@sub 2/3'; $i = $s.CreateUpdateInstaller(); $i.Updates = $found; $r = $i.Install()
-            if ($r.RebootRequired) { $script:n.restart = 1 }
-            foreach ($u in $found) { $script:n.changed++; "$($u.Title) installed." }
+            if ($r.RebootRequired) { $script:counts.restart = 1 }
+            foreach ($u in $found) { $script:counts.changed++; "$($u.Title) installed." }
         }
     }
     $get = {
         param($id)
-        X winget.exe install --id $id -e --silent --accept-package-agreements --accept-source-agreements | Out-Null
-        $have[$id] = 1; $script:n.installed++
+        Exe winget.exe install --id $id -e --silent --accept-package-agreements --accept-source-agreements | Out-Null
+        $have[$id] = 1; $script:counts.installed++
     }
     $apps = 0
-    if ($c.essentials) { foreach ($e in $Essentials) { if (-not $have[(F $e)[0]]) { $apps++; Line $t "$((F $e)[1]) installed." $get (F $e)[0] } } }
+    if ($c.essentials) { foreach ($e in $Essentials) { if (-not $have[(Fields $e)[0]]) { $apps++; Line $t "$((Fields $e)[1]) installed." $get (Fields $e)[0] } } }
     foreach ($id in $c.swapApps) {
-        $f = F ($SwapDefs | Where-Object { (F $_)[0] -eq $id } | Select-Object -First 1); $apps++
+        $f = Fields ($SwapDefs | Where-Object { (Fields $_)[0] -eq $id } | Select-Object -First 1); $apps++
         if (-not $have[$f[5]]) { Line $t "$($f[6]) installed." $get $f[5] }
         Line $t "$($f[2]) swapped for $($f[6])." {
             param($f)
             if (-not $have[$f[5]]) { throw "$($f[6]) isn't installed." }
             if ($f[11] -eq '1') { Get-AppxPackage -Name $f[1] | Remove-AppxPackage -ErrorAction Stop }
-            $script:n.swapped++
+            $script:counts.swapped++
         } $f
     }
-    foreach ($a in $Gets) { $f = F $a; if ($c.installApps -contains $f[0] -and -not $have[$f[0]]) { $apps++; Line $t "$($f[1]) installed." $get $f[0] } }
+    foreach ($a in $Gets) { $f = Fields $a; if ($c.installApps -contains $f[0] -and -not $have[$f[0]]) { $apps++; Line $t "$($f[1]) installed." $get $f[0] } }
     if ($c.updates) {
         Line $t 'Apps updated.' {
-            $k = 0; if ((X winget.exe upgrade --accept-source-agreements) -match '(\d+) upgrades? available') { $k = [int]$Matches[1] }
+            $k = 0; if ((Exe winget.exe upgrade --accept-source-agreements) -match '(\d+) upgrades? available') { $k = [int]$Matches[1] }
             if (-not $k) { return 'All your apps are up to date.' }
-            X winget.exe upgrade --all --silent --accept-package-agreements --accept-source-agreements | Out-Null
-            $script:n.installed += $k; "Updated $k apps."
+            Exe winget.exe upgrade --all --silent --accept-package-agreements --accept-source-agreements | Out-Null
+            $script:counts.installed += $k; "Updated $k apps."
         }
     }
     if ($steps.Contains($t)) {
@@ -637,10 +637,10 @@ function Do-Run {
         foreach ($runLine in $runLines) {
             $runI++; if ($runLines.Count -gt 2) { Say "@sub $runI/$($runLines.Count)" }
             try { $runSaid = @(& $runLine[1] $runLine[2]); if (-not $runSaid) { $runSaid = $runLine[0] }; foreach ($runOk in $runSaid) { Say "@ok $runOk" } }
-            catch { $script:n.skipped++; Say "@warn Skipped: $($runLine[0]) $($_.Exception.Message)" }
+            catch { $script:counts.skipped++; Say "@warn Skipped: $($runLine[0]) $($_.Exception.Message)" }
         }
     }
-    Say ('@done ' + (($n.Keys | ForEach-Object { "$_=$($n[$_])" }) -join ' '))
+    Say ('@done ' + (($counts.Keys | ForEach-Object { "$_=$($counts[$_])" }) -join ' '))
 }
 
 if ($Scan) { Do-Scan }
