@@ -145,18 +145,18 @@ namespace GhostSetup
             // In wide layouts Ghost's pick starts at a fixed offset, leaving a column for Windows'
             // app. Narrow layouts stack the two instead.
             float ghostX0 = x + px + (wide ? Canvas.D(210) : 0);
-            float allW = Theme.Width(g, "Swap all", Theme.Small) + Canvas.D(18);
-            float noneW = Theme.Width(g, "Keep all", Theme.Small) + Canvas.D(18);
-            RectangleF noneR = new RectangleF(x + w - px - noneW, headY - Canvas.D(3), noneW, Canvas.D(24));
-            RectangleF allR = new RectangleF(noneR.X - allW - Canvas.D(4), headY - Canvas.D(3), allW, Canvas.D(24));
+            float swapAllW = Theme.Width(g, "Swap all", Theme.Small) + Canvas.D(18);
+            float keepAllW = Theme.Width(g, "Keep all", Theme.Small) + Canvas.D(18);
+            RectangleF keepAllR = new RectangleF(x + w - px - keepAllW, headY - Canvas.D(3), keepAllW, Canvas.D(24));
+            RectangleF swapAllR = new RectangleF(keepAllR.X - swapAllW - Canvas.D(4), headY - Canvas.D(3), swapAllW, Canvas.D(24));
             // The narrow layout has no room for a column heading, so it draws an empty string.
             string colHead = wide ? "WINDOWS' APP" : "";
             Add(new RectangleF(x + px, headY, w - px * 2, Canvas.D(18)),
                 delegate(Graphics gr, bool hot) { PaintSwapHeadings(gr, colHead, x + Canvas.D(8), headY, ghostX0, wide); }, null);
             // Swap all and Keep all set every app to an explicit value instead of flipping, so
             // pressing either one twice changes nothing.
-            Add(allR, delegate(Graphics gr, bool hot) { PaintLink(gr, allR, "Swap all", hot, true); }, delegate { foreach (SwapApp s in plan.SwapList) plan.SetSwap(s.Id, true); OnChanged(); });
-            Add(noneR, delegate(Graphics gr, bool hot) { PaintLink(gr, noneR, "Keep all", hot, true, true); }, delegate { foreach (SwapApp s in plan.SwapList) plan.SetSwap(s.Id, false); OnChanged(); });
+            Add(swapAllR, delegate(Graphics gr, bool hot) { PaintLink(gr, swapAllR, "Swap all", hot, true); }, delegate { foreach (SwapApp s in plan.SwapList) plan.SetSwap(s.Id, true); OnChanged(); });
+            Add(keepAllR, delegate(Graphics gr, bool hot) { PaintLink(gr, keepAllR, "Keep all", hot, true, true); }, delegate { foreach (SwapApp s in plan.SwapList) plan.SetSwap(s.Id, false); OnChanged(); });
             y = headY + Canvas.D(30);
 
             float segW = Canvas.D(136), segH = Canvas.D(32);

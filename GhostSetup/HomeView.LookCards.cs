@@ -101,19 +101,19 @@ namespace GhostSetup
 
             float pad = Canvas.D(20f);
             float inner = w - pad * 2;
-            float scan = y;
+            float cardTop = y;
 
             float titleH = Theme.Measure(g, MakeoverTitle, Theme.Heading, inner);
             float descH = Theme.Measure(g, MakeoverDesc, Theme.Small, inner);
-            // The header delegate uses scan, not y, because y is advanced below and the closure
+            // The header delegate uses cardTop, not y, because y is advanced below and the closure
             // captures the variable itself. Reading y at paint time would place the text one
             // section too low.
             Add(new RectangleF(x + pad, y + pad, inner, titleH + Canvas.D(4f) + descH),
                 delegate(Graphics pg, bool hot)
                 {
                     Theme.DrawText(pg, MakeoverTitle, Theme.Heading, Theme.Fg,
-                        new RectangleF(x + pad, pad + scan, inner, titleH));
-                    float descY = pad + scan + titleH + Canvas.D(4f);
+                        new RectangleF(x + pad, pad + cardTop, inner, titleH));
+                    float descY = pad + cardTop + titleH + Canvas.D(4f);
                     Theme.DrawText(pg, MakeoverDesc, Theme.Small, Theme.Sub,
                         new RectangleF(x + pad, descY, inner, descH));
                 }, null);
@@ -143,14 +143,14 @@ namespace GhostSetup
                 return Theme.Measure(g, opt.Desc, Theme.Small, textW);
             }).DefaultIfEmpty(0).Max();
             // Tile height, top to bottom: 8 px margin, preview, 12, title, 4, description, 14.
-            float textH = Canvas.D(8f) + preview + Canvas.D(12f) + titleBand +
+            float tileH = Canvas.D(8f) + preview + Canvas.D(12f) + titleBand +
                 Canvas.D(4f) + descBand + Canvas.D(14f);
 
             for (int i = 0; i < opts.Count; i++)
             {
                 Opt o = opts[i];
                 RectangleF r = new RectangleF(x + pad + (i % cols) * (cw + gap),
-                    y + (i / cols) * (textH + gap), cw, textH);
+                    y + (i / cols) * (tileH + gap), cw, tileH);
                 RectangleF pr = new RectangleF(r.X + Canvas.D(8f), r.Y + Canvas.D(8f),
                     r.Width - Canvas.D(16f), preview);
                 Add(r, delegate(Graphics pg, bool hot)
@@ -174,12 +174,12 @@ namespace GhostSetup
             // Adds the row count rounded up times the row pitch, minus the gap after the last row,
             // plus the bottom pad. For example, 5 options in 2 columns gives 3 rows. With no
             // options this is just pad − gap.
-            y += (float)Math.Ceiling((float)opts.Count / cols) * (textH + gap) -
+            y += (float)Math.Ceiling((float)opts.Count / cols) * (tileH + gap) -
                 gap + pad;
 
-            // Draws the card from the strip's original top (scan) to its new bottom behind all
+            // Draws the card from the strip's original top (cardTop) to its new bottom behind all
             // items added since index.
-            CardAt(index, x, scan, w, y);
+            CardAt(index, x, cardTop, w, y);
             return y;
         }
 

@@ -318,15 +318,15 @@ namespace GhostSetup
 
             // The tweaks: the "Switches" group first, then each other match. The ones on another
             // page are left to the cards below, so each shows once.
-            List<Opt> realOpts = opts.Except(others).ToList();
-            List<Opt> switches = realOpts.Where(o => o.IsSwitch).ToList();
+            List<Opt> inlineOpts = opts.Except(others).ToList();
+            List<Opt> switches = inlineOpts.Where(o => o.IsSwitch).ToList();
             if (switches.Count > 0)
             {
                 y = LayoutGroup(g, "Switches", switches, x, y, w);
                 first = false;
             }
 
-            foreach (Opt o in realOpts.Where(o => !o.IsSwitch))
+            foreach (Opt o in inlineOpts.Where(o => !o.IsSwitch))
             {
                 y = LayoutAnyLevel(g, o, x, first ? y : y + Canvas.D(20f), w);
                 first = false;
@@ -391,13 +391,13 @@ namespace GhostSetup
                     // when the tool can run.
                     float textW = Math.Max(Canvas.D(60f), r.Right - pad - tx - (t.Run != null ? arrowW : 0f));
                     float tileCardH = h;
-                    Font titleSize = Theme.Heading;
-                    Font descSize = Theme.Small;
-                    float titleLH = Theme.Measure(gr, "Ag", titleSize, 1000f);
-                    float descLH = Theme.Measure(gr, "Ag", descSize, 1000f);
-                    float tileColGap = Canvas.D(3f);
-                    float colH = titleLH + tileColGap + descLH;
-                    RectangleF cardR = new RectangleF(r.X, r.Y + (tileCardH - colH) / 2f, r.Width, colH);
+                    Font titleFont = Theme.Heading;
+                    Font descFont = Theme.Small;
+                    float titleLH = Theme.Measure(gr, "Ag", titleFont, 1000f);
+                    float descLH = Theme.Measure(gr, "Ag", descFont, 1000f);
+                    float lineGap = Canvas.D(3f);
+                    float textH = titleLH + lineGap + descLH;
+                    RectangleF textR = new RectangleF(r.X, r.Y + (tileCardH - textH) / 2f, r.Width, textH);
 
                     Theme.FillRound(gr, card, r, Canvas.D(16f));
                     Theme.DrawRound(gr, Theme.A(Theme.Fg, hot ? 0.14f : 0.06f), Canvas.D(1.2f), r, Canvas.D(16f));
@@ -410,11 +410,11 @@ namespace GhostSetup
                         Theme.DrawIcon(gr, icon, RectangleF.Inflate(box, -Canvas.D(10f), -Canvas.D(10f)), Theme.Cyan);
                     }
 
-                    float titleY = cardR.Y;
-                    float descY = titleY + titleLH + tileColGap;
-                    Theme.DrawLine(gr, t.Title, titleSize, Theme.Fg, new RectangleF(tx, titleY, textW, titleLH + Canvas.D(3f)));
+                    float titleY = textR.Y;
+                    float descY = titleY + titleLH + lineGap;
+                    Theme.DrawLine(gr, t.Title, titleFont, Theme.Fg, new RectangleF(tx, titleY, textW, titleLH + Canvas.D(3f)));
                     if (t.Desc != "")
-                        Theme.DrawLine(gr, t.Desc, descSize, Theme.Sub, new RectangleF(tx, descY, textW, descLH + Canvas.D(3f)));
+                        Theme.DrawLine(gr, t.Desc, descFont, Theme.Sub, new RectangleF(tx, descY, textW, descLH + Canvas.D(3f)));
                     if (run != null)
                     {
                         float aH = Canvas.D(22f);
@@ -518,7 +518,7 @@ namespace GhostSetup
                             {
                                 // Waits up to 5 seconds (10 × 500 ms) for Windows to bring
                                 // Explorer back by itself, and starts it here only if it hasn't.
-                                for (int w = 0; w < 10 && Process.GetProcessesByName("explorer").Length == 0; w++) Thread.Sleep(500);
+                                for (int tries = 0; tries < 10 && Process.GetProcessesByName("explorer").Length == 0; tries++) Thread.Sleep(500);
                                 if (Process.GetProcessesByName("explorer").Length == 0)
                                     try { Process.Start("explorer.exe"); } catch { }
                             });
