@@ -83,12 +83,12 @@ namespace GhostSetup
             Theme.FillRound(g, Theme.A(Color.White, .3f), new RectangleF(
                 tg.Right + 8 * u, tg.Y + 4 * u, ccw * .35f, 3 * u), 1.5f * u);
 
-            var none = new RectangleF(px, py + 70 * u, 44 * u, 14 * u);
-            Theme.FillRound(g, Theme.Cyan, none, 4 * u);
+            var button = new RectangleF(px, py + 70 * u, 44 * u, 14 * u);
+            Theme.FillRound(g, Theme.Cyan, button, 4 * u);
             Theme.FillRound(g, Theme.A(Theme.Eye, .8f), new RectangleF(
-                none.X + 10 * u, none.Y + 5.5f * u, 24 * u, 3 * u), 1.5f * u);
+                button.X + 10 * u, button.Y + 5.5f * u, 24 * u, 3 * u), 1.5f * u);
 
-            // The pointer sample is drawn on the "none" button, so it shows the chosen pointer
+            // The pointer sample is drawn on the button, so it shows the chosen pointer
             // hovering over a control. Sight styles are centred on the point 34u across and 7u
             // down and drawn at twice cur. Other styles in CursorArt.Styles put their tip at 30u
             // and are drawn at 1.35 times cur. Any other value falls back to the plain Windows
@@ -96,11 +96,11 @@ namespace GhostSetup
             float cur = 13 * u;
             string pointer = plan.Pick("pointer");
             if (CursorArt.IsSight(pointer))
-                CursorArt.Draw(g, pointer, "arrow", none.X + 34 * u - cur, none.Y + 7 * u - cur, cur * 2, plan.PointerColour(Theme.Cyan));
+                CursorArt.Draw(g, pointer, "arrow", button.X + 34 * u - cur, button.Y + 7 * u - cur, cur * 2, plan.PointerColour(Theme.Cyan));
             else if (CursorArt.Styles.Contains(pointer))
-                CursorArt.Draw(g, pointer, "arrow", none.X + 30 * u, none.Y + 7 * u, cur * 1.35f, plan.PointerColour(Theme.Cyan));
+                CursorArt.Draw(g, pointer, "arrow", button.X + 30 * u, button.Y + 7 * u, cur * 1.35f, plan.PointerColour(Theme.Cyan));
             else
-                WindowsPointer(g, none.X + 30 * u + 1.5f * u, none.Y + 7 * u, cur);
+                WindowsPointer(g, button.X + 30 * u + 1.5f * u, button.Y + 7 * u, cur);
             // The taskbar is always 8.5% of the preview height and sits on the bottom edge, so it
             // is drawn last, over the wallpaper and icons.
             float b = r.Height * .085f;

@@ -219,9 +219,9 @@ namespace GhostSetup
             if (tv < 1f)
                 using (SolidBrush dim = new SolidBrush(
                     Theme.A(Theme.Bg, 0.35f * (1f - tv))))
-                using (GraphicsPath sharp = Theme.Round(pr, Canvas.D(10f),
+                using (GraphicsPath rounded = Theme.Round(pr, Canvas.D(10f),
                     true, true, true, true))
-                    g.FillPath(dim, sharp);
+                    g.FillPath(dim, rounded);
             Theme.DrawRound(g, Theme.A(Theme.Fg, 0.08f), 1f, pr, Canvas.D(10f));
 
             // Theme.Under is shared state that tells the text drawing what background it sits on.
@@ -577,8 +577,8 @@ namespace GhostSetup
             {
                 // When Undo exists, check pills are narrowed so they do not run under the
                 // right-aligned Undo button and its 12 px gap.
-                float rightEdge = Undo != null ? bw + Canvas.D(12f) : 0f;
-                RectangleF r = new RectangleF(px, y, Math.Min(x + w - rightEdge - px,
+                float undoRoom = Undo != null ? bw + Canvas.D(12f) : 0f;
+                RectangleF r = new RectangleF(px, y, Math.Min(x + w - undoRoom - px,
                     Theme.Width(g, o.Title, Theme.Body) + Canvas.D(52f)), h);
                 px = r.Right + Canvas.D(12f);
                 Add(r, delegate(Graphics pg, bool hot)
