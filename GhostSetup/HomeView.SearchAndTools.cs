@@ -313,7 +313,7 @@ namespace GhostSetup
             // under the box.
             bool first = true;
 
-            // Tweaks that live on another page: same tile as everywhere else
+            // Tweaks that live on another page: a card that opens that page
             List<Opt> others = opts.Where(o => o.Page != "" && o.Group != "Switches").ToList();
 
             // The tweaks: the "Switches" group first, then each other match. The ones on another

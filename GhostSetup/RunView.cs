@@ -274,8 +274,7 @@ namespace GhostSetup {
           var tc = row.Stage == 1 ? Theme.Fg : (row.Stage == 0 ? Theme.Dim : Theme.Sub);
           Theme.DrawLine(gr, row.Name, row.Stage == 1 ? Theme.Heading : Theme.Body, tc, new RectangleF(tx, ry + Canvas.D(12), tw, lineH + Canvas.D(4)));
           if (showLast) {
-            var shown = row.Last;
-            Theme.DrawLine(gr, shown, Theme.Small, row.Warned && row.Stage != 1 ? Theme.Warn : Theme.Dim, new RectangleF(tx, ry + Canvas.D(14) + lineH, tw, smallH + Canvas.D(2)));
+            Theme.DrawLine(gr, row.Last, Theme.Small, row.Warned && row.Stage != 1 ? Theme.Warn : Theme.Dim, new RectangleF(tx, ry + Canvas.D(14) + lineH, tw, smallH + Canvas.D(2)));
           }
           Theme.Under = saved;
         });
